@@ -90,7 +90,7 @@ namespace TabsTeamfightTactics.Next
             {
                 case "renaissance":
                     return "按上场的文艺复兴兵种独立触发，无需凑齐人数；同种不叠加。所有友军受益，文艺复兴单位效果翻倍。\n以下为兵种效果对照，仅已上场种类生效：\n" +
-                           Color("画家：伤害 +5%\n击剑手：近战伤害 +7%\n热气球弓箭手：攻速 +30%\n火枪手：远程武器射程 +10%\n长戟兵：伤害 +6%\n马上长矛骑士：移速 +20%\n达芬奇坦克：生命 +8%", count > 0);
+                           Color("画家：伤害 +5%\n击剑手：近战伤害 +7%\n热气球弓箭手：攻速 +30%\n火枪手：远程武器射程 +10%\n长戟兵：伤害 +6%\n马上长矛骑士：移速 +30%\n达芬奇坦克：生命 +8%", count > 0);
                 case "legacy":
                     // Rows light only at exactly 1 or 16, matching TraitRules.
                     return "仅在传奇数量恰好为 1 或 16 时生效，只强化传奇单位。\n" +
