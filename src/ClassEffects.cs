@@ -24,7 +24,7 @@ namespace TabsTeamfightTactics.Next
         // stats are applied. Per-unit state is keyed by UnitState so Transform can move it.
         private static readonly HashSet<UnitState> Fighting = new HashSet<UnitState>();
         private static readonly Dictionary<UnitState, int> Stacks = new Dictionary<UnitState, int>();
-        private static readonly Dictionary<UnitState, Vector2> Hastes = new Dictionary<UnitState, Vector2>();
+        private static readonly Dictionary<UnitState, float> Hastes = new Dictionary<UnitState, float>();
         private static readonly HashSet<UnitState> Shifted = new HashSet<UnitState>();
         private static float RapidClock, ArcaneClock;
 
@@ -94,12 +94,12 @@ namespace TabsTeamfightTactics.Next
         }
 
         /// <summary>
-        /// Records the unit's attack speed before rapidfire stacks, so Tick can add stacks without a
-        /// full stat pass, and returns the haste bonus including the stacks already gained.
+        /// Records the unit's star-scaled base attack speed, so Tick can add stacks without a full
+        /// stat pass, and returns the haste bonus including the stacks already gained.
         /// </summary>
         public static float CaptureHaste(UnitState state, float starScaledBaseHaste, float haste)
         {
-            Hastes[state] = new Vector2(starScaledBaseHaste, haste);
+            Hastes[state] = starScaledBaseHaste;
             int stacks; Stacks.TryGetValue(state, out stacks);
             int tier = Tier(state, state.Traits, "rapidfire");
             return haste + (tier > 0 ? stacks * RapidfireStack[tier - 1] : 0f);
@@ -133,13 +133,15 @@ namespace TabsTeamfightTactics.Next
                 if (!Alive(state)) continue;
                 DataHandler data = state.Unit.data;
                 int tier = Tier(state, state.Traits, "rapidfire");
-                Vector2 haste;
+                float haste;
                 if (tier > 0 && beats > 0 && Hastes.TryGetValue(state, out haste))
                 {
                     int stacks; Stacks.TryGetValue(state, out stacks);
-                    Stacks[state] = stacks = Math.Min(RapidfireCap, stacks + beats);
-                    // The same end value ApplyStats sets, given as a difference as it does.
-                    state.Unit.AddAttackSpeed(Mathf.Max(.01f, haste.x * (1f + haste.y + stacks * RapidfireStack[tier - 1])) - state.Unit.attackSpeedMultiplier);
+                    int gained = Math.Min(RapidfireCap, stacks + beats) - stacks;
+                    Stacks[state] = stacks + gained;
+                    // Only the new stacks are added, as ApplyStats would count them, so haste that
+                    // gear stacks added on top stays.
+                    state.Unit.AddAttackSpeed(haste * gained * RapidfireStack[tier - 1]);
                 }
                 if (cast && (tier = Tier(state, state.Traits, "arcanist")) > 0)
                 {
@@ -172,7 +174,7 @@ namespace TabsTeamfightTactics.Next
             if (original == null || clone == null || original == clone) return;
             if (Fighting.Remove(original)) Fighting.Add(clone);
             int stacks; if (Stacks.TryGetValue(original, out stacks)) { Stacks.Remove(original); Stacks[clone] = stacks; }
-            Vector2 haste; if (Hastes.TryGetValue(original, out haste)) { Hastes.Remove(original); Hastes[clone] = haste; }
+            float haste; if (Hastes.TryGetValue(original, out haste)) { Hastes.Remove(original); Hastes[clone] = haste; }
             if (Shifted.Remove(original)) Shifted.Add(clone);
         }
 

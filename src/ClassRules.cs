@@ -22,7 +22,7 @@ namespace TabsTeamfightTactics.Next
             new[] {"KNIGHT", "SAMURAI", "HALBERD", "SARISSA", "SPEAR", "JARL", "KING", "CHIEFTAIN", "CAPTAIN", "VALKYRIE"},
             new[] {"JOUSTER", "CAVALRY", "HORSE", "RIDER", "CHARIOT", "CENTAUR", "WHEELBARROW"},
             new[] {"GIANT", "MAMMOTH", "TANK", "DRAGON", "LONGSHIP", "CATAPULT", "GOLEM", "TREE"},
-            new[] {"WEREWOLF", "MONKEYKING", "VAMPIRE", "SKELETON", "SCARECROW", "BALLOON", "PUMPKIN"}
+            new[] {"SKELETON", "WEREWOLF", "MONKEYKING", "VAMPIRE", "SCARECROW", "BALLOON", "PUMPKIN"}
         };
 
         private static readonly int[][] Levels = { new[] {2, 4, 6}, new[] {2, 4, 6}, new[] {2, 4, 6}, new[] {2, 4, 6}, new[] {2, 4}, new[] {2, 4, 6}, new[] {2, 4, 6}, new[] {2, 4}, new[] {2, 4}, new[] {2, 4} };

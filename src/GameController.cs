@@ -886,14 +886,14 @@ namespace TabsTeamfightTactics.Next
                 model.ContinueLabel = "继续 · " + Run.Health + "血 · " + Run.Stage + "-" + Run.Round;
                 model.Header = "回合 " + Run.Stage + "-" + Run.Round + "    生命 " + Run.Health + " / " + Run.MaxHealth;
                 model.Economy = "等级 " + Run.Level + "  经验 " + Run.Experience + "/" + Rules.XpNeeded(Run.Level)
-                                + "  人数 " + Bridge.PlayerCount + "/" + Bridge.UnitLimit
+                                + "  人数 " + Bridge.PlayerCount + "/" + (Run.FreeMode && Run.FreeUnlimitedPlacement ? "∞" : Bridge.UnitLimit.ToString())
                                 + "    金币 " + Run.Gold;
                 model.Health = Run.Health; model.MaxHealth = Run.MaxHealth; model.RoundText = "回合 " + Run.Stage + "-" + Run.Round;
                 model.FreeRolls = Run.FreeRolls;
                 model.XpUsesHealth = Has("cruel_pact");
                 model.XpCost = model.XpUsesHealth ? 6 : 4;
                 model.CanBuyXp = CanBuyExperience();
-                model.LevelInfo = (UiText.LanguageKey == "LANG_CH" ? Run.Level + "级" : UiText.Text("等级 ") + Run.Level)
+                model.LevelInfo = (UiText.LanguageKey == "LANG_ZH_CN" ? Run.Level + "级" : UiText.Text("等级 ") + Run.Level)
                                   + "      " + Run.Experience + "/" + (Run.Level < 40 ? Rules.XpNeeded(Run.Level).ToString() : "满级");
                 model.PopulationInfo = "人数 " + Bridge.PlayerCount + " / " + (Run.FreeMode && Run.FreeUnlimitedPlacement ? "∞" : Bridge.UnitLimit.ToString());
                 model.GoldText = Run.FreeMode && Run.FreeInfiniteGold ? "∞" : Run.Gold.ToString();

@@ -68,7 +68,7 @@ public static class AugmentRules {
  public static bool CanBuyExperience(int gold, int health, bool cruelPact) => cruelPact ? health > 6 : gold >= 4;
  /// <summary>cruel_pact changes only the price (6 health instead of 4 gold), not what is bought; level_up adds 2.</summary>
  public static int PurchasedExperience(bool cruelPact, bool levelUp) => levelUp ? 6 : 4;
- /// <summary>cruel_pact gives back one purchase's 6 health per settlement; a health above max (tiny_titans) is left alone.</summary>
+ /// <summary>cruel_pact gives back one purchase's 6 health per settlement; a health already at or above max is left alone.</summary>
  public static int HealAfterSettlement(int health, int max, bool cruelPact) => cruelPact && health < max ? Math.Min(max, health + 6) : health;
  /// <summary>explosive_growth: 4 experience on each new round serial while rounds remain.</summary>
  public static int GrowthExperience(int serial, ref int remaining, ref int lastPaid) { if (remaining <= 0 || serial <= lastPaid) return 0; remaining--; lastPaid = serial; return 4; }

@@ -37,6 +37,8 @@ namespace Landfall.TABS
         // Set while a saved layout unit is re-placed, so the new body keeps the saved reference.
         internal static RuntimeReference restoring;
         internal static readonly List<Unit> Board = new();
+        // The game ships the outline materials (mask and fill) under Resources/Materials.
+        static UnitBlueprint() { foreach (var m in new[] { "OutlineMask", "OutlineFill" }) StandIn.RegisterResource("Materials/" + m, new Material(Shader.Find("Custom/" + m)) { name = m }); }
         public float GetUnitCost(bool includeMods = true) => cost;
 
         [MethodImpl(MethodImplOptions.NoInlining)]

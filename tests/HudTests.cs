@@ -12,6 +12,8 @@ using Xunit;
 public class HudTests
 {
     static TacticsHud Hud => TestHost.Game.Hud;
+    // Controls are found by their Chinese labels; a test before may have left the game in another language.
+    public HudTests() => Localizer.m_locale = Localizer.Language.LANG_ZH_CN;
     static string[] Texts() => Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
 
     /// <summary>The shown HUD button whose own label matches.</summary>
@@ -34,6 +36,54 @@ public class HudTests
         Assert.Null(Find("新游戏"));
         Assert.Contains("回合 1-1    生命 100 / 100", Texts());
         Assert.NotNull(Find("锁定商店"));
+        // Back to the main menu mid-run, the panel offers the saved run under its label and continues it.
+        var tokens = TestHost.Run.Roster.Select(c => c.Token).ToList();
+        Press("返回主菜单");
+        TestHost.Until(() => Find("继续 · 100血 · 1-1") != null, 10f, "continue on the mode panel");
+        Press("继续 · 100血 · 1-1");
+        TestHost.UntilPlacement();
+        Assert.Equal(tokens, TestHost.Run.Roster.Select(c => c.Token));
+    }
+
+    [Fact]
+    public void FreeSetupTogglesShapeTheRunItStarts()
+    {
+        TestHost.Start();
+        TestHost.Game.OpenMode();
+        Press("自由模式"); Press("返回"); Press("自由模式");
+        Press("全部单位：关"); Press("2星：关");
+        Press("开始");
+        TestHost.UntilPlacement();
+        Assert.True(TestHost.Run.FreeMode);
+        // Every unit once per chosen star: 1 (on by default) and 2.
+        Assert.Equal(GameDatabase.Units.Count * 2, TestHost.Run.Roster.Count);
+        Assert.Equal(new[] { 1, 2 }, TestHost.Run.Roster.Select(c => c.Stars).Distinct().OrderBy(s => s));
+    }
+
+    [Fact]
+    public void VaultShowsItsRewardsRerollsAndClaims()
+    {
+        TestHost.NewRun();
+        TestHost.Run.Gold = 5; TestHost.Run.PendingVault = true;
+        TestHost.Game.PlacementReady();
+        Assert.Contains("宝库 · 剩余 60 秒", Texts());
+        Assert.Equal(UiPalette.VaultShopHeight, ((RectTransform)Find("领取宝库").transform.parent).sizeDelta.y);
+        Assert.Null(Find("锁定商店"));
+        Press("重抽宝库 · 1金币");
+        Assert.Equal(4, TestHost.Run.Gold);
+        var rewards = TestHost.Run.Vault.ToList();
+        Assert.All(rewards, r => Assert.Contains(r.Kind == "gear" ? GearCatalog.Find(r.Id).Name : r.Label, Texts()));
+        int gear = TestHost.Run.Gear.Count;
+        Press("领取宝库");
+        Assert.False(TestHost.Run.PendingVault);
+        Assert.Equal(4 + rewards.Where(r => r.Kind == "gold").Sum(r => r.Amount), TestHost.Run.Gold);
+        Assert.Equal(gear + rewards.Count(r => r.Kind == "gear"), TestHost.Run.Gear.Count);
+        Assert.NotNull(Find("锁定商店"));
+        // A vault left past its deadline is claimed by the timer (an augment the claim may have offered would hold it).
+        TestHost.Run.ChoiceKind = null; TestHost.Run.PendingVault = true; TestHost.Game.PlacementReady();
+        TestHost.Run.VaultDeadlineUtc = DateTime.UtcNow.Ticks - 1;
+        TestHost.Frames(1);
+        Assert.False(TestHost.Run.PendingVault);
     }
 
     [Fact]

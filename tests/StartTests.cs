@@ -1,0 +1,175 @@
+using System.Linq;
+using DeepModTools;
+using Landfall.TABS;
+using Landfall.TABS.GameState;
+using TabsTeamfightTactics.Next;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>The plug-in as MainPlugin joins it to the host: the menu, the encounter and the host's events.</summary>
+public class StartTests
+{
+    static RunData Run => TestHost.Run;
+    static NativeUnit Unit(string name) => GameDatabase.Units.First(u => u.Blueprint.Entity.Name == name);
+    static string[] HudTexts() => TestHost.Game.Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
+
+    /// <summary>Gives the run exactly these cards and lets the game's roster redraw them.</summary>
+    static void Cards(params CardStack[] cards)
+    {
+        Run.Roster.Clear(); Run.Roster.AddRange(cards);
+        TestHost.Game.Bridge.RefreshRoster();
+    }
+
+    [Fact]
+    public void ModeButtonJoinsTheMainMenuOnceAndOpensThePanel()
+    {
+        TestHost.Start();
+        var button = GameObject.Find("TabsTacticsNextButton");
+        Assert.Equal(GameObject.Find("Canvas/TitleSafe/SafeSpace/Main/Group/CampaignButton").transform.GetSiblingIndex() + 1, button.transform.GetSiblingIndex());
+        Assert.Equal("自走棋模式", button.GetComponentInChildren<TMP_Text>().text);
+        button.GetComponent<Button>().onClick.Invoke();
+        Assert.True(TestHost.Game.MenuOpen);
+        Assert.Contains("新游戏", HudTexts());
+        // While the panel covers the menu the game's own buttons take no input.
+        Assert.False(GameObject.Find("Canvas/TitleSafe/SafeSpace/Main/Group/CampaignButton").GetComponent<Button>().interactable);
+        TestHost.Game.CloseMode();
+        Assert.DoesNotContain("新游戏", HudTexts());
+        Assert.True(GameObject.Find("Canvas/TitleSafe/SafeSpace/Main/Group/CampaignButton").GetComponent<Button>().interactable);
+        SceneManager.LoadScene("MainMenu");
+        TestHost.Frames(2);
+        Assert.Single(GameObject.Find("Canvas/TitleSafe/SafeSpace/Main/Group").transform.Cast<Transform>(), t => t.name == "TabsTacticsNextButton");
+    }
+
+    [Fact]
+    public void NewRunLoadsAnEncounterWithTheEnemyArmyAndItsStars()
+    {
+        TestHost.NewRun();
+        var level = CampaignPlayerDataHolder.GetCurrentLevel();
+        Assert.True(TestHost.Game.Bridge.OwnsLevel(level));
+        Assert.Equal(level.MapAsset.MapName, SceneManager.GetActiveScene().name);
+        Assert.Equal(GameState.PlacementState, ServiceLocator.GetService<GameStateManager>().GameState);
+        // 1-1 is the novice round: one tribal clubber.
+        Assert.Equal("UNIT_TRIBAL_CLUBBER", Assert.Single(TestHost.Units(false)).Definition.Blueprint.Entity.Name);
+        // From stage 4 the cheapest authored enemy fights at three stars.
+        Run.Stage = 4; Run.EncounterId = null;
+        TestHost.Game.ContinueGame(); TestHost.UntilPlacement();
+        var enemies = TestHost.Units(false);
+        Assert.Equal(CampaignPlayerDataHolder.GetCurrentLevel().BlueUnits.Length, enemies.Length);
+        Assert.Equal(enemies.Min(s => s.Definition.NativeCost), Assert.Single(enemies, s => s.Stars == 3).Definition.NativeCost);
+    }
+
+    [Fact]
+    public void RosterShowsEachTierAndPlacingUsesTheClickedOne()
+    {
+        TestHost.NewRun();
+        var clubber = Unit("UNIT_TRIBAL_CLUBBER");
+        Cards(new CardStack { UnitId = clubber.Id, Count = 3 }, new CardStack { UnitId = clubber.Id, Stars = 2 });
+        var cards = PlacementUI.Instance.GetComponentsInChildren<StarRosterTag>().OrderBy(t => t.Stars).ToArray();
+        Assert.Equal(new[] { "1星", "2星" }, cards.Select(t => t.StarLabel.text));
+        Assert.Equal(new[] { "×3", "×1" }, cards.Select(t => t.CountLabel.text));
+        // Hovering a card shows its traits.
+        ExecuteEvents.Execute(cards[1].gameObject, new PointerEventData(null), ExecuteEvents.pointerEnterHandler);
+        var tip = Resources.FindObjectsOfTypeAll<TextMeshProUGUI>().First(t => t.name == "Text" && t.transform.parent.parent.name == "Tactics card tip");
+        Assert.Contains(GameDatabase.FactionName("tribal"), tip.text);
+        // The game's click selects the blueprint; the card's tier goes with it.
+        cards[1].GetComponent<Button>().onClick.Invoke();
+        var brush = TestHost.Brush;
+        Assert.Equal(clubber.Blueprint, brush.selected);
+        Assert.Equal(2, brush.PlaceUnit(brush.selected, new Vector3(-10, 0, 0), Team.Red).GetComponent<UnitState>().Stars);
+        TestHost.Game.Bridge.RefreshRoster();
+        Assert.Equal("×0", cards[1].CountLabel.text);
+        // The population limit (3 at level 1) and an open choice refuse the game's placement.
+        Assert.NotNull(TestHost.Place(Run.Roster[0], -10, 3));
+        Run.ChoiceKind = "augment";
+        Assert.Null(TestHost.Place(Run.Roster[0], -10, 6));
+        Run.ChoiceKind = null;
+        Assert.NotNull(TestHost.Place(Run.Roster[0], -10, 6));
+        Assert.Null(TestHost.Place(Run.Roster[0], -10, 9));
+        Assert.Equal(3, TestHost.Units(true).Length);
+        // A removed unit gives its card back at once.
+        brush.RemoveUnitInternal(TestHost.Units(true).First(u => u.Stars == 2).Unit, Team.Red);
+        Assert.Equal(1, TestHost.Game.Bridge.Remaining(clubber.Id, 2));
+    }
+
+    [Fact]
+    public void WonBattleSettlesAndContinueLoadsTheNextRound()
+    {
+        TestHost.NewRun();
+        Cards(new CardStack { UnitId = Unit("UNIT_MEDIEVAL_KNIGHT").Id, Stars = 3 });
+        // Start with nobody placed is refused: placement stays.
+        var state = ServiceLocator.GetService<GameStateManager>();
+        state.EnterBattleState();
+        Assert.Equal(GameState.PlacementState, state.GameState);
+        TestHost.Place(Run.Roster[0]);
+        string first = Run.EncounterId; int gold = Run.Gold;
+        TestHost.Battle();
+        Assert.True(Run.LastWon);
+        Assert.Equal(1, Run.WinStreak);
+        Assert.Equal(100, Run.Health);
+        TestHost.Game.ContinueFromResult();
+        TestHost.UntilPlacement();
+        Assert.Equal(2, Run.Round);
+        Assert.NotEqual(first, Run.EncounterId);
+        Assert.True(Run.Gold > gold);
+        Assert.Equal(2, TestHost.Units(false).Length);
+    }
+
+    [Fact]
+    public void LostBattleTakesHealth()
+    {
+        TestHost.NewRun();
+        Cards(new CardStack { UnitId = Unit("UNIT_SECRET_CHICKEN").Id });
+        TestHost.Place(Run.Roster[0]);
+        TestHost.Battle();
+        Assert.False(Run.LastWon);
+        Assert.Equal(100 - Rules.LossDamage(1, false), Run.Health);
+        Assert.Equal(0, Run.WinStreak);
+    }
+
+    [Fact]
+    public void BackToPlacementRestoresCardsStarsAndGear()
+    {
+        TestHost.NewRun();
+        var knight = Unit("UNIT_MEDIEVAL_KNIGHT");
+        Cards(new CardStack { UnitId = knight.Id, Stars = 2 }, new CardStack { UnitId = knight.Id });
+        TestHost.Game.GrantGear(GearCatalog.All.First(g => g.Component).Id);
+        var placed = TestHost.Place(Run.Roster[0]);
+        Assert.True(TestHost.Game.Bridge.Equip(Run.Gear[0], Camera.main.WorldToScreenPoint(placed.transform.position)));
+        var state = ServiceLocator.GetService<GameStateManager>();
+        state.EnterBattleState();
+        TestHost.Seconds(1.5f);
+        Assert.True(TestHost.Game.InBattle);
+        state.EnterPlacementState();
+        TestHost.Frames(2);
+        var back = Assert.Single(TestHost.Units(true));
+        Assert.Equal(2, back.Stars);
+        Assert.Equal(Run.Roster[0].Token, back.InstanceKey);
+        Assert.Equal(Run.Gear[0].Token, Assert.Single(back.Equipped).Token);
+        Assert.False(TestHost.Game.InBattle);
+        Assert.True(TestHost.Game.Bridge.Ready);
+        // The 1-star card stays free to place.
+        Assert.NotNull(TestHost.Place(Run.Roster[1], -10, 3));
+    }
+
+    [Fact]
+    public void ATransformedBodyKeepsItsCardStarsAndGear()
+    {
+        TestHost.NewRun();
+        Cards(new CardStack { UnitId = Unit("UNIT_SPOOKY_SKELETON_WARRIOR").Id, Stars = 2 });
+        TestHost.Game.GrantGear(GearCatalog.All.First(g => g.Component).Id);
+        var skeleton = TestHost.Place(Run.Roster[0]);
+        TestHost.Game.Bridge.Equip(Run.Gear[0], Camera.main.WorldToScreenPoint(skeleton.transform.position));
+        // A knight of the level's army hits hard enough to bring the skeleton to its second form.
+        TestHost.Brush.PlaceUnit(Unit("UNIT_MEDIEVAL_KNIGHT").Blueprint, new Vector3(8, 0, 3), Team.Blue, true);
+        ServiceLocator.GetService<GameStateManager>().EnterBattleState();
+        TestHost.Until(() => TestHost.Units(true).Any(s => s.Unit != skeleton), 20f, "the second form");
+        var form = TestHost.Units(true).Single(s => s.Unit != skeleton);
+        Assert.Equal(2, form.Stars);
+        Assert.Equal(Run.Roster[0].Token, form.InstanceKey);
+        Assert.Equal(Run.Gear[0].Token, Assert.Single(form.Equipped).Token);
+    }
+}

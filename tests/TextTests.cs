@@ -1,0 +1,78 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using TabsTeamfightTactics.Next;
+using TMPro;
+using UnityEngine.EventSystems;
+using Xunit;
+
+/// <summary>The plug-in's Chinese texts shown in the game's language (UiText over LocalizedTextCatalog and the game's phrases).</summary>
+public class TextTests
+{
+    // CJK punctuation, ideographs and full-width forms: what a missing row leaves behind.
+    static readonly Regex Chinese = new Regex(@"[\u3000-\u303F\u3400-\u9FFF\uFF00-\uFFEF]");
+    static TacticsHud Hud => TestHost.Game.Hud;
+    static List<string> Texts() => Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToList();
+
+    [Fact]
+    public void EnglishEncounterShowsNoChinese()
+    {
+        TestHost.Start(Localizer.Language.LANG_EN_US);
+        TestHost.NewRun();
+        var game = TestHost.Game; var run = TestHost.Run;
+        TestHost.Place(run.Roster[0]);
+        foreach (var gear in GearCatalog.All.Take(4)) game.GrantGear(gear.Id);
+        run.Augments.Add("cruel_pact"); run.Augments.Add("heart_assassin");
+        game.OpenSales();
+        var shown = Texts();
+        Assert.Contains(shown, t => t.StartsWith("Sells for "));
+        // An augment round offers its choice through placement; starting now is refused with a notice.
+        run.Stage = 2; run.Round = Enumerable.Range(1, 7).First(r => Rules.NeedAugment(2, r));
+        game.PlacementReady();
+        Assert.False(game.CanStart());
+        // Every tip (traits, badges, augments) as hovering shows it.
+        foreach (var hover in Hud.GetComponentsInChildren<TacticsHud.TipHover>())
+        {
+            ExecuteEvents.Execute(hover.gameObject, new PointerEventData(null), ExecuteEvents.pointerEnterHandler);
+            shown.AddRange(Texts());
+        }
+        Assert.Empty(shown.Where(t => Chinese.IsMatch(t)).Distinct());
+    }
+
+    [Fact]
+    public void EveryCatalogueTextTranslatesFully()
+    {
+        TestHost.Start(Localizer.Language.LANG_EN_US);
+        var texts = GearCatalog.All.SelectMany(g => new[] { g.Name, g.Description }).ToList();
+        foreach (string tier in new[] { "silver", "gold", "prismatic" })
+            texts.AddRange(AugmentCatalog.Eligible(new string[0], AugmentCatalog.HeartFactions, tier, null).SelectMany(a => new[] { a.Name, a.Description }));
+        foreach (string key in AugmentCatalog.HeartFactions.Append("legacy").Concat(ClassRules.Keys))
+            for (int count = 0; count <= 41; count++)
+                texts.AddRange(new[] { GameDatabase.FactionName(key), TraitText.Description(key, count), TraitText.Progress(key, count) });
+        Assert.Empty(texts.Select(UiText.Text).Where(t => Chinese.IsMatch(t)).Distinct());
+    }
+
+    [Fact]
+    public void LanguageSwitchRebuildsAndUnknownLanguagesPassThrough()
+    {
+        TestHost.Start(Localizer.Language.LANG_EN_US);
+        TestHost.Game.OpenMode();
+        Assert.Contains("New game", Texts());
+        string englishName = GameDatabase.Units[0].Name;
+        int revision = UiText.Revision;
+        // Japanese has no catalogue column: the plug-in's text stays, the game's own faction name is borrowed.
+        Localizer.m_locale = Localizer.Language.LANG_JA;
+        TestHost.Game.UpdateHud();
+        Assert.True(UiText.Revision > revision);
+        Assert.Contains("新游戏", Texts());
+        Assert.Equal("生命 +20%", UiText.Text("生命 +20%"));
+        Assert.Equal("部族", GameDatabase.FactionName("tribal"));
+        // Chinese is not in UiText's list at all: everything passes through, and unit names follow the game.
+        Localizer.m_locale = Localizer.Language.LANG_ZH_CN;
+        Assert.Equal("部落", GameDatabase.FactionName("tribal"));
+        Assert.NotEqual(englishName, GameDatabase.Units[0].Name);
+        Localizer.m_locale = Localizer.Language.LANG_EN_US;
+        Assert.Equal("Tribal", GameDatabase.FactionName("tribal"));
+        Assert.Equal(englishName, GameDatabase.Units[0].Name);
+    }
+}
