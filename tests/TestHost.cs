@@ -45,7 +45,8 @@ static class TestHost
     /// <summary>A new run from the mode panel's action, run until placement is ready.</summary>
     public static void NewRun()
     {
-        if (MainPlugin.Instance == null) Start();
+        // A controller made by a test (a restart) takes over GameController.Current; a fresh host gives it back.
+        if (MainPlugin.Instance == null || GameController.Current != Game) Start();
         Game.OpenMode(); Game.NewGame();
         UntilPlacement();
     }

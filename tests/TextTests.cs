@@ -7,8 +7,11 @@ using UnityEngine.EventSystems;
 using Xunit;
 
 /// <summary>The plug-in's Chinese texts shown in the game's language (UiText over LocalizedTextCatalog and the game's phrases).</summary>
-public class TextTests
+public class TextTests : System.IDisposable
 {
+    // Later tests may reuse this host (TestHost.NewRun), so the default language comes back after each test.
+    public void Dispose() => Localizer.m_locale = Localizer.Language.LANG_ZH_CN;
+
     // CJK punctuation, ideographs and full-width forms: what a missing row leaves behind.
     static readonly Regex Chinese = new Regex(@"[\u3000-\u303F\u3400-\u9FFF\uFF00-\uFFEF]");
     static TacticsHud Hud => TestHost.Game.Hud;
