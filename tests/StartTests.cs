@@ -119,7 +119,7 @@ public class StartTests
     }
 
     [Fact]
-    public void LostBattleTakesHealth()
+    public void LostBattleTakesHealthAndTheLastOneEndsTheRun()
     {
         TestHost.NewRun();
         Cards(new CardStack { UnitId = Unit("UNIT_SECRET_CHICKEN").Id });
@@ -128,6 +128,18 @@ public class StartTests
         Assert.False(Run.LastWon);
         Assert.Equal(100 - Rules.LossDamage(1, false), Run.Health);
         Assert.Equal(0, Run.WinStreak);
+        // A loss goes back to the main menu; the run continues until its health is gone, then it is over.
+        TestHost.Game.ContinueFromResult();
+        TestHost.Until(() => !TestHost.Game.InEncounter, 10f, "main menu");
+        Run.Health = 1;
+        TestHost.Game.ContinueGame(); TestHost.UntilPlacement();
+        TestHost.Place(Run.Roster[0]);
+        TestHost.Battle();
+        Assert.Equal(0, Run.Health); Assert.True(Run.Dead);
+        TestHost.Game.ContinueFromResult();
+        TestHost.Until(() => !TestHost.Game.InEncounter, 10f, "main menu");
+        TestHost.Game.ContinueGame(); TestHost.Frames(5);
+        Assert.False(TestHost.Game.InEncounter);
     }
 
     [Fact]
