@@ -67,7 +67,7 @@ namespace TabsTeamfightTactics.Next
             return run != null && run.Augments != null && run.Augments.Contains(id);
         }
 
-        private static bool Alive(UnitState state)
+        internal static bool Alive(UnitState state)
         {
             return state != null && state.Unit != null && state.Unit.data != null &&
                    !state.Unit.data.Dead && state.Unit.data.health > 0f;

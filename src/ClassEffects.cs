@@ -36,14 +36,9 @@ namespace TabsTeamfightTactics.Next
                    traits.TryGetValue(key, out count) ? ClassRules.Tier(key, count) : 0;
         }
 
-        private static bool Alive(UnitState state)
-        {
-            return state != null && state.Unit != null && state.Unit.data != null && !state.Unit.data.Dead && state.Unit.data.health > 0f;
-        }
-
         private static IEnumerable<UnitState> Enemies(UnitState state)
         {
-            return Fighting.Where(other => other.Player != state.Player && Alive(other));
+            return Fighting.Where(other => other.Player != state.Player && BattleEffects.Alive(other));
         }
 
         private static float Distance(UnitState a, UnitState b)
@@ -110,7 +105,7 @@ namespace TabsTeamfightTactics.Next
         {
             foreach (UnitState state in Fighting.ToList())
             {
-                if (!Alive(state) || Tier(state, state.Traits, "assassin") == 0) continue;
+                if (!BattleEffects.Alive(state) || Tier(state, state.Traits, "assassin") == 0) continue;
                 UnitState target = Enemies(state).OrderByDescending(enemy => Distance(state, enemy)).FirstOrDefault();
                 if (target == null) continue;
                 Vector3 from = state.Unit.transform.position, to = target.Unit.transform.position, way = to - from;
@@ -130,7 +125,7 @@ namespace TabsTeamfightTactics.Next
             RunData run = GameController.Current == null ? null : GameController.Current.Run;
             foreach (UnitState state in Fighting.ToList())
             {
-                if (!Alive(state)) continue;
+                if (!BattleEffects.Alive(state)) continue;
                 DataHandler data = state.Unit.data;
                 int tier = Tier(state, state.Traits, "rapidfire");
                 float haste;

@@ -113,8 +113,7 @@ namespace TabsTeamfightTactics.Next
             var text = new StringBuilder(Summaries[index]);
             int[] levels = ClassRules.Thresholds(key);
             for (int i = 0; i < levels.Length; i++)
-                text.Append("\n<color=").Append(count >= levels[i] ? "#FFFFFF" : "#858B96").Append(">(")
-                    .Append(levels[i]).Append(") ").Append(Row(key, i)).Append("</color>");
+                text.Append("\n").Append(TraitText.Color("(" + levels[i] + ") " + Row(key, i), count >= levels[i]));
             return text.ToString();
         }
 

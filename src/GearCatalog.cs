@@ -13,10 +13,11 @@ namespace TabsTeamfightTactics.Next
     public static class GearCatalog
     {
         internal const int MaxHasteStacks = 10;
-        // Chinese names of the native weapons that items carry into battle (GearDef.Ability).
+        // The native weapons that items carry into battle (GearDef.Ability), and their Chinese names.
+        private const string Crossbow = "WEAPON_RENAISSANCE_CROSSBOW", Scythe = "WEAPON_FARMER_SCYTHE",
+            Flag = "WEAPON_LEGACY_LEG_FLAG_RUN", SuperBoxer = "WEAPON_LEGACY_LEG_SUPERBOXER_W";
         private static readonly Dictionary<string, string> AbilityNames = new Dictionary<string, string> {
-            ["WEAPON_RENAISSANCE_CROSSBOW"] = "十字弩", ["WEAPON_FARMER_SCYTHE"] = "镰刀",
-            ["WEAPON_LEGACY_LEG_FLAG_RUN"] = "冲锋旗", ["WEAPON_LEGACY_LEG_SUPERBOXER_W"] = "超级拳套" };
+            [Crossbow] = "十字弩", [Scythe] = "镰刀", [Flag] = "冲锋旗", [SuperBoxer] = "超级拳套" };
         private static readonly List<GearDef> all = Build();
         private static readonly Dictionary<string, GearDef> byId = all.ToDictionary(d => d.Id);
 
@@ -43,8 +44,6 @@ namespace TabsTeamfightTactics.Next
 
         private static List<GearDef> Build()
         {
-            const string Crossbow = "WEAPON_RENAISSANCE_CROSSBOW", Scythe = "WEAPON_FARMER_SCYTHE",
-                Flag = "WEAPON_LEGACY_LEG_FLAG_RUN", SuperBoxer = "WEAPON_LEGACY_LEG_SUPERBOXER_W";
             var list = new List<GearDef> {
                 new GearDef { Id = "sword", Name = "暴风大剑", Component = true, DamagePercent = .1f },
                 new GearDef { Id = "bow", Name = "反曲之弓", Component = true, HastePercent = .1f },

@@ -16,8 +16,6 @@ namespace TabsTeamfightTactics.Next
         // Set while a proc deals its extra hit, so that hit is not counted or proc again.
         private static bool striking;
 
-        private static bool Alive(UnitState s) =>
-            s != null && s.Unit != null && s.Unit.data != null && !s.Unit.data.Dead && s.Unit.data.health > 0f;
         private static IEnumerable<GearDef> Items(UnitState s) =>
             s.Equipped.Select(g => g == null ? null : GearCatalog.Find(g.DefId)).Where(d => d != null);
         private static Track Of(UnitState s) { if (!Tracks.TryGetValue(s, out Track t)) Tracks[s] = t = new Track(); return t; }
@@ -35,31 +33,31 @@ namespace TabsTeamfightTactics.Next
             if (states == null || dt <= 0f) return;
             foreach (UnitState s in states)
             {
-                if (!Alive(s) || s.Equipped.Count == 0) continue;
+                if (!BattleEffects.Alive(s) || s.Equipped.Count == 0) continue;
                 Track t = Of(s); float before = t.Clock; t.Clock += dt;
                 foreach (GearDef d in Items(s))
                 {
                     if (d.HealPercent > 0f) Heal(s, s.Unit.data.maxHealth * d.HealPercent * Pulses(before, t.Clock, d.SelfHealInterval));
                     int team = d.TeamHealPercent > 0f ? Pulses(before, t.Clock, d.TeamHealInterval) : 0;
                     if (team > 0) foreach (UnitState ally in states)
-                        if (Alive(ally) && ally.Player == s.Player) Heal(ally, ally.Unit.data.maxHealth * d.TeamHealPercent * team);
+                        if (BattleEffects.Alive(ally) && ally.Player == s.Player) Heal(ally, ally.Unit.data.maxHealth * d.TeamHealPercent * team);
                 }
             }
         }
 
         public static void Damage(UnitState attacker, float damage, IEnumerable<UnitState> tracked)
         {
-            if (striking || !Alive(attacker) || attacker.Equipped.Count == 0 || damage <= 0f || tracked == null) return;
+            if (striking || !BattleEffects.Alive(attacker) || attacker.Equipped.Count == 0 || damage <= 0f || tracked == null) return;
             // A copy: an extra hit can kill and summon, which adds to the caller's collection.
             List<UnitState> units = tracked.ToList();
             Track t = Of(attacker); t.Hits++;
             foreach (GearDef d in Items(attacker).ToList())
             {
                 if (d.TeamHealDamageRatio > 0f) foreach (UnitState ally in units)
-                    if (ally != attacker && Alive(ally) && ally.Player == attacker.Player) Heal(ally, damage * d.TeamHealDamageRatio);
+                    if (ally != attacker && BattleEffects.Alive(ally) && ally.Player == attacker.Player) Heal(ally, damage * d.TeamHealDamageRatio);
                 if (d.ProcEvery > 0 && t.Hits % d.ProcEvery == 0 && d.Effect == "strike") Strike(attacker, damage, units);
                 // The stack is added on top of the haste ApplyStats set, relative to the unit's own base.
-                if (d.AttackHastePerStack > 0f && t.Stacks < GearCatalog.MaxHasteStacks && Alive(attacker))
+                if (d.AttackHastePerStack > 0f && t.Stacks < GearCatalog.MaxHasteStacks && BattleEffects.Alive(attacker))
                 { t.Stacks++; attacker.Unit.AddAttackSpeed(attacker.BaseHaste * d.AttackHastePerStack); }
             }
         }
@@ -69,7 +67,7 @@ namespace TabsTeamfightTactics.Next
         private static void Strike(UnitState attacker, float damage, List<UnitState> units)
         {
             Vector3 at = attacker.Unit.transform.position;
-            UnitState target = units.Where(s => Alive(s) && s.Player != attacker.Player)
+            UnitState target = units.Where(s => BattleEffects.Alive(s) && s.Player != attacker.Player)
                 .OrderBy(s => Vector3.Distance(s.Unit.transform.position, at)).FirstOrDefault();
             HealthHandler health = target == null ? null : target.Unit.GetComponentInChildren<HealthHandler>();
             if (health == null) return;

@@ -36,7 +36,6 @@ public static class StarTierSelection {
   return 0; }
 }
 public static class NativeNames {
- static string Plain(string s) => (s ?? "").Replace("_", "").Replace(" ", "").ToUpperInvariant();
  /// <summary>Entity names vary in case and separators between versions, so both sides are flattened before the containment test.</summary>
- public static bool Matches(string entityName, string wanted) { var w = Plain(wanted); return w.Length > 0 && Plain(entityName).Contains(w); }
+ public static bool Matches(string entityName, string wanted) { var w = UnitFactionRules.Normal(wanted); return w.Length > 0 && UnitFactionRules.Normal(entityName).Contains(w); }
 }

@@ -26,7 +26,7 @@ public sealed class TacticsHud : MonoBehaviour
     float noticeUntil, vaultEnds, W = 1920f, H = 1080f;
     HudModel last;
     readonly FreeModeOptions free = new FreeModeOptions();
-    int gearPage, salePage;
+    int gearPage, salePage, vaultShown;
     string saleFilter;
 
     /// <summary>
@@ -90,7 +90,8 @@ public sealed class TacticsHud : MonoBehaviour
         // The game's pause and settings menus sit below this overlay, so the whole HUD steps aside while one is open.
         bool show = !GameBridge.NativeMenuOpen;
         if (root.gameObject.activeSelf != show) root.gameObject.SetActive(show);
-        if (vaultTimer != null) vaultTimer.text = VaultText();
+        // Rewritten only when the whole second moves, not every frame through the translator.
+        if (vaultTimer != null && VaultLeft() != vaultShown) vaultTimer.text = VaultText();
         if (noticeBox.gameObject.activeSelf)
         {
             // Full strength until the last second, then a fade out.
@@ -348,7 +349,8 @@ public sealed class TacticsHud : MonoBehaviour
         }
     }
 
-    string VaultText() => UiText.Text("宝库 · 剩余 " + Mathf.CeilToInt(Mathf.Max(0f, vaultEnds - Time.unscaledTime)) + " 秒");
+    int VaultLeft() => Mathf.CeilToInt(Mathf.Max(0f, vaultEnds - Time.unscaledTime));
+    string VaultText() => UiText.Text("宝库 · 剩余 " + (vaultShown = VaultLeft()) + " 秒");
 
     static string TierName(string tier) => tier == "prismatic" ? "棱彩强化" : tier == "gold" ? "黄金强化" : tier == "silver" ? "白银强化" : tier;
 

@@ -34,7 +34,7 @@ namespace TabsTeamfightTactics.Next
         /// <summary>
         /// Unity rich-text colour: white when reached, grey otherwise.
         /// </summary>
-        private static string Color(string text, bool active)
+        internal static string Color(string text, bool active)
         {
             return "<color=" + (active ? "#FFFFFF" : "#858B96") + ">" + text + "</color>";
         }
