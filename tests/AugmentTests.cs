@@ -6,23 +6,13 @@ public class AugmentTests
 {
     static readonly string[] TierNames = { "silver", "gold", "prismatic" };
 
-    // Moves the run to the first augment round and lets placement offer it, as a new round's placement does.
-    static void AugmentRound()
-    {
-        TestHost.NewRun();
-        var run = TestHost.Run;
-        run.Stage = 2; run.Round = Enumerable.Range(1, 7).First(r => Rules.NeedAugment(2, r));
-        run.ChoiceKind = null; run.PendingChoices.Clear(); run.AugmentRounds.Clear();
-        TestHost.Game.PlacementReady();
-    }
-
     static string[] TierIds(string tier) =>
         AugmentCatalog.Eligible(new string[0], GameDatabase.Factions.Keys, tier, null).Select(a => a.Id).ToArray();
 
     [Fact]
     public void AugmentRoundOffersThreeOfOneTierOnlyWithHeartsTheGameCanUse()
     {
-        AugmentRound();
+        TestHost.NewRun(); TestHost.AugmentRound();
         var run = TestHost.Run;
         for (int i = 0; i < 30; i++)
         {
@@ -33,7 +23,7 @@ public class AugmentTests
             Assert.All(offered.Where(a => a.Faction != null),
                 a => Assert.True(ClassRules.IsClass(a.Faction) || GameDatabase.Factions.ContainsKey(a.Faction)));
             // A fresh offer for the same round, as a save with no recorded round gets.
-            run.ChoiceKind = null; run.AugmentRounds.Clear(); TestHost.Game.PlacementReady();
+            TestHost.AugmentRound();
         }
         Assert.False(TestHost.Game.CanStart());
     }
@@ -41,7 +31,7 @@ public class AugmentTests
     [Fact]
     public void RerollReplacesOneOptionWithinItsTierUntilItsRerollsAreSpent()
     {
-        AugmentRound();
+        TestHost.NewRun(); TestHost.AugmentRound();
         var run = TestHost.Run;
         while (AugmentRerollRules.Remaining(run.ChoiceRerollCounts[0]) > 0)
         {
@@ -60,35 +50,25 @@ public class AugmentTests
         Assert.Equal(0, run.ChoiceRerollCounts[1]);
     }
 
-    // Offers the one id as a saved choice would carry it, then chooses it through the controller.
-    static void Choose(string id)
-    {
-        var run = TestHost.Run;
-        run.ChoiceKind = "augment"; run.PendingChoices = new() { id }; run.ChoiceTier = AugmentCatalog.Find(id).Tier;
-        TestHost.Game.Choose(id);
-        Assert.Null(run.ChoiceKind);
-        Assert.Contains(id, run.Augments);
-    }
-
     [Fact]
     public void ChoosingAppliesGoldCardsGearAndHearts()
     {
         TestHost.NewRun();
         var run = TestHost.Run; var game = TestHost.Game;
-        int gold = run.Gold; Choose("windfall_gold");
+        int gold = run.Gold; TestHost.Choose("windfall_gold");
         Assert.Equal(gold + 30, run.Gold);
 
         int fives() => run.Roster.Count(c => c.Stars == 2 && GameDatabase.Find(c.UnitId).Cost == 5);
-        int before5 = fives(); Choose("five_cost_two_star");
+        int before5 = fives(); TestHost.Choose("five_cost_two_star");
         Assert.Equal(before5 + 1, fives());
 
         int swords = run.Gear.Count(g => g.DefId == "sword");
-        Choose("sword_overflow");
+        TestHost.Choose("sword_overflow");
         Assert.Equal(swords + 4, run.Gear.Count(g => g.DefId == "sword"));
 
         string faction = AugmentCatalog.HeartFactions.First(GameDatabase.Factions.ContainsKey);
         game.Bridge.TraitCounts(true).TryGetValue(faction, out int before);
-        Choose("heart_" + faction);
+        TestHost.Choose("heart_" + faction);
         Assert.Equal(before + 1, game.Bridge.TraitCounts(true)[faction]);
 
         // An id that is not offered, or one already owned, changes nothing.
@@ -109,8 +89,7 @@ public class AugmentTests
         // at_what_cost stays unowned, since owning it makes the controller take an offer by itself.
         var left = TierIds("prismatic").Where(id => id != "at_what_cost").Take(1).Append("at_what_cost").ToArray();
         run.Augments.AddRange(TierNames.SelectMany(TierIds).Except(left));
-        run.Stage = 2; run.Round = Enumerable.Range(1, 7).First(r => Rules.NeedAugment(2, r));
-        run.AugmentRounds.Clear(); TestHost.Game.PlacementReady();
+        TestHost.AugmentRound();
         Assert.Equal(left.OrderBy(x => x), run.PendingChoices.OrderBy(x => x));
         Assert.False(TestHost.Game.CanStart());
 

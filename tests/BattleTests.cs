@@ -1,8 +1,6 @@
 using System.Linq;
 using BC;
-using DeepModTools;
 using Landfall.TABS;
-using Landfall.TABS.GameState;
 using TabsTeamfightTactics.Next;
 using UnityEngine;
 using Xunit;
@@ -12,36 +10,23 @@ public class BattleTests
 {
     static RunData Run => TestHost.Run;
 
-    /// <summary>
-    /// A fresh host (its controller is the one battle effects pay through) and a new run at level 5 (seven places)
-    /// with an empty roster, so granted cards never merge with the starting hand.
-    /// </summary>
-    static void NewRun() { TestHost.Start(); TestHost.NewRun(); Run.Level = 5; Run.Roster.Clear(); }
+    /// <summary>A new run at level 5 (seven places) with an empty roster.</summary>
+    static void NewRun() { TestHost.EmptyRun(); Run.Level = 5; }
 
-    /// <summary>Grants a card of the unit at this tier and places it as the player does.</summary>
-    static UnitState Field(string name, int stars = 1, float z = 0f)
-    {
-        string id = GameDatabase.Units.First(u => u.Blueprint.Entity.Name == "UNIT_" + name).Id;
-        TestHost.Game.GrantCard(id, stars);
-        return TestHost.Place(Run.Roster.Last(c => c.UnitId == id && c.Stars == stars), -10f, z).GetComponent<UnitState>();
-    }
-
-    static void Fight() => ServiceLocator.GetService<GameStateManager>().EnterBattleState();
-    static float Damage(UnitState s) => s.Unit.GetComponentsInChildren<Weapon>().Sum(w => w.levelMultiplier);
+    static UnitState Field(string kind, int stars = 1, float z = 0f) => TestHost.Field(TestHost.Kind(kind), stars, -10f, z).GetComponent<UnitState>();
+    static float Damage(UnitState s) => TestHost.Damage(s.Unit);
     static bool Outlined(UnitState s) => s.Unit.GetComponentInChildren<SkinnedMeshRenderer>().sharedMaterials.Any(m => m.name == "Tactics star outline fill");
-    static void Choose(string id)
-    {
-        Run.ChoiceKind = "augment"; Run.PendingChoices = new() { id }; Run.ChoiceTier = AugmentCatalog.Find(id).Tier;
-        TestHost.Game.Choose(id);
-    }
 
     [Fact]
     public void StarsScaleHealthDamageAndHasteAndOutlineThreeStarsOnBothSides()
     {
         NewRun();
-        // From stage 4 the cheapest enemy fights at three stars.
+        // From stage 4 the level's whole army fights, its cheapest authored enemy at three stars.
         Run.Stage = 4; Run.EncounterId = null;
         TestHost.Game.ContinueGame(); TestHost.UntilPlacement();
+        var army = TestHost.Units(false);
+        Assert.Equal(CampaignPlayerDataHolder.GetCurrentLevel().BlueUnits.Length, army.Length);
+        Assert.Equal(army.Min(s => s.Definition.NativeCost), Assert.Single(army, s => s.Stars == 3).Definition.NativeCost);
         var units = Enumerable.Range(1, 5).Select(s => Field("MEDIEVAL_PEASANT", s, s * 2)).ToList();
         float health = units[0].Unit.data.maxHealth, damage = Damage(units[0]);
         void Check()
@@ -62,11 +47,11 @@ public class BattleTests
         }
         Check();
         // The combat pass at battle start keeps the star scaling (a lone unit id lights no trait).
-        Fight();
+        TestHost.Fight();
         Check();
         // Back in placement the re-placed enemies keep their stars.
         var stars = TestHost.Units(false).Select(e => e.Stars).OrderBy(x => x).ToArray();
-        ServiceLocator.GetService<GameStateManager>().EnterPlacementState(); TestHost.Frames(2);
+        TestHost.State.EnterPlacementState(); TestHost.Frames(2);
         Assert.Equal(stars, TestHost.Units(false).Select(e => e.Stars).OrderBy(x => x));
     }
 
@@ -78,7 +63,7 @@ public class BattleTests
         var knight = Field("MEDIEVAL_KNIGHT", 1, 0); var peasant = Field("MEDIEVAL_PEASANT", 4, 2); var pirate = Field("PIRATE_FLINTLOCK", 5, 4);
         float health = peasant.Unit.data.maxHealth, damage = Damage(peasant);
         var enemy = TestHost.Units(false).Single();
-        Fight();
+        TestHost.Fight();
         // Five medieval (tier 2: 400 health, 20% damage) with three extra stars (x1.15), then 10% health.
         Assert.Equal((health + 460) * 1.1f, peasant.Unit.data.maxHealth, 1);
         Assert.Equal(damage * 1.23f, Damage(peasant), 2);
@@ -103,7 +88,7 @@ public class BattleTests
         Run.Hearts["spooky"] = 5; Run.Hearts["pirate"] = 5;
         var witch = Field("SPOOKY_WITCH", 1, 0); var flintlock = Field("PIRATE_FLINTLOCK", 1, 3); var captain = Field("PIRATE_CAPTAIN", 1, -3);
         var enemy = TestHost.Units(false).Single().Unit;
-        Fight();
+        TestHost.Fight();
         int population = TestHost.Game.Bridge.PlayerCount;
         witch.Unit.GetComponent<HealthHandler>().TakeDamage(1e6f, enemy);
         var skeletons = TestHost.Units(true).Where(s => s.Summoned).ToArray();
@@ -131,18 +116,16 @@ public class BattleTests
     public void CyberneticDoubleTroubleVampiricHabitsAndSecondWind()
     {
         NewRun();
-        foreach (var id in new[] { "cybernetic", "double_trouble", "vampiric_habits", "second_wind" }) Choose(id);
+        foreach (var id in new[] { "cybernetic", "double_trouble", "vampiric_habits", "second_wind" }) TestHost.Choose(id);
         var geared = Field("MEDIEVAL_PEASANT", 1, 0); var twin = Field("MEDIEVAL_PEASANT", 1, 3); var single = Field("FARMER_HALFLING", 1, -3);
-        TestHost.Game.GrantGear("sword");
-        Vector3 at = Camera.main.WorldToScreenPoint(geared.Unit.transform.position);
-        TestHost.Game.DropGear(Run.Gear.Last().Token, null, new Vector2(at.x, at.y));
+        TestHost.Equip("sword", geared.Unit);
         // Cybernetic: a unit with gear gains 300 health and 20% damage (on top of the sword's 10%).
         float health = twin.Unit.data.maxHealth, damage = Damage(twin), halfling = single.Unit.data.maxHealth;
         Assert.Equal(health + 300, geared.Unit.data.maxHealth, 2);
         Assert.Equal(damage * 1.3f, Damage(geared), 2);
 
         var enemy = TestHost.Units(false).Single().Unit;
-        Fight();
+        TestHost.Fight();
         // Double trouble: exactly two copies fight with 20% more health and damage; the lone halfling gains nothing.
         Assert.Equal((health + 300) * 1.2f, geared.Unit.data.maxHealth, 2);
         Assert.Equal(health * 1.2f, twin.Unit.data.maxHealth, 2);
@@ -156,7 +139,7 @@ public class BattleTests
         Assert.Equal(halfling - 48, single.Unit.data.health, 2);
 
         // Second wind: at 10 seconds each unit regains half its missing health, once. Nobody strikes meanwhile.
-        foreach (var w in Resources.FindObjectsOfTypeAll<Weapon>()) w.levelMultiplier = 0;
+        TestHost.Silence();
         TestHost.Seconds(9.8f);
         Assert.Equal(halfling - 48, single.Unit.data.health, 2);
         TestHost.Seconds(.4f);

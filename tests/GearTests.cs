@@ -1,9 +1,6 @@
 using System.Linq;
-using DeepModTools;
 using Landfall.TABS;
-using Landfall.TABS.GameState;
 using TabsTeamfightTactics.Next;
-using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -12,15 +9,12 @@ public class GearTests
 {
     static GameController Game => TestHost.Game;
     static GearInstance Grant(string id) { Game.GrantGear(id); return TestHost.Run.Gear.Last(); }
-    static Vector2 ScreenOf(Unit unit) { Vector3 p = Camera.main.WorldToScreenPoint(unit.transform.position); return new Vector2(p.x, p.y); }
-    static bool Notified(string text) => Game.Hud.GetComponentsInChildren<TMP_Text>().Any(t => t.text == text);
 
-    /// <summary>A placed unit of a card granted for the test, with no trait that heals or steals life.</summary>
+    /// <summary>A new run with one placed unit of a card granted for it, with no trait that heals or steals life.</summary>
     static Unit PlaceFresh()
     {
-        NativeUnit def = GameDatabase.Units.First(u => u.Cost == 1 && !u.TraitKeys.Contains("dynasty") && !u.TraitKeys.Contains("vanguard"));
-        Game.GrantCard(def.Id, 1);
-        Unit unit = TestHost.Place(TestHost.Run.Roster.First(c => c.UnitId == def.Id));
+        TestHost.EmptyRun();
+        Unit unit = TestHost.Field(GameDatabase.Units.First(u => u.Cost == 1 && !u.TraitKeys.Contains("dynasty") && !u.TraitKeys.Contains("vanguard")));
         TestHost.Frames(2);
         return unit;
     }
@@ -28,8 +22,7 @@ public class GearTests
     [Fact]
     public void ComponentsCombineInEitherOrderAndOtherPairsAreRefused()
     {
-        // A fresh host in Chinese, as the notice is read in the language shown.
-        TestHost.Start(); TestHost.NewRun();
+        TestHost.NewRun();
         // The bow dropped onto the sword: the recipe lists the sword first.
         GearInstance bow = Grant("bow"), sword = Grant("sword");
         Game.DropGear(bow.Token, sword.Token, Vector2.zero);
@@ -39,17 +32,16 @@ public class GearTests
         GearInstance belt = Grant("belt");
         Game.DropGear(belt.Token, sword.Token, Vector2.zero);
         Assert.Equal(new[] { "giantslayer", "belt" }, TestHost.Run.Gear.Select(g => g.DefId));
-        Assert.True(Notified("这两件装备不能合成。"));
+        Assert.Contains("这两件装备不能合成。", TestHost.Texts());
     }
 
     [Fact]
     public void EquippedItemsRaiseHealthAndDamageCarryTheirWeaponAndAFourthIsRefused()
     {
-        TestHost.NewRun();
         Unit unit = PlaceFresh();
         Weapon weapon = unit.GetComponentInChildren<Weapon>();
         float health = unit.data.maxHealth, damage = weapon.levelMultiplier;
-        foreach (string id in new[] { "zeke", "deathblade", "warmog" }) Game.DropGear(Grant(id).Token, null, ScreenOf(unit));
+        foreach (string id in new[] { "zeke", "deathblade", "warmog" }) TestHost.Equip(id, unit);
         UnitState state = unit.GetComponent<UnitState>();
         Assert.Equal(3, state.Equipped.Count);
         Assert.Equal(health + 200 + 600, unit.data.maxHealth, 3);
@@ -58,8 +50,7 @@ public class GearTests
         static bool Flag(Unit u) => u.GetComponentsInChildren<CharacterItem>().Any(i => i.Entity.Name == "WEAPON_LEGACY_LEG_FLAG_RUN");
         Assert.True(Flag(unit));
 
-        GearInstance fourth = Grant("rfc");
-        Game.DropGear(fourth.Token, null, ScreenOf(unit));
+        GearInstance fourth = TestHost.Equip("rfc", unit);
         Assert.Equal(3, state.Equipped.Count);
         Assert.False(Game.Bridge.IsEquipped(fourth.Token));
 
@@ -72,12 +63,11 @@ public class GearTests
     [Fact]
     public void InBattleLifestealHealsTheScytheStrikesAgainAndSalvageSplitsAtSettlement()
     {
-        TestHost.NewRun();
-        TestHost.Run.Augments.Add("salvage_bin");
         Unit unit = PlaceFresh();
-        foreach (string id in new[] { "bloodthirster", "scythe", "belt" }) Game.DropGear(Grant(id).Token, null, ScreenOf(unit));
-        ServiceLocator.GetService<GameStateManager>().EnterBattleState();
-        TestHost.Frames(2);
+        TestHost.Run.Augments.Add("salvage_bin");
+        foreach (string id in new[] { "bloodthirster", "scythe", "belt" }) TestHost.Equip(id, unit);
+        TestHost.Fight();
+        TestHost.Frames(1);
 
         // Four hits of 1 through the game's damage call, before the plain battle's first blow at one second.
         Unit[] enemies = TestHost.Units(false).Select(s => s.Unit).ToArray();

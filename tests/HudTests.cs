@@ -12,9 +12,6 @@ using Xunit;
 public class HudTests
 {
     static TacticsHud Hud => TestHost.Game.Hud;
-    // Controls are found by their Chinese labels; a test before may have left the game in another language.
-    public HudTests() => Localizer.m_locale = Localizer.Language.LANG_ZH_CN;
-    static string[] Texts() => Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
 
     /// <summary>The shown HUD button whose own label matches.</summary>
     static Button Find(Func<string, bool> label) => Hud.GetComponentsInChildren<Button>()
@@ -34,7 +31,7 @@ public class HudTests
         Press("新游戏");
         TestHost.UntilPlacement();
         Assert.Null(Find("新游戏"));
-        Assert.Contains("回合 1-1    生命 100 / 100", Texts());
+        Assert.Contains("回合 1-1    生命 100 / 100", TestHost.Texts());
         Assert.NotNull(Find("锁定商店"));
         // Back to the main menu mid-run, the panel offers the saved run under its label and continues it.
         var tokens = TestHost.Run.Roster.Select(c => c.Token).ToList();
@@ -66,13 +63,13 @@ public class HudTests
         TestHost.NewRun();
         TestHost.Run.Gold = 5; TestHost.Run.PendingVault = true;
         TestHost.Game.PlacementReady();
-        Assert.Contains("宝库 · 剩余 60 秒", Texts());
+        Assert.Contains("宝库 · 剩余 60 秒", TestHost.Texts());
         Assert.Equal(UiPalette.VaultShopHeight, ((RectTransform)Find("领取宝库").transform.parent).sizeDelta.y);
         Assert.Null(Find("锁定商店"));
         Press("重抽宝库 · 1金币");
         Assert.Equal(4, TestHost.Run.Gold);
         var rewards = TestHost.Run.Vault.ToList();
-        Assert.All(rewards, r => Assert.Contains(r.Kind == "gear" ? GearCatalog.Find(r.Id).Name : r.Label, Texts()));
+        Assert.All(rewards, r => Assert.Contains(r.Kind == "gear" ? GearCatalog.Find(r.Id).Name : r.Label, TestHost.Texts()));
         int gear = TestHost.Run.Gear.Count;
         Press("领取宝库");
         Assert.False(TestHost.Run.PendingVault);
@@ -95,12 +92,12 @@ public class HudTests
         Find(GameDatabase.Find(offer.UnitId).Name).onClick.Invoke();
         Assert.True(offer.Bought);
         Assert.Contains(TestHost.Run.Roster, c => c.UnitId == offer.UnitId);
-        Assert.Contains("已购买", Texts());
-        Assert.Contains(Texts(), t => t.EndsWith("金币 " + (30 - offer.Cost)));
+        Assert.Contains("已购买", TestHost.Texts());
+        Assert.Contains(TestHost.Texts(), t => t.EndsWith("金币 " + (30 - offer.Cost)));
 
         Press("刷新 · 2金币");
-        Assert.DoesNotContain("已购买", Texts());
-        Assert.Contains(Texts(), t => t.EndsWith("金币 " + (28 - offer.Cost)));
+        Assert.DoesNotContain("已购买", TestHost.Texts());
+        Assert.Contains(TestHost.Texts(), t => t.EndsWith("金币 " + (28 - offer.Cost)));
         Press("锁定商店");
         Assert.True(TestHost.Run.Locked);
         Press("解锁商店");
@@ -108,7 +105,7 @@ public class HudTests
         int xp = TestHost.Run.Experience, level = TestHost.Run.Level;
         Press("购买经验 · 4金币");
         Assert.True(TestHost.Run.Experience != xp || TestHost.Run.Level != level);
-        Assert.Contains(Texts(), t => t.StartsWith("等级 " + TestHost.Run.Level + "  经验 " + TestHost.Run.Experience + "/"));
+        Assert.Contains(TestHost.Texts(), t => t.StartsWith("等级 " + TestHost.Run.Level + "  经验 " + TestHost.Run.Experience + "/"));
         // With too little gold the button stays but is off, and a press does nothing.
         TestHost.Run.Gold = 1; TestHost.Game.UpdateHud();
         Assert.False(Find("购买经验 · 4金币").interactable);
@@ -134,13 +131,13 @@ public class HudTests
         string combined = GearCatalog.Combine(pair.a.Id, pair.b.Id);
         Assert.Equal(2, TestHost.Run.Gear.Count);
         Assert.Equal(combined, TestHost.Run.Gear[0].DefId);
-        Assert.Contains(GearCatalog.Find(combined).Name, Texts());
+        Assert.Contains(GearCatalog.Find(combined).Name, TestHost.Texts());
 
         // Dropped on nothing of the HUD: the screen point on the field picks the placed unit.
         Unit unit = TestHost.Place(TestHost.Run.Roster[0]);
         TestHost.Frames(2);
         var card = Hud.GetComponentsInChildren<TacticsHud.GearCard>()[0];
-        var field = new PointerEventData(null) { position = Camera.main.WorldToScreenPoint(unit.transform.position) };
+        var field = new PointerEventData(null) { position = TestHost.ScreenOf(unit) };
         Pointer(card, ExecuteEvents.beginDragHandler, field);
         Pointer(card, ExecuteEvents.endDragHandler, field);
         Assert.Contains(TestHost.Run.Gear, g => TestHost.Game.Bridge.IsEquipped(g.Token));
@@ -175,9 +172,8 @@ public class HudTests
     public void AugmentChoiceRerollsAndChooses()
     {
         TestHost.NewRun();
-        TestHost.Run.Stage = 2; TestHost.Run.Round = 1;
-        TestHost.Game.PlacementReady();
-        Assert.Contains("选择海克斯强化", Texts());
+        TestHost.AugmentRound();
+        Assert.Contains("选择海克斯强化", TestHost.Texts());
         string first = TestHost.Run.PendingChoices[0];
         Find(t => t.StartsWith("重随 · 剩余 ")).onClick.Invoke();
         Assert.NotEqual(first, TestHost.Run.PendingChoices[0]);
@@ -186,7 +182,7 @@ public class HudTests
         Assert.Contains(chosen, TestHost.Run.Augments);
         Assert.Null(Find("选择"));
         // The augment now stands in the list with its description.
-        Assert.Contains(AugmentCatalog.Find(chosen).Description, Texts());
+        Assert.Contains(AugmentCatalog.Find(chosen).Description, TestHost.Texts());
     }
 
     [Fact]

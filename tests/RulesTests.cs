@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using TabsTeamfightTactics.Next;
-using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 public class RulesTests
@@ -20,9 +18,7 @@ public class RulesTests
         game.GrantCard(id, 1);
         var geared = Copies().Single();
         var unit = TestHost.Place(geared);
-        game.GrantGear(GearCatalog.All.First(g => g.Component).Id);
-        Vector3 at = Camera.main.WorldToScreenPoint(unit.transform.position);
-        game.DropGear(run.Gear.Last().Token, null, new Vector2(at.x, at.y));
+        TestHost.Equip(GearCatalog.All.First(g => g.Component).Id, unit);
         Assert.Contains(geared.Token, game.Bridge.ProtectedCards);
 
         game.GrantCard(id, 1); game.GrantCard(id, 1);
@@ -46,7 +42,7 @@ public class RulesTests
         var tokens = TestHost.Run.Roster.Select(c => c.Token).ToList(); int gold = TestHost.Run.Gold;
 
         game.CloseMode();
-        TestHost.Until(() => !game.InEncounter && SceneManager.GetSceneByName("MainMenu").isLoaded, 10f, "main menu");
+        TestHost.UntilMainMenu();
         game.StartFreeMode(new FreeModeOptions { InfiniteGold = true });
         TestHost.UntilPlacement();
         Assert.True(TestHost.Run.FreeMode);
@@ -56,7 +52,7 @@ public class RulesTests
 
         // Back on the main menu the run saved before free mode is the current one again.
         game.CloseMode();
-        TestHost.Until(() => !game.InEncounter && SceneManager.GetSceneByName("MainMenu").isLoaded, 10f, "main menu");
+        TestHost.UntilMainMenu();
         Assert.False(TestHost.Run.FreeMode);
 
         // A restart: a new controller reads the same run from the config folder.

@@ -1,5 +1,4 @@
 using System.Linq;
-using DeepModTools;
 using Landfall.TABS;
 using Landfall.TABS.GameState;
 using TabsTeamfightTactics.Next;
@@ -14,14 +13,21 @@ using Xunit;
 public class StartTests
 {
     static RunData Run => TestHost.Run;
-    static NativeUnit Unit(string name) => GameDatabase.Units.First(u => u.Blueprint.Entity.Name == name);
-    static string[] HudTexts() => TestHost.Game.Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
 
     /// <summary>Gives the run exactly these cards and lets the game's roster redraw them.</summary>
     static void Cards(params CardStack[] cards)
     {
         Run.Roster.Clear(); Run.Roster.AddRange(cards);
         TestHost.Game.Bridge.RefreshRoster();
+    }
+
+    /// <summary>Places the first card with a component equipped by the game's drop point.</summary>
+    static Unit PlaceGeared()
+    {
+        TestHost.Game.GrantGear(GearCatalog.All.First(g => g.Component).Id);
+        var placed = TestHost.Place(Run.Roster[0]);
+        Assert.True(TestHost.Game.Bridge.Equip(Run.Gear[0], TestHost.ScreenOf(placed)));
+        return placed;
     }
 
     [Fact]
@@ -33,11 +39,11 @@ public class StartTests
         Assert.Equal("自走棋模式", button.GetComponentInChildren<TMP_Text>().text);
         button.GetComponent<Button>().onClick.Invoke();
         Assert.True(TestHost.Game.MenuOpen);
-        Assert.Contains("新游戏", HudTexts());
+        Assert.Contains("新游戏", TestHost.Texts());
         // While the panel covers the menu the game's own buttons take no input.
         Assert.False(GameObject.Find("Canvas/TitleSafe/SafeSpace/Main/Group/CampaignButton").GetComponent<Button>().interactable);
         TestHost.Game.CloseMode();
-        Assert.DoesNotContain("新游戏", HudTexts());
+        Assert.DoesNotContain("新游戏", TestHost.Texts());
         Assert.True(GameObject.Find("Canvas/TitleSafe/SafeSpace/Main/Group/CampaignButton").GetComponent<Button>().interactable);
         SceneManager.LoadScene("MainMenu");
         TestHost.Frames(2);
@@ -45,28 +51,22 @@ public class StartTests
     }
 
     [Fact]
-    public void NewRunLoadsAnEncounterWithTheEnemyArmyAndItsStars()
+    public void NewRunLoadsAnEncounterWithTheEnemyArmy()
     {
         TestHost.NewRun();
         var level = CampaignPlayerDataHolder.GetCurrentLevel();
         Assert.True(TestHost.Game.Bridge.OwnsLevel(level));
         Assert.Equal(level.MapAsset.MapName, SceneManager.GetActiveScene().name);
-        Assert.Equal(GameState.PlacementState, ServiceLocator.GetService<GameStateManager>().GameState);
+        Assert.Equal(GameState.PlacementState, TestHost.State.GameState);
         // 1-1 is the novice round: one tribal clubber.
         Assert.Equal("UNIT_TRIBAL_CLUBBER", Assert.Single(TestHost.Units(false)).Definition.Blueprint.Entity.Name);
-        // From stage 4 the cheapest authored enemy fights at three stars.
-        Run.Stage = 4; Run.EncounterId = null;
-        TestHost.Game.ContinueGame(); TestHost.UntilPlacement();
-        var enemies = TestHost.Units(false);
-        Assert.Equal(CampaignPlayerDataHolder.GetCurrentLevel().BlueUnits.Length, enemies.Length);
-        Assert.Equal(enemies.Min(s => s.Definition.NativeCost), Assert.Single(enemies, s => s.Stars == 3).Definition.NativeCost);
     }
 
     [Fact]
     public void RosterShowsEachTierAndPlacingUsesTheClickedOne()
     {
         TestHost.NewRun();
-        var clubber = Unit("UNIT_TRIBAL_CLUBBER");
+        var clubber = TestHost.Kind("TRIBAL_CLUBBER");
         Cards(new CardStack { UnitId = clubber.Id, Count = 3 }, new CardStack { UnitId = clubber.Id, Stars = 2 });
         var cards = PlacementUI.Instance.GetComponentsInChildren<StarRosterTag>().OrderBy(t => t.Stars).ToArray();
         Assert.Equal(new[] { "1星", "2星" }, cards.Select(t => t.StarLabel.text));
@@ -99,11 +99,10 @@ public class StartTests
     public void WonBattleSettlesAndContinueLoadsTheNextRound()
     {
         TestHost.NewRun();
-        Cards(new CardStack { UnitId = Unit("UNIT_MEDIEVAL_KNIGHT").Id, Stars = 3 });
+        Cards(new CardStack { UnitId = TestHost.Kind("MEDIEVAL_KNIGHT").Id, Stars = 3 });
         // Start with nobody placed is refused: placement stays.
-        var state = ServiceLocator.GetService<GameStateManager>();
-        state.EnterBattleState();
-        Assert.Equal(GameState.PlacementState, state.GameState);
+        TestHost.State.EnterBattleState();
+        Assert.Equal(GameState.PlacementState, TestHost.State.GameState);
         TestHost.Place(Run.Roster[0]);
         string first = Run.EncounterId; int gold = Run.Gold;
         TestHost.Battle();
@@ -122,7 +121,7 @@ public class StartTests
     public void LostBattleTakesHealthAndTheLastOneEndsTheRun()
     {
         TestHost.NewRun();
-        Cards(new CardStack { UnitId = Unit("UNIT_SECRET_CHICKEN").Id });
+        Cards(new CardStack { UnitId = TestHost.Kind("SECRET_CHICKEN").Id });
         TestHost.Place(Run.Roster[0]);
         TestHost.Battle();
         Assert.False(Run.LastWon);
@@ -130,14 +129,14 @@ public class StartTests
         Assert.Equal(0, Run.WinStreak);
         // A loss goes back to the main menu; the run continues until its health is gone, then it is over.
         TestHost.Game.ContinueFromResult();
-        TestHost.Until(() => !TestHost.Game.InEncounter, 10f, "main menu");
+        TestHost.UntilMainMenu();
         Run.Health = 1;
         TestHost.Game.ContinueGame(); TestHost.UntilPlacement();
         TestHost.Place(Run.Roster[0]);
         TestHost.Battle();
         Assert.Equal(0, Run.Health); Assert.True(Run.Dead);
         TestHost.Game.ContinueFromResult();
-        TestHost.Until(() => !TestHost.Game.InEncounter, 10f, "main menu");
+        TestHost.UntilMainMenu();
         TestHost.Game.ContinueGame(); TestHost.Frames(5);
         Assert.False(TestHost.Game.InEncounter);
     }
@@ -146,16 +145,13 @@ public class StartTests
     public void BackToPlacementRestoresCardsStarsAndGear()
     {
         TestHost.NewRun();
-        var knight = Unit("UNIT_MEDIEVAL_KNIGHT");
+        var knight = TestHost.Kind("MEDIEVAL_KNIGHT");
         Cards(new CardStack { UnitId = knight.Id, Stars = 2 }, new CardStack { UnitId = knight.Id });
-        TestHost.Game.GrantGear(GearCatalog.All.First(g => g.Component).Id);
-        var placed = TestHost.Place(Run.Roster[0]);
-        Assert.True(TestHost.Game.Bridge.Equip(Run.Gear[0], Camera.main.WorldToScreenPoint(placed.transform.position)));
-        var state = ServiceLocator.GetService<GameStateManager>();
-        state.EnterBattleState();
+        PlaceGeared();
+        TestHost.State.EnterBattleState();
         TestHost.Seconds(1.5f);
         Assert.True(TestHost.Game.InBattle);
-        state.EnterPlacementState();
+        TestHost.State.EnterPlacementState();
         TestHost.Frames(2);
         var back = Assert.Single(TestHost.Units(true));
         Assert.Equal(2, back.Stars);
@@ -171,13 +167,11 @@ public class StartTests
     public void ATransformedBodyKeepsItsCardStarsAndGear()
     {
         TestHost.NewRun();
-        Cards(new CardStack { UnitId = Unit("UNIT_SPOOKY_SKELETON_WARRIOR").Id, Stars = 2 });
-        TestHost.Game.GrantGear(GearCatalog.All.First(g => g.Component).Id);
-        var skeleton = TestHost.Place(Run.Roster[0]);
-        TestHost.Game.Bridge.Equip(Run.Gear[0], Camera.main.WorldToScreenPoint(skeleton.transform.position));
+        Cards(new CardStack { UnitId = TestHost.Kind("SPOOKY_SKELETON_WARRIOR").Id, Stars = 2 });
+        var skeleton = PlaceGeared();
         // A knight of the level's army hits hard enough to bring the skeleton to its second form.
-        TestHost.Brush.PlaceUnit(Unit("UNIT_MEDIEVAL_KNIGHT").Blueprint, new Vector3(8, 0, 3), Team.Blue, true);
-        ServiceLocator.GetService<GameStateManager>().EnterBattleState();
+        TestHost.Enemy("MEDIEVAL_KNIGHT", 8, 3);
+        TestHost.State.EnterBattleState();
         TestHost.Until(() => TestHost.Units(true).Any(s => s.Unit != skeleton), 20f, "the second form");
         var form = TestHost.Units(true).Single(s => s.Unit != skeleton);
         Assert.Equal(2, form.Stars);

@@ -1,8 +1,6 @@
-using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using TabsTeamfightTactics.Next;
-using TMPro;
 using UnityEngine.EventSystems;
 using Xunit;
 
@@ -14,8 +12,6 @@ public class TextTests : System.IDisposable
 
     // CJK punctuation, ideographs and full-width forms: what a missing row leaves behind.
     static readonly Regex Chinese = new Regex(@"[\u3000-\u303F\u3400-\u9FFF\uFF00-\uFFEF]");
-    static TacticsHud Hud => TestHost.Game.Hud;
-    static List<string> Texts() => Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToList();
 
     [Fact]
     public void EnglishEncounterShowsNoChinese()
@@ -27,17 +23,16 @@ public class TextTests : System.IDisposable
         foreach (var gear in GearCatalog.All.Take(4)) game.GrantGear(gear.Id);
         run.Augments.Add("cruel_pact"); run.Augments.Add("heart_assassin");
         game.OpenSales();
-        var shown = Texts();
+        var shown = TestHost.Texts();
         Assert.Contains(shown, t => t.StartsWith("Sells for "));
         // An augment round offers its choice through placement; starting now is refused with a notice.
-        run.Stage = 2; run.Round = Enumerable.Range(1, 7).First(r => Rules.NeedAugment(2, r));
-        game.PlacementReady();
+        TestHost.AugmentRound();
         Assert.False(game.CanStart());
         // Every tip (traits, badges, augments) as hovering shows it.
-        foreach (var hover in Hud.GetComponentsInChildren<TacticsHud.TipHover>())
+        foreach (var hover in TestHost.Game.Hud.GetComponentsInChildren<TacticsHud.TipHover>())
         {
             ExecuteEvents.Execute(hover.gameObject, new PointerEventData(null), ExecuteEvents.pointerEnterHandler);
-            shown.AddRange(Texts());
+            shown.AddRange(TestHost.Texts());
         }
         Assert.Empty(shown.Where(t => Chinese.IsMatch(t)).Distinct());
     }
@@ -60,14 +55,14 @@ public class TextTests : System.IDisposable
     {
         TestHost.Start(Localizer.Language.LANG_EN_US);
         TestHost.Game.OpenMode();
-        Assert.Contains("New game", Texts());
+        Assert.Contains("New game", TestHost.Texts());
         string englishName = GameDatabase.Units[0].Name;
         int revision = UiText.Revision;
         // Japanese has no catalogue column: the plug-in's text stays, the game's own faction name is borrowed.
         Localizer.m_locale = Localizer.Language.LANG_JA;
         TestHost.Game.UpdateHud();
         Assert.True(UiText.Revision > revision);
-        Assert.Contains("新游戏", Texts());
+        Assert.Contains("新游戏", TestHost.Texts());
         Assert.Equal("生命 +20%", UiText.Text("生命 +20%"));
         Assert.Equal("部族", GameDatabase.FactionName("tribal"));
         // Chinese is not in UiText's list at all: everything passes through, and unit names follow the game.

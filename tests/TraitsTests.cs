@@ -1,9 +1,6 @@
 using System.Linq;
-using DeepModTools;
 using Landfall.TABS;
-using Landfall.TABS.GameState;
 using TabsTeamfightTactics.Next;
-using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -11,19 +8,7 @@ using Xunit;
 public class TraitsTests
 {
     static GameBridge Bridge => TestHost.Game.Bridge;
-    static NativeUnit U(string kind) => GameDatabase.Units.Single(u => u.Blueprint.Entity.Name == "UNIT_" + kind);
-
-    /// <summary>A new run with an empty roster, so granted cards never merge with the starting hand.</summary>
-    static void NewRun() { TestHost.NewRun(); TestHost.Run.Roster.Clear(); }
-
-    /// <summary>Grants a one-star card of the unit and places it as the player does; null when placement is refused.</summary>
-    static Unit Field(string kind, float x = -10f, float z = 0f)
-    {
-        TestHost.Game.GrantCard(U(kind).Id, 1);
-        return TestHost.Place(TestHost.Run.Roster.Last(c => c.UnitId == U(kind).Id), x, z);
-    }
-
-    static float Damage(Unit u) => u.GetComponentsInChildren<Weapon>().Where(w => w.GetComponentInParent<Unit>() == u).Sum(w => w.levelMultiplier);
+    static Unit Field(string kind, float x, float z) => TestHost.Field(TestHost.Kind(kind), 1, x, z);
     static float Speed(Unit u) => u.GetComponent<MovementHandler>().multiplier;
 
     /// <summary>
@@ -32,32 +17,21 @@ public class TraitsTests
     /// </summary>
     static (UnitState S, float Damage, float Speed)[] Deploy(params string[] kinds)
     {
-        NewRun(); TestHost.Run.Level = 10;
+        TestHost.EmptyRun(); TestHost.Run.Level = 10;
         var units = kinds.Select((k, i) => Field(k, -10f, 2.5f * i - 10f)).ToArray();
-        return units.Select(u => (u.GetComponent<UnitState>(), Damage(u), Speed(u))).ToArray();
+        return units.Select(u => (u.GetComponent<UnitState>(), TestHost.Damage(u), Speed(u))).ToArray();
     }
 
-    /// <summary>Presses start and runs the battle's first frame.</summary>
-    static void Start()
-    {
-        ServiceLocator.GetService<GameStateManager>().EnterBattleState();
-        TestHost.Frames(1);
-        Assert.True(TestHost.Game.InBattle);
-    }
-
-    static (UnitState S, float Damage, float Speed)[] Fight(params string[] kinds) { var f = Deploy(kinds); Start(); return f; }
-
-    // Weapons do nothing from here on, so health changes only through the class effects.
-    static void Silence() { foreach (var w in Resources.FindObjectsOfTypeAll<Weapon>()) w.levelMultiplier = 0f; }
+    static (UnitState S, float Damage, float Speed)[] Fight(params string[] kinds) { var f = Deploy(kinds); TestHost.Fight(); return f; }
 
     [Fact]
     public void LoadGivesFactionAndClassKeysAndPlacedUnitsFillTheTraitsPanel()
     {
-        NewRun();
+        TestHost.EmptyRun();
         // A mummy among the secret units is spooky by kind; VIKING is not read as the KING vanguard.
-        Assert.Equal(new[] { "secret", "spooky" }, U("SECRET_MUMMY").FactionKeys);
-        Assert.Equal(new[] { "brawler" }, U("VIKING_BRAWLER").ClassKeys);
-        Assert.Equal(new[] { "tribal", "rapidfire", "vanguard" }, U("TRIBAL_SPEAR_THROWER").TraitKeys);
+        Assert.Equal(new[] { "secret", "spooky" }, TestHost.Kind("SECRET_MUMMY").FactionKeys);
+        Assert.Equal(new[] { "brawler" }, TestHost.Kind("VIKING_BRAWLER").ClassKeys);
+        Assert.Equal(new[] { "tribal", "rapidfire", "vanguard" }, TestHost.Kind("TRIBAL_SPEAR_THROWER").TraitKeys);
         // Every class has members in the game and a member's icon in the panel.
         Assert.All(ClassRules.Keys, k => { Assert.Contains(GameDatabase.Units, u => u.HasFaction(k)); Assert.NotNull(GameDatabase.TraitIcon(k)); });
 
@@ -65,7 +39,7 @@ public class TraitsTests
         var counts = Bridge.TraitCounts(true);
         Assert.Equal(2, counts["spooky"]); Assert.Equal(2, counts["rapidfire"]); Assert.Equal(1, counts["shapeshifter"]);
         TestHost.Game.UpdateHud();
-        var texts = TestHost.Game.Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToArray();
+        var texts = TestHost.Texts();
         Assert.Contains("速射", texts); Assert.Contains("2 / 2", texts); Assert.Contains("2 / 3", texts);
         string text = TraitText.Description("rapidfire", 2);
         Assert.Contains("<color=#FFFFFF>(2)", text); Assert.Contains("<color=#858B96>(4)", text);
@@ -74,7 +48,7 @@ public class TraitsTests
     [Fact]
     public void RenaissanceUnitsLightTheirOwnRowAndDoubleTheirEffect()
     {
-        NewRun();
+        TestHost.EmptyRun();
         Field("RENAISSANCE_BALLOON_ARCHER", -10f, -3f);
         string text = Bridge.RenaissanceDetails();
         // The balloon archer is not read as the balloon its name contains.
@@ -82,8 +56,7 @@ public class TraitsTests
         Assert.Contains("<color=#858B96>火枪手", text);
         var musketeer = Field("RENAISSANCE_MUSKETEER", -10f, 0f); var flintlock = Field("PIRATE_FLINTLOCK", -10f, 3f);
         Assert.Contains("<color=#FFFFFF>火枪手", Bridge.RenaissanceDetails());
-        ServiceLocator.GetService<GameStateManager>().EnterBattleState();
-        TestHost.Frames(1);
+        TestHost.Fight();
         // Musketeer range +10% for every ally, twice for the renaissance musketeer itself.
         Assert.Equal(30f, musketeer.GetComponentInChildren<RangeWeapon>().maxRange, 3);
         Assert.Equal(27.5f, flintlock.GetComponentInChildren<RangeWeapon>().maxRange, 3);
@@ -97,9 +70,9 @@ public class TraitsTests
         float Health(int i) => f[i].S.Unit.data.maxHealth / f[i].S.BaseHealth;
         // Guardians: +8% health for the team, +16% for guardians.
         Assert.Equal(1.16f, Health(8), 3);
-        Assert.Equal(1.25f * 1.08f, Health(0), 3); Assert.Equal(f[0].Damage, Damage(f[0].S.Unit), 3);
-        Assert.Equal(1.08f, Health(2), 3); Assert.Equal(f[2].Damage * 1.2f, Damage(f[2].S.Unit), 3);
-        Assert.Equal(f[4].Damage * 1.1f, Damage(f[4].S.Unit), 3); Assert.Equal(f[4].Speed * 1.25f, Speed(f[4].S.Unit), 3);
+        Assert.Equal(1.25f * 1.08f, Health(0), 3); Assert.Equal(f[0].Damage, TestHost.Damage(f[0].S.Unit), 3);
+        Assert.Equal(1.08f, Health(2), 3); Assert.Equal(f[2].Damage * 1.2f, TestHost.Damage(f[2].S.Unit), 3);
+        Assert.Equal(f[4].Damage * 1.1f, TestHost.Damage(f[4].S.Unit), 3); Assert.Equal(f[4].Speed * 1.25f, Speed(f[4].S.Unit), 3);
         Assert.Equal(f[0].Speed, Speed(f[0].S.Unit), 3);
         Assert.Equal(1.3f * 1.08f, Health(6), 3);
     }
@@ -110,19 +83,19 @@ public class TraitsTests
         var f = Deploy("DYNASTY_NINJA", "SPOOKY_REAPER");
         Vector3 start = f[0].S.Unit.transform.position;
         // A second enemy, placed as the level places its own, farther away than the clubber.
-        var far = TestHost.Brush.PlaceUnit(U("FARMER_HALFLING").Blueprint, new Vector3(25f, 0f, 12f), Team.Blue, true);
-        Start();
+        var far = TestHost.Enemy("FARMER_HALFLING", 25f, 12f);
+        TestHost.Fight();
         Vector3 at = f[0].S.Unit.transform.position;
         Assert.Equal(1.5f, Vector3.Distance(at, far.transform.position), 3);
         Assert.True(Vector3.Distance(at, start) > Vector3.Distance(far.transform.position, start));
-        Assert.Equal(f[0].Damage * 1.15f, Damage(f[0].S.Unit), 3);
+        Assert.Equal(f[0].Damage * 1.15f, TestHost.Damage(f[0].S.Unit), 3);
     }
 
     [Fact]
     public void RapidfireGainsAStackEachSecondUpToTen()
     {
         var f = Fight("MEDIEVAL_ARCHER", "VIKING_ICE_ARCHER");
-        Silence();
+        TestHost.Silence();
         Unit archer = f[0].S.Unit; float start = archer.attackSpeedMultiplier;
         TestHost.Seconds(3.5f);
         Assert.Equal(start * 1.12f, archer.attackSpeedMultiplier, 3);
@@ -134,11 +107,9 @@ public class TraitsTests
     public void RapidfireStacksKeepTheHasteThatGearStacksAdd()
     {
         var f = Deploy("MEDIEVAL_ARCHER", "VIKING_ICE_ARCHER");
-        TestHost.Game.GrantGear("dragonfist");
-        Vector3 at = Camera.main.WorldToScreenPoint(f[0].S.Unit.transform.position);
-        TestHost.Game.DropGear(TestHost.Run.Gear.Last().Token, null, new Vector2(at.x, at.y));
+        TestHost.Equip("dragonfist", f[0].S.Unit);
         Assert.Single(f[0].S.Equipped);
-        Start();
+        TestHost.Fight();
         Unit archer = f[0].S.Unit; float start = archer.attackSpeedMultiplier;
         // Two seconds: two rapidfire stacks of 4% and two hits of 5% from the gear.
         TestHost.Seconds(2.5f);
@@ -149,7 +120,7 @@ public class TraitsTests
     public void ArcanistsBurnTheNearestEnemyEveryThreeSeconds()
     {
         Fight("TRIBAL_BONE_MAGE", "DYNASTY_MONK");
-        Silence();
+        TestHost.Silence();
         var enemy = TestHost.Units(false).Single().Unit.data; float full = enemy.health;
         TestHost.Seconds(2.8f);
         Assert.Equal(full, enemy.health);
@@ -164,7 +135,7 @@ public class TraitsTests
         var f = Fight("MEDIEVAL_KNIGHT", "DYNASTY_SAMURAI");
         var data = f[0].S.Unit.data;
         Assert.Equal(f[0].S.BaseHealth + 150f, data.maxHealth, 2);
-        Silence();
+        TestHost.Silence();
         data.health = data.maxHealth / 2;
         TestHost.Seconds(1f);
         Assert.Equal(data.maxHealth * .51f, data.health, data.maxHealth * .002f);
@@ -174,7 +145,7 @@ public class TraitsTests
     public void ShapeshiftersGrowAndHealOnceBelowHalfHealth()
     {
         var f = Fight("FARMER_SCARECROW", "SPOOKY_SKELETON_ARCHER");
-        Silence();
+        TestHost.Silence();
         var data = f[0].S.Unit.data; float max = data.maxHealth;
         data.health = max * .4f;
         TestHost.Frames(1);
@@ -189,7 +160,7 @@ public class TraitsTests
     [Fact]
     public void ColossiWeighTwoUntilTheirTraitIsActiveAndFourRaiseTheLimit()
     {
-        NewRun();
+        TestHost.EmptyRun();
         Assert.Equal(3, Bridge.UnitLimit);
         Assert.NotNull(Field("MEDIEVAL_CATAPULT", -10f, -6f)); Assert.Equal(2, Bridge.PlayerCount);
         Assert.NotNull(Field("TRIBAL_CLUBBER", -10f, -3f)); Assert.Equal(3, Bridge.PlayerCount);
