@@ -33,8 +33,8 @@ namespace Landfall.TABS
         {
             StandIn.SceneBuilders["MainMenu"] = BuildMainMenu;
             foreach (var map in TabsContent.Maps) StandIn.SceneBuilders[map.MapName] = BuildCampaign;
+            // The escape-menu flags already go with the menu's OnDestroy.
             StandIn.OnReset += () => { PlacementUI.Instance = null; MainMenuButtons.Instance = null; EscapeMenuHandler.Instance = null;
-                EscapeMenuHandler.InMenu = EscapeMenuHandler.InSettings = false; SoundPlayer.Instance = new SoundPlayer();
                 CampaignPlayerDataHolder.Clear(); ServiceLocator.services.Clear(); UnitBlueprint.Board.Clear(); };
         }
 
@@ -107,9 +107,8 @@ namespace Landfall.TABS
     public class SoundPlayer
     {
         public static SoundPlayer Instance = new SoundPlayer();
-        // No audio here: each played key is recorded instead.
-        public readonly List<string> Played = new();
-        public void PlaySoundEffect(string key) => Played.Add(key);
+        // No audio here: a played sound has nothing to reach.
+        public void PlaySoundEffect(string key) { }
     }
 
     // Slides between a hidden (01) and a shown (02) local position.

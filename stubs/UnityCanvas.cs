@@ -4,7 +4,7 @@ using System;
 
 namespace UnityEngine;
 
-public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
 /// <summary>
 /// Placed from the parent rect, anchors, pivot, sizeDelta and anchoredPosition. A root screen-space canvas covers the
@@ -72,29 +72,22 @@ public static class RectTransformUtility
 [RequireComponent(typeof(RectTransform))]
 public sealed class Canvas : Behaviour
 {
-    float m_ScaleFactor = 1;
     public RenderMode renderMode { get; set; }
     public int sortingOrder { get; set; }
     public Camera worldCamera { get; set; }
     public bool isRootCanvas => transform.parent == null || transform.parent.GetComponentInParent<Canvas>(true) == null;
-    // A root canvas takes its scale from an enabled CanvasScaler beside it.
-    public float scaleFactor
-    {
-        get { var s = isRootCanvas ? GetComponent<UI.CanvasScaler>() : null; return s != null && s.enabled ? s.Scale() : m_ScaleFactor; }
-        set => m_ScaleFactor = value;
-    }
+    // A root canvas takes its scale from an enabled CanvasScaler beside it; otherwise one pixel is one unit.
+    public float scaleFactor { get { var s = isRootCanvas ? GetComponent<UI.CanvasScaler>() : null; return s != null && s.enabled ? s.Scale() : 1; } }
 }
 
 public sealed class CanvasGroup : Behaviour
 {
     public float alpha { get; set; } = 1;
-    public bool interactable { get; set; } = true;
     public bool blocksRaycasts { get; set; } = true;
 }
 
 public sealed class CanvasRenderer : Component
 {
-    float m_Alpha = 1;
-    public float GetAlpha() => m_Alpha;
-    public void SetAlpha(float alpha) => m_Alpha = alpha;
+    // Nothing here fades a canvas renderer, so it stays opaque.
+    public float GetAlpha() => 1;
 }

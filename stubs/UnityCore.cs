@@ -17,7 +17,6 @@ public class Object
     string m_Name;
     public Object() { StandIn.live.Add(this); }
     public virtual string name { get => m_Name; set => m_Name = value; }
-    public int GetInstanceID() => id;
     static bool Gone(Object o) => o is null || o.destroyed;
     // Destroyed objects compare equal to null, as in the engine.
     public static bool operator ==(Object a, Object b) { bool an = Gone(a), bn = Gone(b); return an || bn ? an && bn : ReferenceEquals(a, b); }
@@ -28,20 +27,14 @@ public class Object
     public override string ToString() => name + " (" + GetType().FullName + ")";
 
     public static void Destroy(Object o) => StandIn.DestroyLater(o);
-    public static void DestroyImmediate(Object o) => StandIn.Kill(o);
     public static void DontDestroyOnLoad(Object o)
     {
         var g = o as GameObject ?? (o as Component)?.gameObject;
         if (g == null) return; // assets are never unloaded by a scene load
         if (g.tf.m_Parent != null) Debug.LogWarning("DontDestroyOnLoad only works for root GameObjects."); else g.ddol = true;
     }
-    public static T Instantiate<T>(T original) where T : Object => (T)StandIn.Clone(original, null, null, default);
-    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)StandIn.Clone(original, parent, null, default);
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => (T)StandIn.Clone(original, null, position, rotation);
-    public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
-    // Scene objects only: components on active, non-asset GameObjects.
-    public static T[] FindObjectsOfType<T>() where T : Object =>
-        StandIn.live.OfType<T>().Where(o => !o.destroyed && (o is Component c ? c.gameObject.activeInHierarchy && !c.gameObject.IsAsset : !(o is GameObject))).ToArray();
+    public static T Instantiate<T>(T original) where T : Object => (T)StandIn.Clone(original, null);
+    public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)StandIn.Clone(original, parent);
     // Instantiate of a non-GameObject: a copy whose serialized arrays and lists are its own.
     internal virtual Object Copy()
     {
@@ -59,14 +52,12 @@ public sealed class RequireComponent : Attribute
     public RequireComponent(Type t) { m_Type0 = t; }
     public RequireComponent(Type t0, Type t1) { m_Type0 = t0; m_Type1 = t1; }
 }
-public class UnityException : Exception { public UnityException(string message) : base(message) { } }
 
 public sealed class GameObject : Object
 {
     [NonSerialized] internal readonly List<Component> components = new();
     [NonSerialized] internal Transform tf;
     [NonSerialized] internal bool self = true, ddol, asset;
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name) : this(name, false) { }
     public GameObject(string name, params Type[] components) : this(name, components.Contains(typeof(RectTransform))) { foreach (var t in components) AddComponent(t); }
     internal GameObject(string name, bool rect) { this.name = name; tf = rect ? new RectTransform() : new Transform(); tf.go = this; components.Add(tf); }
@@ -153,7 +144,6 @@ public class Component : Object
     public Transform transform => go?.tf;
     public override string name { get => go?.name; set { if (go != null) go.name = value; } }
     public T GetComponent<T>() => go.GetComponent<T>();
-    public T[] GetComponents<T>() => go.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
@@ -180,8 +170,6 @@ public class MonoBehaviour : Behaviour
 {
     [NonSerialized] internal bool awake, started;
     public Coroutine StartCoroutine(IEnumerator routine) => StandIn.StartCoroutine(this, routine);
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine.done = true; }
-    public void StopAllCoroutines() => StandIn.StopCoroutines(this);
 }
 
 public class ScriptableObject : Object
@@ -205,8 +193,6 @@ public class Transform : Component, IEnumerable
     public virtual Vector3 localScale { get => m_Scale; set => m_Scale = value; }
     public Transform parent { get => m_Parent; set => SetParent(value, true); }
     public Transform root => m_Parent == null ? this : m_Parent.root;
-    public int childCount => children.Count;
-    public Transform GetChild(int index) => children[index];
     public Vector3 position
     {
         get => m_Parent == null ? localPosition : m_Parent.TransformPoint(localPosition);
@@ -229,7 +215,6 @@ public class Transform : Component, IEnumerable
         var q = Quaternion.Inverse(localRotation) * (p - localPosition); var s = localScale;
         return new Vector3(q.x / s.x, q.y / s.y, q.z / s.z);
     }
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (!p) p = null;
@@ -261,69 +246,45 @@ public class Transform : Component, IEnumerable
 
 public static class Time
 {
-    public static float time { get; private set; }
     public static float deltaTime { get; private set; }
     public static float unscaledTime { get; private set; }
-    public static float unscaledDeltaTime { get; private set; }
-    public static float timeScale { get; set; } = 1;
     public static int frameCount { get; private set; }
-    internal static void Advance(float dt) { unscaledDeltaTime = dt; unscaledTime += dt; deltaTime = dt * timeScale; time += deltaTime; frameCount++; }
-    internal static void Reset() { time = deltaTime = unscaledTime = unscaledDeltaTime = 0; timeScale = 1; frameCount = 0; }
+    internal static void Advance(float dt) { deltaTime = dt; unscaledTime += dt; frameCount++; }
+    internal static void Reset() { deltaTime = unscaledTime = 0; frameCount = 0; }
 }
 
-public class YieldInstruction { }
-public sealed class WaitForSeconds : YieldInstruction { internal readonly float seconds; public WaitForSeconds(float seconds) { this.seconds = seconds; } }
-public abstract class CustomYieldInstruction : IEnumerator
-{
-    public abstract bool keepWaiting { get; }
-    public object Current => null;
-    public bool MoveNext() => keepWaiting;
-    public void Reset() { }
-}
-public class WaitForSecondsRealtime : CustomYieldInstruction
+public class WaitForSecondsRealtime
 {
     readonly float until;
     public WaitForSecondsRealtime(float time) { until = Time.unscaledTime + time; }
-    public override bool keepWaiting => Time.unscaledTime < until;
+    public bool keepWaiting => Time.unscaledTime < until;
 }
 
-public sealed class Coroutine : YieldInstruction
+public sealed class Coroutine
 {
-    internal readonly Stack<IEnumerator> stack = new();
+    internal IEnumerator routine;
     internal MonoBehaviour owner;
     internal bool done;
     Func<bool> wait;
-    // Runs until the next yield that has to wait; a nested enumerator runs in place. Deactivation or destruction ends it.
+    // Runs to the next yield: a WaitForSecondsRealtime waits its time, anything else one frame. Deactivation or destruction ends it.
     internal void Resume()
     {
         if (done) return;
         if (owner == null || !owner.gameObject.activeInHierarchy) { done = true; return; }
         if (wait != null && !wait()) return;
-        wait = null;
-        while (stack.Count > 0)
-        {
-            var top = stack.Peek(); bool more;
-            try { more = top.MoveNext(); } catch (Exception e) { Debug.LogException(e); done = true; return; }
-            if (!more) { stack.Pop(); continue; }
-            var y = top.Current;
-            if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { stack.Push(nested); continue; }
-            if (y is WaitForSeconds s) { var until = Time.time + s.seconds; wait = () => Time.time >= until; }
-            else if (y is CustomYieldInstruction c) wait = () => !c.keepWaiting;
-            else if (y is Coroutine co) wait = () => co.done;
-            else { var f = Time.frameCount; wait = () => Time.frameCount > f; }
-            return;
-        }
-        done = true;
+        bool more;
+        try { more = routine.MoveNext(); } catch (Exception e) { Debug.LogException(e); done = true; return; }
+        if (!more) { done = true; return; }
+        if (routine.Current is WaitForSecondsRealtime r) wait = () => !r.keepWaiting;
+        else { var f = Time.frameCount; wait = () => Time.frameCount > f; }
     }
 }
 
 public static class Debug
 {
-    public static void Log(object message) => Console.WriteLine(message);
     public static void LogWarning(object message) => Console.Error.WriteLine("Warning: " + message);
     public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-    // Exceptions the engine would only log (messages, coroutines, event handlers) are kept for the host to inspect.
-    public static void LogException(Exception e) { StandIn.Errors.Add(e); Console.Error.WriteLine(e); }
+    public static void LogException(Exception e) => Console.Error.WriteLine(e);
 }
 
 public static class Resources
@@ -342,7 +303,6 @@ public static class StandIn
     static readonly Dictionary<(Type, string), MethodInfo> messages = new();
     internal static string pendingScene;
     public static readonly Dictionary<string, Action> SceneBuilders = new();
-    public static readonly List<Exception> Errors = new();
     public static event Action OnReset;
 
     public static void RegisterResource(string path, Object o) => resources[path] = o;
@@ -367,8 +327,8 @@ public static class StandIn
     public static void Reset()
     {
         foreach (var g in Roots().Where(g => !g.asset).ToList()) Kill(g);
-        Flush(); routines.Clear(); pendingScene = null; Errors.Clear();
-        SceneManager.Clear(); Time.Reset(); Screen.SetResolution(1920, 1080, true);
+        Flush(); routines.Clear(); pendingScene = null;
+        SceneManager.Clear(); Time.Reset();
         OnReset?.Invoke();
     }
     static bool Runs(MonoBehaviour b) => !b.destroyed && b.isActiveAndEnabled && !b.go.IsAsset;
@@ -384,7 +344,7 @@ public static class StandIn
         SceneManager.Raise(new Scene(name), LoadSceneMode.Single);
     }
 
-    // Engine messages are private methods found by name; an IEnumerator Start runs as a coroutine.
+    // Engine messages are private methods found by name.
     internal static void Send(Object target, string message)
     {
         var type = target.GetType();
@@ -395,7 +355,7 @@ public static class StandIn
             messages[(type, message)] = m;
         }
         if (m == null) return;
-        try { if (m.Invoke(target, null) is IEnumerator routine && target is MonoBehaviour b) StartCoroutine(b, routine); }
+        try { m.Invoke(target, null); }
         catch (TargetInvocationException e) { Debug.LogException(e.InnerException); }
     }
 
@@ -417,11 +377,10 @@ public static class StandIn
     {
         if (routine == null) throw new ArgumentNullException(nameof(routine));
         if (!owner.go.activeInHierarchy) { Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!"); return null; }
-        var c = new Coroutine { owner = owner }; c.stack.Push(routine);
+        var c = new Coroutine { owner = owner, routine = routine };
         routines.Add(c); c.Resume();
         return c;
     }
-    internal static void StopCoroutines(MonoBehaviour owner) { foreach (var c in routines) if (c.owner == owner) c.done = true; }
 
     internal static void DestroyLater(Object o) { if (o && !doomed.Contains(o)) doomed.Add(o); }
     static void Flush()
@@ -450,7 +409,7 @@ public static class StandIn
     }
 
     // A GameObject (or a component's GameObject) is copied with its subtree; other objects by Copy.
-    internal static Object Clone(Object original, Transform parent, Vector3? position, Quaternion rotation)
+    internal static Object Clone(Object original, Transform parent)
     {
         if (!original) throw new ArgumentException("The Object you want to instantiate is null.");
         var src = original as GameObject ?? (original as Component)?.gameObject;
@@ -460,7 +419,6 @@ public static class StandIn
         foreach (var pair in map) if (pair.Key is Component) CopyFields(pair.Key, pair.Value, map);
         copy.name = src.name + "(Clone)";
         if (parent) { copy.tf.m_Parent = parent; parent.children.Add(copy.tf); }
-        if (position.HasValue) { copy.tf.position = position.Value; copy.tf.rotation = rotation; }
         if (copy.activeInHierarchy) Activation(copy, true);
         return map[original];
     }

@@ -9,7 +9,6 @@ public static class Mathf
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Max(int a, int b) => a > b ? a : b;
     public static float Min(float a, float b) => a < b ? a : b;
-    public static int Min(int a, int b) => a < b ? a : b;
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
     public static int Clamp(int v, int min, int max) => v < min ? min : v > max ? max : v;
     public static float Clamp01(float v) => Clamp(v, 0, 1);
@@ -18,28 +17,20 @@ public static class Mathf
     public static int CeilToInt(float v) => (int)Math.Ceiling(v);
 }
 
-public struct Vector2 : IEquatable<Vector2>
+public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public static Vector2 zero => new(0, 0);
     public static Vector2 one => new(1, 1);
-    public float sqrMagnitude => x * x + y * y;
     public static Vector2 Scale(Vector2 a, Vector2 b) => new(a.x * b.x, a.y * b.y);
     public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
     public static Vector2 operator -(Vector2 a) => new(-a.x, -a.y);
     public static Vector2 operator *(Vector2 a, float d) => new(a.x * d, a.y * d);
     public static Vector2 operator /(Vector2 a, float d) => new(a.x / d, a.y / d);
-    // == is approximate as in the engine; Equals stays exact for hashing.
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public static implicit operator Vector3(Vector2 v) => new(v.x, v.y, 0);
     public static implicit operator Vector2(Vector3 v) => new(v.x, v.y);
-    public bool Equals(Vector2 o) => x.Equals(o.x) && y.Equals(o.y);
-    public override bool Equals(object o) => o is Vector2 v && Equals(v);
-    public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() << 2;
-    public override string ToString() => $"({x:F2}, {y:F2})";
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -61,15 +52,12 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 Max(Vector3 a, Vector3 b) => new(Math.Max(a.x, b.x), Math.Max(a.y, b.y), Math.Max(a.z, b.z));
     public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
     public static Vector3 operator -(Vector3 a, Vector3 b) => new(a.x - b.x, a.y - b.y, a.z - b.z);
-    public static Vector3 operator -(Vector3 a) => new(-a.x, -a.y, -a.z);
     public static Vector3 operator *(Vector3 a, float d) => new(a.x * d, a.y * d, a.z * d);
     public static Vector3 operator /(Vector3 a, float d) => new(a.x / d, a.y / d, a.z / d);
-    public static bool operator ==(Vector3 a, Vector3 b) => (a - b).sqrMagnitude < 1e-10f;
-    public static bool operator !=(Vector3 a, Vector3 b) => !(a == b);
+    // Exact, for hashing (the plug-in keys dictionaries by vectors).
     public bool Equals(Vector3 o) => x.Equals(o.x) && y.Equals(o.y) && z.Equals(o.z);
     public override bool Equals(object o) => o is Vector3 v && Equals(v);
     public override int GetHashCode() => x.GetHashCode() ^ y.GetHashCode() << 2 ^ z.GetHashCode() >> 2;
-    public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
 }
 
 public struct Quaternion
@@ -95,11 +83,6 @@ public struct Color
     public static Color white => new(1, 1, 1);
     public static Color black => new(0, 0, 0);
     public static Color gray => new(.5f, .5f, .5f);
-    public static bool operator ==(Color x, Color y) => x.r == y.r && x.g == y.g && x.b == y.b && x.a == y.a;
-    public static bool operator !=(Color x, Color y) => !(x == y);
-    public override bool Equals(object o) => o is Color c && c == this;
-    public override int GetHashCode() => r.GetHashCode() ^ g.GetHashCode() << 2 ^ b.GetHashCode() >> 2 ^ a.GetHashCode() >> 1;
-    public override string ToString() => $"RGBA({r:F3}, {g:F3}, {b:F3}, {a:F3})";
 }
 
 public struct Color32
@@ -140,5 +123,4 @@ public struct RaycastHit
 {
     public Collider collider { get; internal set; }
     public float distance { get; internal set; }
-    public Vector3 point { get; internal set; }
 }

@@ -11,9 +11,8 @@ namespace UnityEngine;
 
 public static class Screen
 {
-    public static int width { get; private set; } = 1920;
-    public static int height { get; private set; } = 1080;
-    public static void SetResolution(int width, int height, bool fullscreen) { Screen.width = width; Screen.height = height; }
+    public static int width => 1920;
+    public static int height => 1080;
 }
 
 /// <summary>A top-down view: 20 screen pixels per world unit, the screen centre over the world origin, the eye 100 units up.</summary>
@@ -38,13 +37,13 @@ public sealed class Camera : Behaviour
 
 public static class Physics
 {
-    // Every enabled collider on an active scene object whose world box the ray enters within maxDistance; unsorted.
+    // Every collider on an active scene object whose world box the ray enters within maxDistance; unsorted.
     public static RaycastHit[] RaycastAll(Ray ray, float maxDistance)
     {
         var hits = new List<RaycastHit>();
         foreach (var c in StandIn.live.OfType<Collider>().ToArray())
-            if (!c.destroyed && c.enabled && c.gameObject.activeInHierarchy && !c.gameObject.IsAsset && Enter(c.bounds, ray, out var d) && d <= maxDistance)
-                hits.Add(new RaycastHit { collider = c, distance = d, point = ray.origin + ray.direction * d });
+            if (!c.destroyed && c.gameObject.activeInHierarchy && !c.gameObject.IsAsset && Enter(c.bounds, ray, out var d) && d <= maxDistance)
+                hits.Add(new RaycastHit { collider = c, distance = d });
         return hits.ToArray();
     }
     // Slab test against an axis-aligned box.
@@ -65,7 +64,6 @@ public static class Physics
 
 public abstract class Collider : Component
 {
-    public bool enabled { get; set; } = true;
     public abstract Bounds bounds { get; }
     protected Bounds World(Vector3 center, Vector3 size)
     {
@@ -73,38 +71,25 @@ public abstract class Collider : Component
         return new Bounds(transform.TransformPoint(center), new Vector3(Math.Abs(size.x * s.x), Math.Abs(size.y * s.y), Math.Abs(size.z * s.z)));
     }
 }
-public sealed class BoxCollider : Collider
-{
-    public Vector3 center { get; set; }
-    public Vector3 size { get; set; } = Vector3.one;
-    public override Bounds bounds => World(center, size);
-}
-public sealed class SphereCollider : Collider
-{
-    public Vector3 center { get; set; }
-    public float radius { get; set; } = .5f;
-    public override Bounds bounds => World(center, Vector3.one * (2 * radius));
-}
-// Upright along Y.
+// Upright along Y, the engine's default two units tall.
 public sealed class CapsuleCollider : Collider
 {
     public Vector3 center { get; set; }
     public float radius { get; set; } = .5f;
-    public float height { get; set; } = 2;
-    public override Bounds bounds => World(center, new Vector3(2 * radius, Math.Max(height, 2 * radius), 2 * radius));
+    public override Bounds bounds => World(center, new Vector3(2 * radius, Math.Max(2, 2 * radius), 2 * radius));
 }
 
 public enum TextureWrapMode { Repeat, Clamp }
-public enum FilterMode { Point, Bilinear, Trilinear }
-public enum TextureFormat { RGB24 = 3, RGBA32 = 4 }
-public enum SpriteMeshType { FullRect, Tight }
+public enum FilterMode { Bilinear }
+public enum TextureFormat { RGBA32 }
+public enum SpriteMeshType { FullRect }
 
 public class Texture : Object
 {
     public int width { get; protected set; }
     public int height { get; protected set; }
     public TextureWrapMode wrapMode { get; set; }
-    public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
+    public FilterMode filterMode { get; set; }
 }
 
 public sealed class Texture2D : Texture
@@ -127,13 +112,11 @@ public sealed class Texture2D : Texture
 public sealed class Sprite : Object
 {
     Sprite() { }
-    public Texture2D texture { get; private set; }
-    public Rect rect { get; private set; }
     public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType)
     {
         if (texture == null || rect.x < 0 || rect.y < 0 || rect.xMax > texture.width || rect.yMax > texture.height || rect.width <= 0 || rect.height <= 0)
         { Debug.LogError("Could not create sprite: rect " + rect + " is outside the texture."); return null; }
-        return new Sprite { texture = texture, rect = rect };
+        return new Sprite();
     }
 }
 
@@ -208,7 +191,6 @@ public class Material : Object
     public Material(Material source) { shader = source.shader; name = source.name; values = new(source.values); }
     public void SetColor(string property, Color value) => values[property] = value;
     public void SetFloat(string property, float value) => values[property] = value;
-    internal override Object Copy() => new Material(this);
 }
 
 public sealed class Mesh : Object
@@ -216,13 +198,9 @@ public sealed class Mesh : Object
     Vector3[] verts = new Vector3[0], norms = new Vector3[0];
     readonly Vector3[][] uvs = new Vector3[8][];
     List<int[]> subs = new() { new int[0] };
-    public bool isReadable { get; private set; } = true;
-    T[] Read<T>(T[] a)
-    {
-        if (isReadable) return (T[])a.Clone();
-        Debug.LogError("Not allowed to access mesh data on mesh '" + name + "' (isReadable is false).");
-        return new T[0];
-    }
+    // Nothing here uploads a mesh as no longer readable.
+    public bool isReadable => true;
+    static T[] Read<T>(T[] a) => (T[])a.Clone();
     public int vertexCount => verts.Length;
     public Vector3[] vertices { get => Read(verts); set => verts = (Vector3[])value.Clone(); }
     public Vector3[] normals { get => Read(norms); set => norms = (Vector3[])value.Clone(); }
@@ -239,7 +217,6 @@ public sealed class Mesh : Object
         if (submesh < 0 || submesh >= subs.Count) throw new IndexOutOfRangeException("Invalid submesh index " + submesh + ".");
         subs[submesh] = (int[])triangles.Clone();
     }
-    public void UploadMeshData(bool markNoLongerReadable) { if (markNoLongerReadable) isReadable = false; }
     internal Bounds bounds { get { var b = new Bounds(verts.FirstOrDefault(), Vector3.zero); foreach (var v in verts) b.Encapsulate(v); return b; } }
 }
 

@@ -7,8 +7,8 @@ using UnityEngine.UI;
 
 namespace TMPro;
 
-public enum TextAlignmentOptions { TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516, BottomLeft = 1025, Bottom = 1026, BottomRight = 1028 }
-public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+public enum TextAlignmentOptions { TopLeft = 257, Top = 258, Left = 513, Center = 514, Right = 516, BottomRight = 1028 }
+public enum TextOverflowModes { Overflow, Ellipsis }
 
 /// <summary>Text sized by a plain estimate: a CJK character is one font size wide, others half; a line is 1.2 font sizes.</summary>
 public abstract class TMP_Text : MaskableGraphic

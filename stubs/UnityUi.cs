@@ -9,13 +9,12 @@ public sealed class CanvasScaler : UIBehaviour
 {
     public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
     public ScaleMode uiScaleMode { get; set; }
-    public float scaleFactor { get; set; } = 1;
     public Vector2 referenceResolution { get; set; } = new(800, 600);
     public float matchWidthOrHeight { get; set; }
-    // Scaling with the screen blends the width and height ratios in log space.
+    // Scaling with the screen blends the width and height ratios in log space; a constant pixel size keeps one.
     internal float Scale()
     {
-        if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return scaleFactor;
+        if (uiScaleMode != ScaleMode.ScaleWithScreenSize) return 1;
         double w = Math.Log(Screen.width / referenceResolution.x, 2), h = Math.Log(Screen.height / referenceResolution.y, 2);
         return (float)Math.Pow(2, w + (h - w) * matchWidthOrHeight);
     }
@@ -34,7 +33,7 @@ public abstract class MaskableGraphic : Graphic { }
 
 public class Image : MaskableGraphic
 {
-    public enum Type { Simple, Sliced, Tiled, Filled }
+    public enum Type { Simple }
     float m_FillAmount = 1;
     public Sprite sprite { get; set; }
     public Type type { get; set; }
@@ -45,8 +44,7 @@ public class Image : MaskableGraphic
 public class Selectable : UIBehaviour
 {
     public bool interactable { get; set; } = true;
-    // Any enabled parent canvas group can switch interaction off.
-    public bool IsInteractable() => interactable && Array.TrueForAll(GetComponentsInParent<CanvasGroup>(), g => !g.enabled || g.interactable);
+    public bool IsInteractable() => interactable;
 }
 public class Button : Selectable, IPointerClickHandler
 {
