@@ -1037,7 +1037,8 @@ namespace TabsTeamfightTactics.Next
                 elapsed += Time.deltaTime;
                 BattleEffects.Tick(states, c.Run, elapsed, Time.deltaTime); return;
             }
-            if (populationDirty && Ready) { RefreshPopulation(); populationDirty = false; }
+            // A placed, removed or re-placed unit changes the HUD's population and traits as well.
+            if (populationDirty && Ready) { RefreshPopulation(); populationDirty = false; c.UpdateHud(); }
         }
 
         public void RecoverAll(bool salvage)

@@ -90,9 +90,13 @@ public class StartTests
         Assert.NotNull(TestHost.Place(Run.Roster[0], -10, 6));
         Assert.Null(TestHost.Place(Run.Roster[0], -10, 9));
         Assert.Equal(3, TestHost.Units(true).Length);
-        // A removed unit gives its card back at once.
+        TestHost.Frames(1);
+        Assert.Contains("人数 3 / 3", TestHost.Texts());
+        // A removed unit gives its card back at once, and the HUD counts one unit less.
         brush.RemoveUnitInternal(TestHost.Units(true).First(u => u.Stars == 2).Unit, Team.Red);
         Assert.Equal(1, TestHost.Game.Bridge.Remaining(clubber.Id, 2));
+        TestHost.Frames(1);
+        Assert.Contains("人数 2 / 3", TestHost.Texts());
     }
 
     [Fact]

@@ -38,7 +38,7 @@ public class TraitsTests
         Field("SECRET_MUMMY", -10f, -3f); Field("SPOOKY_SKELETON_ARCHER", -10f, 0f); Field("VIKING_ICE_ARCHER", -10f, 3f);
         var counts = Bridge.TraitCounts(true);
         Assert.Equal(2, counts["spooky"]); Assert.Equal(2, counts["rapidfire"]); Assert.Equal(1, counts["shapeshifter"]);
-        TestHost.Game.UpdateHud();
+        TestHost.Frames(1);
         var texts = TestHost.Texts();
         Assert.Contains("速射", texts); Assert.Contains("2 / 2", texts); Assert.Contains("2 / 3", texts);
         string text = TraitText.Description("rapidfire", 2);
