@@ -41,7 +41,10 @@ namespace Landfall.TABS
         // Host UI phrases: key, Chinese, English.
         static readonly string[] UiPhrases = { "CAMPAIGN|战役|Campaign", "START_BATTLE|开始战斗|Start battle", "OBJECTIVE_DEFEAT_ALL|击败所有敌人|Defeat all enemies",
             "MENU|菜单|Menu", "RESUME|继续游戏|Resume", "SETTINGS|设置|Settings", "BACK|返回|Back" };
-        static readonly int[] Budgets = { 200, 300, 400, 550, 700, 900, 1200, 1600, 2000, 2600, 3300, 4200, 5500, 7000, 9000, 12000, 15000, 20000 };
+        // Eight campaigns of six levels, enough for a run to reach stage 8; each budget about 13% above the last.
+        static readonly int[] Budgets = { 200, 230, 260, 290, 330, 370, 420, 480, 540, 620, 700, 790, 900, 1000, 1200, 1300, 1500, 1700,
+            1900, 2200, 2400, 2800, 3100, 3600, 4000, 4600, 5200, 5900, 6700, 7600, 8600, 9700, 11000, 12000, 14000, 16000,
+            18000, 21000, 23000, 26000, 30000, 34000, 38000, 44000, 49000, 56000, 64000, 72000 };
         static readonly string[] Gear = { "WEAPON_MEDIEVAL_SHORTSWORD", "WEAPON_MEDIEVAL_KNIGHTSWORD", "WEAPON_ANCIENT_SHORTBOW", "WEAPON_MEDIEVAL_KINGSWORD", "WEAPON_MEDIEVAL_KNIGHTSHIELD",
             "WEAPON_MEDIEVAL_EXECUTIONER_AXE", "WEAPON_VIKING_JARL_AXE", "WEAPON_RENAISSANCE_CROSSBOW", "WEAPON_LEGACY_LEG_FLAG_RUN", "WEAPON_FARMER_SCYTHE", "WEAPON_LEGACY_LEG_BOXER",
             "WEAPON_LEGACY_LEG_SUPERBOXER_W", "PROP_MEDIEVAL_ARCHER_BELT", "PROP_ANCIENT_BELT001", "PROP_CRUSADER_KNIGHT_CHESTARMOR" };
@@ -70,7 +73,7 @@ namespace Landfall.TABS
             var mod = Asset<Faction>("FACTION_MODDED_VIKING", 7); mod.Units = new[] { Blueprint("MOD_VIKING", "AXEMAN,150,m,斧手".Split(',')) }; Factions.Add(mod);
             foreach (var p in UiPhrases) { var s = p.Split('|'); Phrase(s[0], s[1], s[2]); }
             // Levels rise in budget; the theme cycles through the factions and each level fills its budget from the theme first.
-            for (int c = 0; c < 3; c++)
+            for (int c = 0; c < Budgets.Length / 6; c++)
             {
                 var levels = new List<TABSCampaignLevelAsset>();
                 for (int i = c * 6; i < c * 6 + 6; i++)
