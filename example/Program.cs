@@ -129,16 +129,19 @@ void Show(Transform node, List<string> lines)
 }
 
 // The shown target taking this kind of gesture (on the screen, or within a part of it) whose label is the text;
-// failing that, one of whose texts it is, then one whose label holds it.
+// failing that, one of whose texts it is, then one whose label holds it. "<text> #n" takes the n-th such
+// match in the order that show lists them; without it, the first, topmost screen first.
 GameObject Find(string text, Type kind, Component within = null)
 {
-    IEnumerable<Component> roots = within ? new[] { within } : Screens().Reverse();
+    var nth = Regex.Match(text, @"^(.+) #(\d+)$"); int skip = nth.Success ? int.Parse(nth.Groups[2].Value) - 1 : 0;
+    if (nth.Success) text = nth.Groups[1].Value;
+    IEnumerable<Component> roots = within ? new[] { within } : nth.Success ? Screens() : Screens().Reverse();
     var all = roots.SelectMany(c => c.GetComponentsInChildren<Transform>()).Select(t => t.gameObject)
         .Where(g => g.activeInHierarchy && Takes(g, kind)).ToList();
-    return all.FirstOrDefault(g => Label(g) == text)
-        ?? all.FirstOrDefault(g => g.GetComponentsInChildren<TMP_Text>().Any(t => Plain(t) == text))
-        ?? all.FirstOrDefault(g => Label(g).Contains(text, StringComparison.OrdinalIgnoreCase))
-        ?? throw new InvalidOperationException("nothing shown reads \"" + text + "\"");
+    return all.Where(g => Label(g) == text).Skip(skip).FirstOrDefault()
+        ?? all.Where(g => g.GetComponentsInChildren<TMP_Text>().Any(t => Plain(t) == text)).Skip(skip).FirstOrDefault()
+        ?? all.Where(g => Label(g).Contains(text, StringComparison.OrdinalIgnoreCase)).Skip(skip).FirstOrDefault()
+        ?? throw new InvalidOperationException("nothing shown reads \"" + text + "\"" + (nth.Success ? " " + (skip + 1) + " times" : ""));
 }
 
 Vector2 Centre(GameObject go)
