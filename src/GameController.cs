@@ -1030,6 +1030,7 @@ namespace TabsTeamfightTactics.Next
                         var augment = AugmentCatalog.Find(id);
                         if (augment != null) model.Choices.Add(new ChoiceView { Id = id, Name = augment.Name, Description = augment.Description,
                             Tier = augment.Tier, Color = AugmentColor(augment.Tier), CanReroll = CanRerollChoice(i),
+                            Rerolled = i < Run.ChoiceRerolled.Count && Run.ChoiceRerolled[i],
                             RerollsRemaining = AugmentRerollRules.Remaining(
                                 i < Run.ChoiceRerollCounts.Count ? Run.ChoiceRerollCounts[i] : 0) });
                     }

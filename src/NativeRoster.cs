@@ -45,7 +45,9 @@ namespace TabsTeamfightTactics.Next
                     var tag = card.GetComponent<StarRosterTag>() ?? card.gameObject.AddComponent<StarRosterTag>();
                     tag.UnitId = id; tag.Stars = tiers[i]; if (!Tags.Contains(tag)) Tags.Add(tag);
                     int stars = tiers[i]; var click = new Button.ButtonClickedEvent();
-                    click.AddListener(() => { c.Bridge.SelectTier(id, stars); select.Invoke(); });
+                    // Every tier card is redrawn, so only the newly selected one reads as selected.
+                    click.AddListener(() => { c.Bridge.SelectTier(id, stars); select.Invoke();
+                        foreach (var t in Tags.ToArray()) if (t != null) Update(t.GetComponent<UnitButton>()); });
                     card.GetComponent<Button>().onClick = click;
                     Update(card);
                 }
@@ -62,7 +64,8 @@ namespace TabsTeamfightTactics.Next
             if (tag.CountLabel == null) tag.CountLabel = Label(button.transform, "Tactics count", new Vector2(0, 0), new Vector2(1, 0), TextAlignmentOptions.BottomRight);
             int left = c.Bridge.Remaining(tag.UnitId, tag.Stars);
             tag.StarLabel.text = UiText.Text(tag.Stars + "星");
-            tag.StarLabel.color = UiPalette.Quality(tag.Stars * 2 - 1);
+            // The selected tier, which the next placement uses, reads white.
+            tag.StarLabel.color = c.Bridge.IsSelectedTier(tag.UnitId, tag.Stars) ? Color.white : UiPalette.Quality(tag.Stars * 2 - 1);
             tag.CountLabel.text = "×" + left;
             // A spent tier stays visible but reads as empty.
             tag.CountLabel.color = left > 0 ? Color.white : new Color(1f, .45f, .4f);

@@ -177,6 +177,8 @@ public class HudTests
         string first = TestHost.Run.PendingChoices[0];
         Find(t => t.StartsWith("重随 · 剩余 ")).onClick.Invoke();
         Assert.NotEqual(first, TestHost.Run.PendingChoices[0]);
+        // Only the rerolled option carries the tag.
+        Assert.Single(TestHost.Texts(), t => t.EndsWith(" · 已重随"));
         string chosen = TestHost.Run.PendingChoices[0];
         Press("选择");
         Assert.Contains(chosen, TestHost.Run.Augments);

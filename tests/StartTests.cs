@@ -77,6 +77,8 @@ public class StartTests
         Assert.Contains(GameDatabase.FactionName("tribal"), tip.text);
         // The game's click selects the blueprint; the card's tier goes with it.
         cards[1].GetComponent<Button>().onClick.Invoke();
+        // The selected tier's label reads white; the other keeps its tier colour.
+        Assert.Equal(Color.white, cards[1].StarLabel.color); Assert.NotEqual(Color.white, cards[0].StarLabel.color);
         var brush = TestHost.Brush;
         Assert.Equal(clubber.Blueprint, brush.selected);
         Assert.Equal(2, brush.PlaceUnit(brush.selected, new Vector3(-10, 0, 0), Team.Red).GetComponent<UnitState>().Stars);
