@@ -7,7 +7,7 @@ namespace TabsTeamfightTactics.Next
     /// </summary>
     public interface ITacticsActions
     {
-        void OpenMode(); void CloseMode(); void NewGame(); void ContinueGame();
+        void CloseMode(); void NewGame(); void ContinueGame();
         void OpenFreeMode(); void CloseFreeMode(); void StartFreeMode(FreeModeOptions options);
         void Buy(int index); void Refresh(); void ToggleLock(); void BuyExperience();
         void OpenSales(); void CloseSales(); void Sell(string key); void Unequip(string instanceKey);

@@ -17,22 +17,16 @@ namespace TabsTeamfightTactics.Next
         public static ManualLogSource Log;
         public static MainPlugin Instance;
         public GameController Controller;
-        private UnityEngine.Events.UnityAction<Scene, LoadSceneMode> loaded;
 
         private void Awake()
         {
             Log = Logger; Instance = this;
             Controller = new GameController(this);
             Controller.Hud = TacticsHud.Create(Controller);
-            // Patches live for the process; a reloaded plug-in must not hook the same call twice.
-            if (!Harmony.HasAnyPatches(Id)) new Harmony(Id).PatchAll(typeof(MainPlugin).Assembly);
-            loaded = (scene, mode) => Controller.SceneLoaded(scene.name);
-            SceneManager.sceneLoaded += loaded;
+            new Harmony(Id).PatchAll(typeof(MainPlugin).Assembly);
+            SceneManager.sceneLoaded += (scene, mode) => Controller.SceneLoaded(scene.name);
         }
 
         private void Update() { Controller.Tick(Time.deltaTime); }
-
-        // A destroyed plug-in stops hearing scene loads, so only the live controller reacts.
-        private void OnDestroy() { SceneManager.sceneLoaded -= loaded; if (Instance == this) Instance = null; }
     }
 }

@@ -43,7 +43,7 @@ namespace TabsTeamfightTactics.Next
         }
 
         [HarmonyPatch(typeof(UnitBlueprint), nameof(UnitBlueprint.CreateUnitTransform))]
-        private static class Transform
+        private static class CreateUnitTransform
         {
             // The original body may be gone once the host returns, so its state is read first.
             private static void Prefix(Unit original, out UnitState __state)
@@ -74,7 +74,7 @@ namespace TabsTeamfightTactics.Next
         }
 
         [HarmonyPatch(typeof(GameStateManager), nameof(GameStateManager.EnterBattleState))]
-        private static class Start
+        private static class EnterBattleState
         {
             private static bool Prefix() { var c = Owner; return c == null || c.CanStart(); }
         }
@@ -94,7 +94,7 @@ namespace TabsTeamfightTactics.Next
         }
 
         [HarmonyPatch(typeof(HealthHandler), nameof(HealthHandler.TakeDamage))]
-        private static class Damage
+        private static class TakeDamage
         {
             // The host clamps and modifies damage, so the health lost is what counts.
             private static void Prefix(HealthHandler __instance, out float __state)

@@ -7,17 +7,15 @@ namespace TabsTeamfightTactics.Next;
 /// </summary>
 public static class RunStore {
  static string Folder => Path.Combine(BepInEx.Paths.ConfigPath, "TabsTeamfightTactics.Next");
- static string File0 => Path.Combine(Folder, "run.json");
+ static string RunPath => Path.Combine(Folder, "run.json");
  public static RunData Load() {
-  if (!File.Exists(File0)) return null;
-  // A damaged file counts as no save, so the plug-in still starts and a new run can replace it.
-  try { return JsonConvert.DeserializeObject<RunData>(File.ReadAllText(File0)); }
-  catch (JsonException e) { MainPlugin.Log?.LogWarning("Saved run unreadable: " + e.Message); return null; }
+  if (!File.Exists(RunPath)) return null;
+  return JsonConvert.DeserializeObject<RunData>(File.ReadAllText(RunPath));
  }
  public static void Save(RunData run) {
   if (run == null || run.FreeMode) return;
-  Directory.CreateDirectory(Folder); File.WriteAllText(File0, JsonConvert.SerializeObject(run));
+  Directory.CreateDirectory(Folder); File.WriteAllText(RunPath, JsonConvert.SerializeObject(run));
  }
  /// <summary>The previous run is copied aside (one slot) rather than moved, so a new run that fails to start leaves it loadable.</summary>
- public static void Archive() { if (File.Exists(File0)) File.Copy(File0, Path.Combine(Folder, "run.previous.json"), true); }
+ public static void Archive() { if (File.Exists(RunPath)) File.Copy(RunPath, Path.Combine(Folder, "run.previous.json"), true); }
 }

@@ -247,7 +247,7 @@ public sealed class TacticsHud : MonoBehaviour
             int index = i;
             var b = card.gameObject.AddComponent<Button>();
             b.interactable = o.Enabled && !o.Purchased;
-            b.onClick.AddListener(() => { if (b.interactable) actions.Buy(index); });
+            b.onClick.AddListener(() => actions.Buy(index));
         }
     }
 
@@ -561,8 +561,7 @@ public sealed class TacticsHud : MonoBehaviour
         var r = Box(parent, "Button", x, y, w, h, enabled ? color ?? ButtonColor : OffColor);
         var b = r.gameObject.AddComponent<Button>();
         b.interactable = enabled;
-        // A disabled button ignores a direct Invoke as it ignores a press.
-        b.onClick.AddListener(() => { if (b.interactable) click(); });
+        b.onClick.AddListener(click);
         Label(r, text, 4, 0, w - 8, h, Math.Min(20f, h * .45f), TextAlignmentOptions.Center, enabled ? Color.white : Color.gray);
         return b;
     }

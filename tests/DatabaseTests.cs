@@ -10,9 +10,8 @@ public class DatabaseTests
         TestHost.Start();
         GameDatabase.Load();
         Assert.True(GameDatabase.Ready);
-        // Every unit sits under a known faction key, and each key holds one faction slot.
+        // Every unit sits under a known faction key.
         Assert.All(GameDatabase.Units, u => Assert.True(GameDatabase.Factions.ContainsKey(u.Faction), u.Id));
-        Assert.Equal(GameDatabase.Factions.Count, GameDatabase.Factions.Keys.Distinct().Count());
         Assert.DoesNotContain("", GameDatabase.Factions.Keys);
         Assert.Equal(GameDatabase.Units.Count, GameDatabase.Units.Select(u => u.Id).Distinct().Count());
         // Mod content (a positive mod id) is never read.

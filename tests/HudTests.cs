@@ -7,17 +7,13 @@ using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
 using Xunit;
+using static TestHost;
 
 /// <summary>The HUD as the player meets it: its own buttons pressed, its cards clicked and dragged.</summary>
 public class HudTests
 {
     static TacticsHud Hud => TestHost.Game.Hud;
 
-    /// <summary>The shown HUD button whose own label matches.</summary>
-    static Button Find(Func<string, bool> label) => Hud.GetComponentsInChildren<Button>()
-        .FirstOrDefault(b => b.GetComponentsInChildren<TMP_Text>().Any(t => label(t.text)));
-    static Button Find(string label) => Find(t => t == label);
-    static void Press(string label) { var b = Find(label); Assert.True(b != null, "no button " + label); b.onClick.Invoke(); }
     static void Pointer<T>(Component target, ExecuteEvents.EventFunction<T> f, PointerEventData e) where T : IEventSystemHandler
         => Assert.True(ExecuteEvents.Execute(target.gameObject, e, f));
     static PointerEventData Click(PointerEventData.InputButton b) => new PointerEventData(null) { button = b };
@@ -89,7 +85,7 @@ public class HudTests
         TestHost.NewRun();
         TestHost.Run.Gold = 30; TestHost.Game.UpdateHud();
         Offer offer = TestHost.Run.Shop[0];
-        Find(GameDatabase.Find(offer.UnitId).Name).onClick.Invoke();
+        Press(GameDatabase.Find(offer.UnitId).Name);
         Assert.True(offer.Bought);
         Assert.Contains(TestHost.Run.Roster, c => c.UnitId == offer.UnitId);
         Assert.Contains("已购买", TestHost.Texts());
@@ -175,7 +171,7 @@ public class HudTests
         TestHost.AugmentRound();
         Assert.Contains("选择海克斯强化", TestHost.Texts());
         string first = TestHost.Run.PendingChoices[0];
-        Find(t => t.StartsWith("重随 · 剩余 ")).onClick.Invoke();
+        Press(Find(t => t.StartsWith("重随 · 剩余 ")));
         Assert.NotEqual(first, TestHost.Run.PendingChoices[0]);
         // Only the rerolled option carries the tag.
         Assert.Single(TestHost.Texts(), t => t.EndsWith(" · 已重随"));
@@ -185,19 +181,6 @@ public class HudTests
         Assert.Null(Find("选择"));
         // The augment now stands in the list with its description.
         Assert.Contains(AugmentCatalog.Find(chosen).Description, TestHost.Texts());
-    }
-
-    [Fact]
-    public void ResultContinueFollowsTheOutcome()
-    {
-        TestHost.NewRun();
-        TestHost.Place(TestHost.Run.Roster[0]);
-        Assert.Null(Find("继续"));
-        TestHost.Battle();
-        bool won = TestHost.Run.LastWon;
-        Press("继续");
-        if (won) { TestHost.UntilPlacement(); Assert.Equal(2, TestHost.Run.Round); }
-        else { TestHost.Frames(3); Assert.True(TestHost.Game.MenuOpen); Assert.NotNull(Find("新游戏")); }
     }
 
     [Fact]

@@ -115,7 +115,7 @@ public class StartTests
         Assert.True(Run.LastWon);
         Assert.Equal(1, Run.WinStreak);
         Assert.Equal(100, Run.Health);
-        TestHost.Game.ContinueFromResult();
+        TestHost.Press("继续");
         TestHost.UntilPlacement();
         Assert.Equal(2, Run.Round);
         Assert.NotEqual(first, Run.EncounterId);

@@ -4,13 +4,16 @@ using System.IO;
 using System.Linq;
 using BepInEx;
 using DeepModTools;
+using HarmonyLib;
 using Landfall.TABS;
 using Landfall.TABS.GameMode;
 using Landfall.TABS.GameState;
 using TabsTeamfightTactics.Next;
 using TMPro;
 using UnityEngine;
+using UnityEngine.EventSystems;
 using UnityEngine.SceneManagement;
+using UnityEngine.UI;
 using Xunit;
 
 // The plug-in and the stand-in host keep static state, as the game does, so tests run one at a time.
@@ -24,6 +27,8 @@ static class TestHost
 
     public static MainPlugin Start(Localizer.Language language = Localizer.Language.LANG_ZH_CN)
     {
+        // BepInEx loads the plug-in once a process; here the previous one's patches come off, and Reset drops its scene hook.
+        new Harmony(MainPlugin.Id).UnpatchAll(MainPlugin.Id);
         StandIn.Reset();
         Paths.ConfigPath = Path.Combine(Path.GetTempPath(), "tft-tests-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(Paths.ConfigPath);
@@ -135,6 +140,16 @@ static class TestHost
 
     public static UnitState[] Units(bool player) =>
         Resources.FindObjectsOfTypeAll<UnitState>().Where(s => s.Player == player && s.Unit != null).ToArray();
+
+    /// <summary>The shown HUD button whose own label matches.</summary>
+    public static Button Find(Func<string, bool> label) => Game.Hud.GetComponentsInChildren<Button>()
+        .FirstOrDefault(b => b.GetComponentsInChildren<TMP_Text>().Any(t => label(t.text)));
+    public static Button Find(string label) => Find(t => t == label);
+
+    /// <summary>Presses the button as a pointer does: the game's Button ignores a press while it takes no input.</summary>
+    public static void Press(Button b) { Assert.True(b != null, "no such button");
+        ExecuteEvents.Execute(b.gameObject, new PointerEventData(null) { button = PointerEventData.InputButton.Left }, ExecuteEvents.pointerClickHandler); }
+    public static void Press(string label) => Press(Find(label));
 
     public static List<string> Texts() => Game.Hud.GetComponentsInChildren<TMP_Text>().Select(t => t.text).ToList();
 }
