@@ -5,351 +5,351 @@ namespace TabsTeamfightTactics.Next
 {
     /// <summary>
     /// The plug-in's own texts in the game's languages. Each row is the Chinese text, then one cell
-    /// per language in UiText's order (English first), split by '|'; later languages may be left out.
+    /// per language in UiText's order (English first), split by '|'.
     /// Rows may be phrases: the translator replaces the longest known pieces first, so composed
     /// texts such as "生命 +20%" are covered by their parts.
     /// </summary>
     public static class LocalizedTextCatalog
     {
         public static readonly Dictionary<string, string[]> Entries = Parse(@"
-开始|Start
-自走棋模式|Auto Chess
-新游戏|New game
-自由模式|Free mode
-关闭|Close
-返回|Back
-返回主菜单|Main menu
-继续|Continue
-血 · | HP · 
-：开|: On
-：关|: Off
-无限金币|Infinite gold
-全部|All
-全部单位|All units
-无限人口|Unlimited population
-全部装备|All gear
-全部单位的星级|Star levels for all units
-星|★
-费|-cost
-金币|Gold
-金币 |Gold 
- 金币| gold
- 金币 | Gold 
-0金币|0 gold
-1金币|1 gold
-2金币|2 gold
-3金币|3 gold
-4金币|4 gold
-5金币|5 gold
-6金币|6 gold
-7金币|7 gold
-8金币|8 gold
-9金币|9 gold
-6生命|6 health
-生命 |Health 
-回合 |Round 
-等级 |Level 
-经验 |XP 
-人数 |Units 
-满级|Max
-单位|Unit
-已购买|Bought
-免费领取|Free
- · 右键出售| · right-click to sell
- · 已装备| · equipped
- · 点击卸装| · click to unequip
- · 已满| · max
-羁绊|Traits
-羁绊：|Traits: 
-海克斯强化|Augments
-选择海克斯强化|Choose an augment
-海克斯三选一|Augment: pick 1 of 3
-免费卡牌 · 五选一|Free card · pick 1 of 5
-棱彩强化|Prismatic augment
-黄金强化|Gold augment
-白银强化|Silver augment
- · 已重随| · rerolled
-选择|Choose
-重随 · 剩余 |Reroll · left: 
-领取宝库|Claim vault
-重抽宝库 · 1金币|Reroll vault · 1 gold
-宝库 · 剩余 |Vault · 
- 秒|s left
-免费刷新 ×|Free refresh ×
-刷新 · 2金币|Refresh · 2 gold
-解锁商店|Unlock shop
-锁定商店|Lock shop
-收起出售|Hide sales
-出售单位|Sell units
-购买经验 · |Buy XP · 
-装备 · |Gear · 
-拖到单位上装备，拖到散件上合成|Drag onto a unit to equip, onto a component to combine
-出售单位 · 右键出售，左键点已装备的单位卸装|Sell units · right-click sells, left-click an equipped unit unequips it
-关闭出售|Close sales
-售价 |Sells for 
-生命耗尽 · 本局结束|Out of health · run over
-胜利|Victory
-失败|Defeat
-发薪日＋1金币|Payday +1 gold
-生命＋10%|Health +10%
-伤害＋10%|Damage +10%
-攻速＋10%|Attack speed +10%
-明智消费：经验 +|Wise Spending: XP +
-无法开始：|Cannot start: 
-自由模式加载失败：|Free mode failed to load: 
-关卡加载失败：|Level failed to load: 
-原版战役尚未加载，请返回后重试。|The game's campaigns are not loaded yet; go back and try again.
-原版数据库尚未加载。|The game's database is not loaded yet.
-没有可用的一费单位。|No 1-cost unit is available.
-正在恢复布阵，请稍候。|Restoring the formation, please wait.
-请先完成当前选择。|Finish the current choice first.
-请先放置至少一个单位。|Place at least one unit first.
-队伍人数超过上限，请先移除单位。|Too many units; remove some first.
-这两件装备不能合成。|These two items cannot be combined.
-把装备拖到己方场上单位，或拖到另一件散件上。|Drag the item onto one of your units on the field, or onto another component.
-该单位已有三件装备。|This unit already holds three items.
-关卡准备超时，请返回主菜单后继续。|The level took too long to prepare; return to the main menu and continue.
-所有可用的原版战役关卡均已挑战，本局不会重复关卡。添加新的原版关卡后可继续。|Every available campaign level has been played and a run never repeats one. Add new campaign levels to continue.
-没有可用的原版战役关卡。|No campaign level is available.
-没有找到原版中世纪1地图。|The game's Medieval 1 map was not found.
-新手关原版单位未找到：第|Novice encounter unit not found: round 
-关；候选=|; candidates=
-野怪池为空：|Monster pool is empty: 
-部落|Tribal
-农夫|Farmer
-中世纪|Medieval
-古代|Ancient
-维京|Viking
-王朝|Dynasty
-文艺复兴|Renaissance
-海盗|Pirate
-亡灵|Spooky
-西部|Wild West
-传奇|Legacy
-善|Good
-恶|Evil
-神秘|Secret
-刺客|Assassin
-速射|Rapidfire
-斗士|Brawler
-秘术师|Arcanist
-守护者|Guardian
-枪手|Gunner
-先锋|Vanguard
-骑兵|Cavalier
-巨像|Colossus
-变形者|Shapeshifter
-，|, 
-、|, 
-。|.
-：|: 
-；|; 
-（| (
-）|)
-生命 +|Health +
-伤害 +|Damage +
-攻速 +|Attack speed +
-移速 +|Move speed +
-射程 +|Range +
-攻击力 +|Damage +
-吸血 |Lifesteal 
-近战伤害 +|Melee damage +
-远程伤害 +|Ranged damage +
-远程武器射程 +|Ranged weapon range +
-恢复 |Heal 
-，恢复 |, heals 
-% 最大生命|% of max health
-最大生命| of max health
-友军 +|Allies +
-各 +|Each +
-生命、伤害、攻速、移速各 +|Health, damage, attack speed and move speed each +
-每次阵亡各 +|Per death, each +
-施加 |Chill 
- 次| times
-施加 1 次|Chill once
-% 概率获得 |% chance to gain 
-利息 +|interest +
- 名 |× 
- 星骷髅兵|★ skeletons
- 种 · 按种类生效| kinds · per kind
-部落单位获得属性加成。|Tribal units gain stat bonuses.
-所有友军每 3 秒恢复最大生命，并获得攻速加成。|Every 3 seconds all allies heal part of their max health; they also gain attack speed.
-战斗开始时，为你最强大的一名中世纪单位加冕。生命值提高10%，加成随每种中世纪兵种的星级提升，每颗星+5%。|At the start of battle, your strongest Medieval unit is crowned. Its health rises by 10%, plus 5% per star of each Medieval unit kind.
-古代单位获得属性加成。|Ancient units gain stat bonuses.
-寒潮：对局开始时，对所有敌军施加寒冷效果。|Cold snap: at the start of a match, every enemy is chilled.
-王朝单位造成伤害时，按实际伤害恢复自身生命。|Dynasty units heal themselves for part of the damage they deal.
-上场海盗单位阵亡或击杀敌军时获得金币。|Fielded Pirate units earn gold when they die or kill an enemy.
-非召唤的亡灵单位阵亡时，召唤骷髅兵（最高 5 星）。|When a Spooky unit that was not summoned dies, skeletons rise (up to 5 stars).
-每名上场西部单位阵亡时，其余西部单位获得生命、伤害和攻速加成；每次阵亡的加成累加。|Each time a fielded Wild West unit dies, the other Wild West units gain health, damage and attack speed; the bonus stacks per death.
-善阵营单位的生命、伤害、攻速、移速获得加成。|Good units gain health, damage, attack speed and move speed.
-所有友军获得攻速，恶阵营单位获得双倍加成。|All allies gain attack speed; Evil units gain double.
-按上场的文艺复兴兵种独立触发，无需凑齐人数；同种不叠加。所有友军受益，文艺复兴单位效果翻倍。|Each fielded Renaissance unit kind triggers on its own, with no count to reach; the same kind does not stack. All allies benefit and Renaissance units get double.
-以下为兵种效果对照，仅已上场种类生效：|Effects by unit kind; only fielded kinds apply:
-不同兵种各触发一次；所有友军受益，文艺复兴单位效果翻倍。|Each unit kind triggers once; all allies benefit and Renaissance units get double.
-画家：|Painter: 
-气球人：|Balloon: 
-偷猎者：|Poacher: 
-击剑手：|Fencer: 
-热气球弓箭手：|Balloon Archer: 
-教师：|Teacher: 
-火枪手：|Musketeer: 
-长矛兵：|Spearman: 
-长戟兵：|Halberd: 
-马上长矛骑士：|Jouster: 
-达芬奇坦克：|Da Vinci Tank: 
-仅在传奇数量恰好为 1 或 16 时生效，只强化传奇单位。|Active only with exactly 1 or 16 Legacy units; it strengthens Legacy units only.
- 费及以下传奇单位的百分比加成翻倍；其他数量无加成。|-cost and cheaper Legacy units get double percentage bonuses; other counts give nothing.
-暂无羁绊效果说明。|No description for this trait yet.
-已达到的档位效果累积生效。|Every level reached adds its effect.
-神秘单位移速 +20%；敌军移速 -20%|Secret units move speed +20%; enemies move speed -20%
-人口上限 +|Population limit +
-所有 |All 
- 费及以下友军：|-cost and cheaper allies: 
-胜利推进后，获得 2 次免费刷新|After a won round, 2 free refreshes
-敌军伤害 -20%|Enemy damage -20%
-神秘单位近战伤害 +25%|Secret units melee damage +25%
-神秘单位生命 +100、攻速 +20%|Secret units health +100, attack speed +20%
-胜利推进后，额外获得 20 经验|After a won round, 20 extra XP
-人口上限再 +|Population limit another +
-（合计 +| (total +
-神秘单位伤害 +25%|Secret units damage +25%
-胜利推进后，额外获得 15 金币|After a won round, 15 extra gold
-神秘单位攻速 +200%，移速倍率额外 +1|Secret units attack speed +200%, move speed multiplier +1 more
-神秘单位生命、伤害、攻速、移速倍率 ×41|Secret units health, damage, attack speed and move speed multipliers ×41
-战斗开始时，刺客跃至离自己最远的敌军身后，并获得伤害加成。|At the start of battle, Assassins leap behind the farthest enemy and gain damage.
-战斗中速射单位每秒获得一层攻速，最多 |In battle, Rapidfire units gain a stack of attack speed each second, up to 
- 层。| stacks.
-斗士获得生命加成。|Brawlers gain health.
-每 |Every 
- 秒，每名秘术师对最近的敌军造成其最大生命一定比例的伤害。| seconds, each Arcanist deals damage to the nearest enemy equal to a share of that enemy's max health.
-所有友军获得生命加成，守护者获得双倍加成。|All allies gain health; Guardians gain double.
-枪手获得伤害加成。|Gunners gain damage.
-先锋获得额外生命，并在战斗中每秒恢复最大生命。|Vanguards gain extra health and heal part of their max health each second in battle.
-骑兵获得移速和伤害加成。|Cavaliers gain move speed and damage.
-巨像体型庞大，未激活时每名占用 2 个人口。|Colossi are huge: while the trait is inactive each takes 2 population slots.
-变形者（非召唤）生命首次低于 |The first time a Shapeshifter (not summoned) drops below 
- 时变身：最大生命与伤害提高，并恢复生命。| health, it transforms: max health and damage rise and it heals.
-每层攻速 +|Attack speed per stack +
-造成目标最大生命 |Deals 
- 的伤害| of the target's max health as damage
-友军生命 +|Allies' health +
-，守护者 +|, Guardians +
-，每秒恢复 |, heals each second 
-巨像只占用 1 个人口|Colossi take 1 population slot
-，巨像生命 +|, Colossus health +
-最大生命、伤害各 +|Max health and damage each +
-十字弩|Crossbow
-镰刀|Scythe
-冲锋旗|Charge Flag
-超级拳套|Super Boxing Glove
-暴风大剑|B.F. Sword
-反曲之弓|Recurve Bow
-巨人腰带|Giant's Belt
-拳套|Sparring Gloves
-死亡之刃|Deathblade
-巨人杀手|Giant Slayer
-基克的先驱|Zeke's Herald
-饮血剑|Bloodthirster
-疾射火炮|Rapid Firecannon
-救赎|Redemption
-收割之镰|Reaper's Scythe
-狂徒铠甲|Warmog's Armor
-石像鬼石板甲|Gargoyle Stoneplate
-龙拳|Dragon Fist
-光辉·|Radiant 
-每|Every 
-秒回复|s: heal 
-秒为全体友军回复|s: heal all allies 
-造成伤害的|Heals other allies for 
-治疗其他友军| of damage dealt
-每次命中攻速 +|Each hit: attack speed +
-（最多| (up to 
-层）| stacks)
-次命中对最近的敌人追加一次同等伤害| hits: strike the nearest enemy again for the same damage
-携带|Carries 
-参战| into battle
-之心| Heart
-「|“
-」羁绊计数永久 +1。|” trait count +1 for good.
-」职业计数永久 +1。|” class count +1 for good.
-小小巨人|Tiny Titans
-立即获得 20 点生命和 20 点生命上限。|Gain 20 health and 20 max health now.
-金铲铲|Golden Spatula
-立即获得 10 点经验。|Gain 10 XP now.
-小有横财|Windfall
-立即获得 20 金币。|Gain 20 gold now.
-百宝袋|Grab Bag
-立即获得 2 件随机基础散件。|Gain 2 random components now.
-二十一点|Twenty-One
-立即获得 21 金币。|Gain 21 gold now.
-一个不落|Don't Miss
-立即获得每种 1 费单位各 1 张 1 星卡牌。|Gain one 1-star card of every 1-cost unit now.
-贸易区|Trade Sector
-立即获得 1 次免费刷新；此后每赢下一回合再得 1 次。|Gain 1 free refresh now, and 1 more for every round won.
-四费援军|Four-Cost Reinforcements
-立即获得 1 张随机 4 费 2 星卡牌。|Gain a random 4-cost 2-star card now.
-刷新街区|Refresh Block
-立即获得 4 金币；此后每个新回合获得 1 次免费刷新。|Gain 4 gold now, and 1 free refresh every new round.
-一二二三|One, Two, Two, Three
-立即获得 1 费、2 费、2 费、3 费的随机 1 星卡牌各 1 张。|Gain random 1-star cards now: one 1-cost, two 2-cost and one 3-cost.
-故意输掉|Intentional Loss
-战败后若仍存活，获得 5 金币和 1 次免费刷新。|After a lost battle you survive, gain 5 gold and 1 free refresh.
-残酷契约|Cruel Pact
-购买经验改为消耗 6 点生命（生命须高于 6）而非 4 金币；每次结算后若仍存活，回复 6 点生命（不超过上限）。|Buying XP costs 6 health (health must be above 6) instead of 4 gold; after every settlement you survive, heal 6 health (up to the maximum).
-明智消费|Wise Spending
-每次刷新商店（含免费刷新）获得 1 点经验。|Gain 1 XP each time you refresh the shop (free refreshes too).
-升星好运|Star-Up Luck
-每次三张卡牌合成升星时获得 1 次免费刷新。|Gain 1 free refresh whenever three cards merge into a star-up.
-回收站|Salvage Bin
-每场战斗结束后，己方单位身上的成装（含光辉装备）拆回为散件。|After every battle, completed items on your units (radiant ones too) break back into components.
-吸血习性|Vampiric Habits
-战斗中己方上场单位（召唤物除外）获得 20% 吸血。|In battle your fielded units (not summons) gain 20% lifesteal.
-复苏之风|Second Wind
-战斗满 10 秒时，每个己方单位回复已损失生命的 50%（每场一次）。|After 10 seconds of battle, each of your units heals 50% of its missing health (once per battle).
-富者愈富|Rich Get Richer
-立即获得 10 金币；胜利利息上限由 5 提高到 7。|Gain 10 gold now; the interest cap after a win rises from 5 to 7.
-大发横财|Big Windfall
-立即获得 30 金币。|Gain 30 gold now.
-三人成众|Three's Company
-立即获得 3 张随机 3 费 2 星卡牌。|Gain 3 random 3-cost 2-star cards now.
-五费二星|Five-Cost Two-Star
-立即获得 1 张随机 5 费 2 星卡牌。|Gain a random 5-cost 2-star card now.
-双心|Two Hearts
-随机为游戏中已有的 2 个不同阵营各加 1 颗心（羁绊计数 +1）。|Give a heart (trait count +1) to 2 different random factions in the game.
-大剑泛滥|Sword Overflow
-立即获得 4 件暴风大剑（散件）。|Gain 4 B.F. Swords (components) now.
-腰带泛滥|Belt Overflow
-立即获得 4 件巨人腰带（散件）。|Gain 4 Giant's Belts (components) now.
-拳套泛滥|Glove Overflow
-立即获得 4 件拳套（散件）。|Gain 4 Sparring Gloves (components) now.
-爆发成长|Explosive Growth
-接下来 6 个新回合，每回合获得 4 点经验。|Gain 4 XP in each of the next 6 new rounds.
-刷个痛快|Roll for Days
-立即获得 15 次免费刷新。|Gain 15 free refreshes now.
-重组器|Recombobulator
-所有卡牌先从场上收回，每张变为费用 +1 的随机单位，星级不变；没有该费用单位的卡牌保持原样。|All cards leave the field, then each becomes a random unit costing 1 more with the same stars; cards with no unit at that cost stay as they are.
-高端购物|High-End Shopping
-商店按比当前等级高 1 级的概率出卡。|The shop deals cards at the odds of one level higher.
-升级啦|Level Up!
-每次购买经验获得 6 点而非 4 点经验。|Buying XP gives 6 XP instead of 4.
-赛博强化|Cybernetic Implants
-装备至少 1 件装备的己方单位获得 300 生命和 20% 伤害。|Your units holding at least 1 item gain 300 health and 20% damage.
-成双成对|Double Trouble
-同一单位恰好上场 2 个时，它们获得 20% 伤害和 20% 生命。|When exactly 2 copies of a unit are fielded, they gain 20% damage and 20% health.
-横财无边|Endless Windfall
-立即获得 40 金币。|Gain 40 gold now.
-心之棱镜|Prismatic Heart
-随机为 3 个不同的阵营或职业各加 1 颗心（羁绊计数 +1）。|Give a heart (trait count +1) to 3 different random factions or classes.
-宁缺毋滥|Quality Over Quantity
-持有的每件有光辉版本的成装都升级为光辉版本；若一件也没有，改为获得 1 件随机光辉装备。|Every completed item you hold that has a radiant version becomes radiant; if you hold none, gain 1 random radiant item instead.
-不惜代价|At What Cost
-等级低于 6 时立即升到 6 级并清空经验，再获得 4 点经验；此后每次海克斯选择都会随机自动选取一项。|Below level 6, jump to level 6 with XP cleared, then gain 4 XP; from now on every augment choice is picked at random.
-光辉遗物|Radiant Relics
-立即获得 2 件随机光辉装备。|Gain 2 random radiant items now.
-诅咒王冠|Cursed Crown
-人口上限 +4；但战败时损失的生命翻倍。|Population limit +4, but lost battles cost double health.
-棱彩门票|Prismatic Ticket
-每次商店刷新时有 40% 几率获得 1 次免费刷新。|Each shop refresh has a 40% chance to give 1 free refresh.
+开始|Start|Commencer|Inizia|Start|Empezar|Iniciar|Начать|スタート
+自走棋模式|Auto Chess|Auto-échecs|Modalità Auto Chess|Autoschach|Autoajedrez|Xadrez Automático|Автошахматы|オートチェス
+新游戏|New game|Nouvelle partie|Nuova partita|Neues Spiel|Nueva partida|Novo jogo|Новая игра|ニューゲーム
+自由模式|Free mode|Mode libre|Modalità libera|Freier Modus|Modo libre|Modo livre|Свободный режим|フリーモード
+关闭|Close|Fermer|Chiudi|Schließen|Cerrar|Fechar|Закрыть|閉じる
+返回|Back|Retour|Indietro|Zurück|Volver|Voltar|Назад|戻る
+返回主菜单|Main menu|Menu principal|Menu principale|Hauptmenü|Menú principal|Menu principal|Главное меню|メインメニュー
+继续|Continue|Continuer|Continua|Fortsetzen|Continuar|Continuar|Продолжить|続ける
+血 · | HP · | PV · | PS · | LP · | PV · | Vida · | ОЗ · | 体力 · 
+：开|: On|: activé|: attivo|: An|: Activado|: Ligado|: вкл|: オン
+：关|: Off|: désactivé|: disattivo|: Aus|: Desactivado|: Desligado|: выкл|: オフ
+无限金币|Infinite gold|Or infini|Oro infinito|Unendlich Gold|Oro infinito|Ouro infinito|Бесконечное золото|無限ゴールド
+全部|All|Tout|Tutto|Alle|Todo|Todos|Все|すべて
+全部单位|All units|Toutes les unités|Tutte le unità|Alle Einheiten|Todas las unidades|Todas as unidades|Все юниты|全ユニット
+无限人口|Unlimited population|Population illimitée|Popolazione illimitata|Unbegrenzte Bevölkerung|Población ilimitada|População ilimitada|Безлимитный отряд|人口無制限
+全部装备|All gear|Tout l'équipement|Tutti gli oggetti|Alle Ausrüstung|Todos los objetos|Todo o equipamento|Всё снаряжение|全アイテム
+全部单位的星级|Star levels for all units|Étoiles de toutes les unités|Livelli stella di tutte le unità|Sternstufen aller Einheiten|Niveles de estrella de todas las unidades|Estrelas de todas as unidades|Звёзды всех юнитов|全ユニットの星レベル
+星|★|★|★|★|★|★|★|★
+费|-cost|-coût|-costo|-Kosten|-coste|-custo|-стоимостный|コスト
+金币|Gold|Or|Oro|Gold|Oro|Ouro|Золото|ゴールド
+金币 |Gold |Or |Oro |Gold |Oro |Ouro |Золото |ゴールド 
+ 金币| gold| or| oro| Gold| oro| ouro| зол.| ゴールド
+ 金币 | Gold | Or | Oro | Gold | Oro | Ouro | Золото | ゴールド 
+0金币|0 gold|0 or|0 oro|0 Gold|0 oro|0 ouro|0 зол.|0ゴールド
+1金币|1 gold|1 or|1 oro|1 Gold|1 oro|1 ouro|1 зол.|1ゴールド
+2金币|2 gold|2 or|2 oro|2 Gold|2 oro|2 ouro|2 зол.|2ゴールド
+3金币|3 gold|3 or|3 oro|3 Gold|3 oro|3 ouro|3 зол.|3ゴールド
+4金币|4 gold|4 or|4 oro|4 Gold|4 oro|4 ouro|4 зол.|4ゴールド
+5金币|5 gold|5 or|5 oro|5 Gold|5 oro|5 ouro|5 зол.|5ゴールド
+6金币|6 gold|6 or|6 oro|6 Gold|6 oro|6 ouro|6 зол.|6ゴールド
+7金币|7 gold|7 or|7 oro|7 Gold|7 oro|7 ouro|7 зол.|7ゴールド
+8金币|8 gold|8 or|8 oro|8 Gold|8 oro|8 ouro|8 зол.|8ゴールド
+9金币|9 gold|9 or|9 oro|9 Gold|9 oro|9 ouro|9 зол.|9ゴールド
+6生命|6 health|6 PV|6 salute|6 Leben|6 de vida|6 de vida|6 здоровья|体力6
+生命 |Health |PV |Salute |Leben |Vida |Vida |Здоровье |体力 
+回合 |Round |Manche |Turno |Runde |Ronda |Rodada |Раунд |ラウンド 
+等级 |Level |Niveau |Livello |Stufe |Nivel |Nível |Уровень |レベル 
+经验 |XP |XP |EXP |EP |EXP |XP |Опыт |経験値 
+人数 |Units |Unités |Unità |Einheiten |Unidades |Unidades |Юниты |ユニット数 
+满级|Max|Max|Max|Max.|Máx.|Máx.|Макс.|最大
+单位|Unit|Unité|Unità|Einheit|Unidad|Unidade|Юнит|ユニット
+已购买|Bought|Acheté|Acquistato|Gekauft|Comprado|Comprado|Куплено|購入済み
+免费领取|Free|Gratuit|Gratis|Gratis|Gratis|Grátis|Бесплатно|無料で受け取る
+ · 右键出售| · right-click to sell| · clic droit pour vendre| · clic destro per vendere| · Rechtsklick zum Verkaufen| · clic derecho para vender| · clique direito para vender| · ПКМ — продать| · 右クリックで売却
+ · 已装备| · equipped| · équipé| · equipaggiato| · ausgerüstet| · equipado| · equipado| · надето| · 装備中
+ · 点击卸装| · click to unequip| · cliquer pour déséquiper| · clic per rimuovere| · Klicken zum Ablegen| · clic para desequipar| · clique para desequipar| · нажмите, чтобы снять| · クリックで装備解除
+ · 已满| · max| · max| · max| · max.| · máx.| · máx.| · макс.| · 上限
+羁绊|Traits|Traits|Tratti|Synergien|Rasgos|Sinergias|Черты|特性
+羁绊：|Traits: |Traits : |Tratti: |Synergien: |Rasgos: |Sinergias: |Черты: |特性: 
+海克斯强化|Augments|Augments|Potenziamenti|Verstärkungen|Aumentos|Aumentos|Аугменты|オーグメント
+选择海克斯强化|Choose an augment|Choisir un augment|Scegli un potenziamento|Verstärkung wählen|Elige un aumento|Escolha um aumento|Выберите аугмент|オーグメントを選択
+海克斯三选一|Augment: pick 1 of 3|Augment : choisissez-en 1 sur 3|Potenziamento: scegline 1 su 3|Verstärkung: 1 von 3 wählen|Aumento: elige 1 de 3|Aumento: escolha 1 de 3|Аугмент: 1 из 3|オーグメント: 1つを3つの中から選択
+免费卡牌 · 五选一|Free card · pick 1 of 5|Carte gratuite · choisissez-en 1 sur 5|Carta gratis · scegline 1 su 5|Gratiskarte · 1 von 5 wählen|Carta gratis · elige 1 de 5|Carta grátis · escolha 1 de 5|Бесплатная карта · 1 из 5|無料カード · 1枚を5枚の中から選択
+棱彩强化|Prismatic augment|Augment prismatique|Potenziamento prismatico|Prismatische Verstärkung|Aumento prismático|Aumento prismático|Призматический аугмент|プリズムオーグメント
+黄金强化|Gold augment|Augment d'or|Potenziamento d'oro|Gold-Verstärkung|Aumento dorado|Aumento de ouro|Золотой аугмент|ゴールドオーグメント
+白银强化|Silver augment|Augment d'argent|Potenziamento d'argento|Silber-Verstärkung|Aumento plateado|Aumento de prata|Серебряный аугмент|シルバーオーグメント
+ · 已重随| · rerolled| · relancé| · rilanciato| · neu gewürfelt| · relanzado| · trocado| · переброшено| · リロール済み
+选择|Choose|Choisir|Scegli|Wählen|Elegir|Escolher|Выбрать|選択
+重随 · 剩余 |Reroll · left: |Relances · restantes : |Rilancia · rimasti: |Neu würfeln · übrig: |Relanzar · quedan: |Trocar · restam: |Переброс · осталось: |リロール · 残り 
+领取宝库|Claim vault|Récupérer le coffre|Riscuoti caveau|Tresor abholen|Reclamar bóveda|Resgatar cofre|Забрать из хранилища|宝物庫を受け取る
+重抽宝库 · 1金币|Reroll vault · 1 gold|Relancer le coffre · 1 or|Rilancia caveau · 1 oro|Tresor neu würfeln · 1 Gold|Relanzar bóveda · 1 oro|Trocar cofre · 1 ouro|Переброс хранилища · 1 зол.|宝物庫をリロール · 1ゴールド
+宝库 · 剩余 |Vault · |Coffre · |Caveau · |Tresor · |Bóveda · |Cofre · |Хранилище · осталось |宝物庫 · 残り 
+ 秒|s left|s restantes|s rimanenti|s übrig|s restantes|s restantes|с|秒
+免费刷新 ×|Free refresh ×|Actualisation gratuite ×|Aggiornamento gratis ×|Gratis-Aktualisierung ×|Actualización gratis ×|Atualização grátis ×|Бесплатное обновление ×|無料更新 ×
+刷新 · 2金币|Refresh · 2 gold|Actualiser · 2 or|Aggiorna · 2 oro|Aktualisieren · 2 Gold|Actualizar · 2 oro|Atualizar · 2 ouro|Обновить · 2 зол.|更新 · 2ゴールド
+解锁商店|Unlock shop|Déverrouiller la boutique|Sblocca negozio|Laden entsperren|Desbloquear tienda|Desbloquear loja|Разблокировать магазин|ショップのロック解除
+锁定商店|Lock shop|Verrouiller la boutique|Blocca negozio|Laden sperren|Bloquear tienda|Bloquear loja|Заблокировать магазин|ショップをロック
+收起出售|Hide sales|Masquer la vente|Nascondi vendita|Verkauf ausblenden|Ocultar venta|Ocultar venda|Скрыть продажу|売却欄を隠す
+出售单位|Sell units|Vendre des unités|Vendi unità|Einheiten verkaufen|Vender unidades|Vender unidades|Продать юнитов|ユニットを売却
+购买经验 · |Buy XP · |Acheter de l'XP · |Compra EXP · |EP kaufen · |Comprar EXP · |Comprar XP · |Купить опыт · |経験値購入 · 
+装备 · |Gear · |Équipement · |Oggetti · |Ausrüstung · |Objetos · |Equipamento · |Снаряжение · |アイテム · 
+拖到单位上装备，拖到散件上合成|Drag onto a unit to equip, onto a component to combine|Glissez sur une unité pour équiper, sur un composant pour combiner|Trascina su un'unità per equipaggiare, su un componente per combinare|Auf eine Einheit ziehen zum Ausrüsten, auf eine Komponente zum Kombinieren|Arrastra a una unidad para equipar, a un componente para combinar|Arraste até uma unidade para equipar, ou até um componente para combinar|Перетащите на юнита, чтобы надеть, на компонент — чтобы объединить|ユニットにドラッグで装備、素材にドラッグで合成
+出售单位 · 右键出售，左键点已装备的单位卸装|Sell units · right-click sells, left-click an equipped unit unequips it|Vendre des unités · clic droit pour vendre, clic gauche sur une unité équipée pour la déséquiper|Vendi unità · clic destro per vendere, clic sinistro su un'unità equipaggiata per rimuovere gli oggetti|Einheiten verkaufen · Rechtsklick verkauft, Linksklick auf eine ausgerüstete Einheit legt die Ausrüstung ab|Vender unidades · clic derecho vende, clic izquierdo en una unidad equipada la desequipa|Vender unidades · clique direito vende, clique esquerdo numa unidade equipada a desequipa|Продать юнитов · ПКМ — продать, ЛКМ по юниту со снаряжением — снять его|ユニット売却 · 右クリックで売却、装備中のユニットを左クリックで装備解除
+关闭出售|Close sales|Fermer la vente|Chiudi vendita|Verkauf schließen|Cerrar venta|Fechar venda|Закрыть продажу|売却を閉じる
+售价 |Sells for |Se vend |Vendita: |Verkaufspreis |Se vende por |Vende por |Продаётся за |売値 
+生命耗尽 · 本局结束|Out of health · run over|Plus de PV · partie terminée|Salute esaurita · partita finita|Kein Leben mehr · Partie vorbei|Sin vida · partida terminada|Sem vida · partida encerrada|Здоровье на нуле · партия окончена|体力が尽きた · ゲーム終了
+胜利|Victory|Victoire|Vittoria|Sieg|Victoria|Vitória|Победа|勝利
+失败|Defeat|Défaite|Sconfitta|Niederlage|Derrota|Derrota|Поражение|敗北
+发薪日＋1金币|Payday +1 gold|Jour de paie +1 or|Giorno di paga +1 oro|Zahltag +1 Gold|Día de paga +1 oro|Dia de pagamento +1 ouro|День зарплаты +1 зол.|給料日 +1ゴールド
+生命＋10%|Health +10%|PV +10%|Salute +10%|Leben +10%|Vida +10%|Vida +10%|Здоровье +10%|体力 +10%
+伤害＋10%|Damage +10%|Dégâts +10%|Danni +10%|Schaden +10%|Daño +10%|Dano +10%|Урон +10%|ダメージ +10%
+攻速＋10%|Attack speed +10%|Vitesse d'attaque +10%|Velocità d'attacco +10%|Angriffstempo +10%|Velocidad de ataque +10%|Velocidade de ataque +10%|Скорость атаки +10%|攻撃速度 +10%
+明智消费：经验 +|Wise Spending: XP +|Dépenses avisées : XP +|Spesa oculata: EXP +|Kluges Ausgeben: EP +|Gasto sensato: EXP +|Gasto Inteligente: XP +|Разумные траты: опыт +|賢い出費: 経験値 +
+无法开始：|Cannot start: |Impossible de démarrer : |Impossibile iniziare: |Start nicht möglich: |No se puede empezar: |Não foi possível iniciar: |Невозможно начать: |開始できません: 
+自由模式加载失败：|Free mode failed to load: |Échec du chargement du mode libre : |Caricamento della modalità libera non riuscito: |Freier Modus konnte nicht geladen werden: |Error al cargar el modo libre: |Falha ao carregar o modo livre: |Не удалось загрузить свободный режим: |フリーモードの読み込みに失敗: 
+关卡加载失败：|Level failed to load: |Échec du chargement du niveau : |Caricamento del livello non riuscito: |Level konnte nicht geladen werden: |Error al cargar el nivel: |Falha ao carregar a fase: |Не удалось загрузить уровень: |ステージの読み込みに失敗: 
+原版战役尚未加载，请返回后重试。|The game's campaigns are not loaded yet; go back and try again.|Les campagnes du jeu ne sont pas encore chargées ; revenez en arrière et réessayez.|Le campagne del gioco non sono ancora caricate; torna indietro e riprova.|Die Kampagnen des Spiels sind noch nicht geladen; geh zurück und versuche es erneut.|Las campañas del juego aún no se han cargado; vuelve e inténtalo de nuevo.|As campanhas do jogo ainda não foram carregadas; volte e tente novamente.|Кампании игры ещё не загружены; вернитесь и попробуйте снова.|本編のキャンペーンがまだ読み込まれていません。戻ってから再試行してください。
+原版数据库尚未加载。|The game's database is not loaded yet.|La base de données du jeu n'est pas encore chargée.|Il database del gioco non è ancora caricato.|Die Datenbank des Spiels ist noch nicht geladen.|La base de datos del juego aún no se ha cargado.|O banco de dados do jogo ainda não foi carregado.|База данных игры ещё не загружена.|本編のデータベースがまだ読み込まれていません。
+没有可用的一费单位。|No 1-cost unit is available.|Aucune unité de coût 1 disponible.|Nessuna unità da 1-costo disponibile.|Keine 1-Kosten-Einheit verfügbar.|No hay ninguna unidad de coste 1 disponible.|Nenhuma unidade de custo 1 disponível.|Нет доступных юнитов стоимостью 1.|使用可能な1コストユニットがありません。
+正在恢复布阵，请稍候。|Restoring the formation, please wait.|Restauration de la formation, veuillez patienter.|Ripristino della formazione in corso, attendere.|Aufstellung wird wiederhergestellt, bitte warten.|Restaurando la formación, espera.|Restaurando a formação, aguarde.|Восстановление расстановки, подождите.|陣形を復元中です。しばらくお待ちください。
+请先完成当前选择。|Finish the current choice first.|Terminez d'abord le choix en cours.|Completa prima la scelta in corso.|Schließe zuerst die aktuelle Auswahl ab.|Termina primero la elección actual.|Conclua a escolha atual primeiro.|Сначала завершите текущий выбор.|先に現在の選択を完了してください。
+请先放置至少一个单位。|Place at least one unit first.|Placez d'abord au moins une unité.|Piazza prima almeno un'unità.|Platziere zuerst mindestens eine Einheit.|Coloca al menos una unidad primero.|Posicione pelo menos uma unidade primeiro.|Сначала разместите хотя бы одного юнита.|先にユニットを一体以上配置してください。
+队伍人数超过上限，请先移除单位。|Too many units; remove some first.|Trop d'unités ; retirez-en d'abord.|Troppe unità; rimuovine prima alcune.|Zu viele Einheiten; entferne zuerst welche.|Demasiadas unidades; quita algunas primero.|Unidades demais; remova algumas primeiro.|Слишком много юнитов; сначала уберите лишних.|ユニット数が上限を超えています。先にユニットを外してください。
+这两件装备不能合成。|These two items cannot be combined.|Ces deux objets ne peuvent pas être combinés.|Questi due oggetti non si possono combinare.|Diese beiden Gegenstände lassen sich nicht kombinieren.|Estos dos objetos no se pueden combinar.|Estes dois itens não podem ser combinados.|Эти два предмета нельзя объединить.|この二つのアイテムは合成できません。
+把装备拖到己方场上单位，或拖到另一件散件上。|Drag the item onto one of your units on the field, or onto another component.|Faites glisser l'objet sur l'une de vos unités sur le terrain, ou sur un autre composant.|Trascina l'oggetto su una delle tue unità in campo o su un altro componente.|Ziehe den Gegenstand auf eine deiner Einheiten auf dem Feld oder auf eine andere Komponente.|Arrastra el objeto a una de tus unidades en el campo, o a otro componente.|Arraste o item até uma de suas unidades em campo, ou até outro componente.|Перетащите предмет на своего юнита на поле или на другой компонент.|アイテムを自軍のフィールド上のユニット、または別の素材にドラッグしてください。
+该单位已有三件装备。|This unit already holds three items.|Cette unité porte déjà trois objets.|Questa unità ha già tre oggetti.|Diese Einheit trägt bereits drei Gegenstände.|Esta unidad ya lleva tres objetos.|Esta unidade já tem três itens.|У этого юнита уже три предмета.|このユニットはすでにアイテムを三つ装備しています。
+关卡准备超时，请返回主菜单后继续。|The level took too long to prepare; return to the main menu and continue.|La préparation du niveau a pris trop de temps ; revenez au menu principal et continuez.|La preparazione del livello ha richiesto troppo tempo; torna al menu principale e continua.|Die Vorbereitung des Levels hat zu lange gedauert; kehre zum Hauptmenü zurück und setze fort.|La preparación del nivel tardó demasiado; vuelve al menú principal y continúa.|A fase demorou demais para ser preparada; volte ao menu principal e continue.|Подготовка уровня заняла слишком много времени; вернитесь в главное меню и продолжите.|ステージの準備がタイムアウトしました。メインメニューに戻ってから続行してください。
+所有可用的原版战役关卡均已挑战，本局不会重复关卡。添加新的原版关卡后可继续。|Every available campaign level has been played and a run never repeats one. Add new campaign levels to continue.|Tous les niveaux de campagne disponibles ont été joués et une partie n'en répète jamais un. Ajoutez de nouveaux niveaux de campagne pour continuer.|Tutti i livelli della campagna disponibili sono già stati giocati e una partita non ne ripete nessuno. Aggiungi nuovi livelli della campagna per continuare.|Alle verfügbaren Kampagnenlevel wurden gespielt, und eine Partie wiederholt keines. Füge neue Kampagnenlevel hinzu, um fortzufahren.|Ya se han jugado todos los niveles de campaña disponibles y una partida nunca repite ninguno. Añade nuevos niveles de campaña para continuar.|Todas as fases de campanha disponíveis já foram jogadas, e uma partida nunca repete fases. Adicione novas fases de campanha para continuar.|Все доступные уровни кампании уже пройдены, а в одной партии уровни не повторяются. Добавьте новые уровни кампании, чтобы продолжить.|使用可能な本編キャンペーンのステージはすべて挑戦済みで、同じステージは繰り返されません。本編のステージを追加すると続行できます。
+没有可用的原版战役关卡。|No campaign level is available.|Aucun niveau de campagne disponible.|Nessun livello della campagna disponibile.|Kein Kampagnenlevel verfügbar.|No hay ningún nivel de campaña disponible.|Nenhuma fase de campanha disponível.|Нет доступных уровней кампании.|使用可能な本編キャンペーンのステージがありません。
+没有找到原版中世纪1地图。|The game's Medieval 1 map was not found.|La carte Médiéval 1 du jeu est introuvable.|Mappa Medievale 1 del gioco non trovata.|Die Karte Mittelalter 1 des Spiels wurde nicht gefunden.|No se encontró el mapa Medieval 1 del juego.|O mapa Medieval 1 do jogo não foi encontrado.|Карта «Средневековье 1» из игры не найдена.|本編の中世1マップが見つかりません。
+新手关原版单位未找到：第|Novice encounter unit not found: round |Unité de rencontre novice introuvable : manche |Unità dell'incontro per principianti non trovata: turno |Einheit für Anfängerbegegnung nicht gefunden: Runde |Unidad del encuentro de novato no encontrada: ronda |Unidade do encontro iniciante não encontrada: rodada |Не найден юнит для уровня новичка: раунд |初心者ステージの本編ユニットが見つかりません: ラウンド 
+关；候选=|; candidates=|; candidats=|; candidati=|; Kandidaten=|; candidatos=|; candidatos=|; кандидаты=|; 候補=
+野怪池为空：|Monster pool is empty: |Réserve de monstres vide : |Pool di mostri vuoto: |Monsterpool ist leer: |La reserva de monstruos está vacía: |Conjunto de monstros vazio: |Пул монстров пуст: |野生モンスタープールが空です: 
+部落|Tribal|Tribal|Tribale|Stammes|Tribal|Tribal|Племя|部族
+农夫|Farmer|Fermier|Contadino|Bauern|Granjero|Fazendeiro|Фермеры|農民
+中世纪|Medieval|Médiéval|Medievale|Mittelalter|Medieval|Medieval|Средневековье|中世
+古代|Ancient|Antique|Antico|Antike|Antiguo|Antigo|Античность|古代
+维京|Viking|Viking|Vichingo|Wikinger|Vikingo|Viking|Викинги|バイキング
+王朝|Dynasty|Dynastie|Dinastia|Dynastie|Dinastía|Dinastia|Династия|王朝
+文艺复兴|Renaissance|Renaissance|Rinascimento|Renaissance|Renacimiento|Renascimento|Ренессанс|ルネサンス
+海盗|Pirate|Pirate|Pirata|Piraten|Pirata|Pirata|Пираты|海賊
+亡灵|Spooky|Effrayant|Spettrale|Gruselig|Espeluznante|Assustador|Жуть|ホラー
+西部|Wild West|Far West|Selvaggio West|Wilder Westen|Salvaje Oeste|Velho Oeste|Дикий Запад|西部
+传奇|Legacy|Héritage|Eredità|Vermächtnis|Legado|Legado|Наследие|レガシー
+善|Good|Bien|Bene|Gut|Bien|Bem|Добро|善
+恶|Evil|Mal|Male|Böse|Mal|Mal|Зло|悪
+神秘|Secret|Secret|Segreto|Geheim|Secreto|Secreto|Секрет|シークレット
+刺客|Assassin|Assassin|Assassino|Assassine|Asesino|Assassino|Убийца|アサシン
+速射|Rapidfire|Tir rapide|Fuoco rapido|Schnellfeuer|Tiro rápido|Tiro Rápido|Скорострел|ラピッドファイア
+斗士|Brawler|Bagarreur|Lottatore|Schläger|Luchador|Brigão|Драчун|ブローラー
+秘术师|Arcanist|Arcaniste|Arcanista|Arkanist|Arcanista|Arcanista|Чародей|アルカニスト
+守护者|Guardian|Gardien|Guardiano|Wächter|Guardián|Guardião|Страж|ガーディアン
+枪手|Gunner|Flingueur|Pistolero|Schütze|Artillero|Atirador|Стрелок|ガンナー
+先锋|Vanguard|Avant-garde|Avanguardia|Vorhut|Vanguardia|Vanguarda|Авангард|ヴァンガード
+骑兵|Cavalier|Cavalier|Cavaliere|Kavalier|Caballero|Cavaleiro|Кавалерист|キャバリアー
+巨像|Colossus|Colosse|Colosso|Koloss|Coloso|Colosso|Колосс|コロッサス
+变形者|Shapeshifter|Métamorphe|Mutaforma|Gestaltwandler|Cambiaformas|Metamorfo|Оборотень|シェイプシフター
+，|, |, |, |, |, |, |, |, 
+、|, |, |, |, |, |, |, |, 
+。|.|.|.|.|.|.|.|.
+：|: |: |: |: |: |: |: |: 
+；|; |; |; |; |; |; |; |; 
+（| (| (| (| (| (| (| (| (
+）|)|)|)|)|)|)|)|)
+生命 +|Health +|PV +|Salute +|Leben +|Vida +|Vida +|Здоровье +|体力 +
+伤害 +|Damage +|Dégâts +|Danni +|Schaden +|Daño +|Dano +|Урон +|ダメージ +
+攻速 +|Attack speed +|Vitesse d'attaque +|Velocità d'attacco +|Angriffstempo +|Velocidad de ataque +|Velocidade de ataque +|Скорость атаки +|攻撃速度 +
+移速 +|Move speed +|Vitesse de déplacement +|Velocità di movimento +|Lauftempo +|Velocidad de movimiento +|Velocidade de movimento +|Скорость передвижения +|移動速度 +
+射程 +|Range +|Portée +|Gittata +|Reichweite +|Alcance +|Alcance +|Дальность +|射程 +
+攻击力 +|Damage +|Dégâts +|Danni +|Schaden +|Daño +|Dano +|Урон +|攻撃力 +
+吸血 |Lifesteal |Vol de vie |Rubavita |Lebensraub |Robo de vida |Roubo de vida |Вампиризм |ライフスティール 
+近战伤害 +|Melee damage +|Dégâts de mêlée +|Danni in mischia +|Nahkampfschaden +|Daño cuerpo a cuerpo +|Dano corpo a corpo +|Урон в ближнем бою +|近接ダメージ +
+远程伤害 +|Ranged damage +|Dégâts à distance +|Danni a distanza +|Fernkampfschaden +|Daño a distancia +|Dano à distância +|Урон в дальнем бою +|遠隔ダメージ +
+远程武器射程 +|Ranged weapon range +|Portée des armes à distance +|Gittata armi a distanza +|Fernwaffenreichweite +|Alcance de armas a distancia +|Alcance de armas à distância +|Дальность оружия дальнего боя +|遠隔武器の射程 +
+恢复 |Heal |Soigne |Cura |Heilung |Cura |Cura |Восстановление |回復 
+，恢复 |, heals |, soigne |, cura |, heilt |, cura |, cura |, восстанавливает |、回復 
+% 最大生命|% of max health|% des PV max|% della salute massima|% des max. Lebens|% de la vida máxima|% da vida máxima|% макс. здоровья|% の最大体力
+最大生命| of max health| des PV max| della salute massima| des max. Lebens| de la vida máxima| da vida máxima| макс. здоровья| の最大体力
+友军 +|Allies +|Alliés +|Alleati +|Verbündete +|Aliados +|Aliados +|Союзники +|味方 +
+各 +|Each +|Chacun +|Ciascuno +|Je +|Cada uno +|Cada +|По +|それぞれ +
+生命、伤害、攻速、移速各 +|Health, damage, attack speed and move speed each +|PV, dégâts, vitesse d'attaque et vitesse de déplacement, chacun +|Salute, danni, velocità d'attacco e di movimento, ciascuno +|Leben, Schaden, Angriffs- und Lauftempo je +|Vida, daño, velocidad de ataque y velocidad de movimiento, cada uno +|Vida, dano, velocidade de ataque e velocidade de movimento, cada +|Здоровье, урон, скорость атаки и скорость передвижения по +|体力、ダメージ、攻撃速度、移動速度それぞれ +
+每次阵亡各 +|Per death, each +|Par mort, chacun +|A ogni morte, ciascuno +|Pro Tod je +|Por muerte, cada uno +|Por morte, cada +|За каждую гибель по +|死亡するたびにそれぞれ +
+施加 |Chill |Refroidit |Congela |Kälteeffekt |Hiela |Resfria |Охлаждение |冷気付与 
+ 次| times| fois| volte| Mal| veces| vezes| раз(а)| 回
+施加 1 次|Chill once|Refroidit une fois|Congela una volta|Kälteeffekt einmal|Hiela una vez|Resfria uma vez|Однократное охлаждение|冷気を一度付与
+% 概率获得 |% chance to gain |% de chances d'obtenir |% di probabilità di ottenere |% Chance auf |% de probabilidad de obtener |% de chance de ganhar |% шанс получить |% の確率で獲得 
+利息 +|interest +|intérêts +|interessi +|Zinsen +|interés +|juros +|проценты +|利子 +
+ 名 |× |× |× |× |× |× |× |× 
+ 星骷髅兵|★ skeletons|★ squelettes|★ scheletri|★-Skelette|★ esqueletos|★ esqueletos|★ скелеты|★スケルトン
+ 种 · 按种类生效| kinds · per kind| types · par type| tipi · per tipo| Arten · wirkt pro Art| tipos · por tipo| tipos · por tipo| вид. · действует по видам| 種類 · 種類ごとに発動
+部落单位获得属性加成。|Tribal units gain stat bonuses.|Les unités Tribal gagnent des bonus de statistiques.|Le unità Tribale ottengono bonus alle statistiche.|Stammes-Einheiten erhalten Attributboni.|Las unidades Tribal obtienen bonificaciones de atributos.|Unidades Tribal ganham bônus de atributos.|Юниты фракции Племя получают бонусы к характеристикам.|部族ユニットがステータスボーナスを得る。
+所有友军每 3 秒恢复最大生命，并获得攻速加成。|Every 3 seconds all allies heal part of their max health; they also gain attack speed.|Toutes les 3 secondes, tous les alliés récupèrent une partie de leurs PV max ; ils gagnent aussi de la vitesse d'attaque.|Ogni 3 secondi tutti gli alleati recuperano parte della salute massima; ottengono anche velocità d'attacco.|Alle 3 Sekunden heilen alle Verbündeten einen Teil ihres max. Lebens; zudem erhalten sie Angriffstempo.|Cada 3 segundos, todos los aliados curan parte de su vida máxima; además obtienen velocidad de ataque.|A cada 3 segundos, todos os aliados curam parte da vida máxima; também ganham velocidade de ataque.|Каждые 3 секунды все союзники восстанавливают часть макс. здоровья и получают бонус к скорости атаки.|3秒ごとに味方全員が最大体力の一部を回復し、攻撃速度も上昇する。
+战斗开始时，为你最强大的一名中世纪单位加冕。生命值提高10%，加成随每种中世纪兵种的星级提升，每颗星+5%。|At the start of battle, your strongest Medieval unit is crowned. Its health rises by 10%, plus 5% per star of each Medieval unit kind.|Au début du combat, votre unité Médiéval la plus puissante est couronnée. Ses PV augmentent de 10%, plus 5% par étoile de chaque type d'unité Médiéval.|All'inizio della battaglia, la tua unità Medievale più forte viene incoronata. La sua salute aumenta del 10%, più il 5% per ogni stella di ciascun tipo di unità Medievale.|Zu Kampfbeginn wird deine stärkste Mittelalter-Einheit gekrönt. Ihr Leben steigt um 10%, plus 5% pro Stern jeder Mittelalter-Einheitenart.|Al inicio del combate, tu unidad Medieval más fuerte es coronada. Su vida aumenta un 10%, más un 5% por estrella de cada tipo de unidad Medieval.|No início da batalha, sua unidade Medieval mais forte é coroada. A vida dela aumenta 10%, mais 5% por estrela de cada tipo de unidade Medieval.|В начале боя ваш сильнейший юнит фракции Средневековье получает корону. Его здоровье повышается на 10% плюс 5% за каждую звезду каждого вида юнитов фракции Средневековье.|戦闘開始時、最も強い中世ユニット一体に戴冠する。体力が10%上昇し、さらに中世の兵種ごとの星一つにつき+5%。
+古代单位获得属性加成。|Ancient units gain stat bonuses.|Les unités Antique gagnent des bonus de statistiques.|Le unità Antico ottengono bonus alle statistiche.|Antike-Einheiten erhalten Attributboni.|Las unidades Antiguo obtienen bonificaciones de atributos.|Unidades Antigo ganham bônus de atributos.|Юниты фракции Античность получают бонусы к характеристикам.|古代ユニットがステータスボーナスを得る。
+寒潮：对局开始时，对所有敌军施加寒冷效果。|Cold snap: at the start of a match, every enemy is chilled.|Vague de froid : au début d'un match, tous les ennemis sont refroidis.|Ondata di gelo: all'inizio dello scontro, tutti i nemici vengono congelati.|Kälteeinbruch: Zu Beginn eines Kampfes erhalten alle Gegner einen Kälteeffekt.|Ola de frío: al inicio de una partida, todos los enemigos quedan helados.|Onda de frio: no início da partida, todos os inimigos são resfriados.|Похолодание: в начале матча все враги охлаждаются.|寒波：対戦開始時、敵全員に冷気を付与する。
+王朝单位造成伤害时，按实际伤害恢复自身生命。|Dynasty units heal themselves for part of the damage they deal.|Les unités Dynastie se soignent d'une partie des dégâts qu'elles infligent.|Le unità Dinastia si curano di una parte dei danni che infliggono.|Dynastie-Einheiten heilen sich um einen Teil des verursachten Schadens.|Las unidades Dinastía se curan una parte del daño que infligen.|Unidades Dinastia curam a si mesmas em parte do dano que causam.|Юниты фракции Династия восстанавливают здоровье на часть нанесённого урона.|王朝ユニットは与えたダメージの一部で自身の体力を回復する。
+上场海盗单位阵亡或击杀敌军时获得金币。|Fielded Pirate units earn gold when they die or kill an enemy.|Les unités Pirate sur le terrain gagnent de l'or quand elles meurent ou tuent un ennemi.|Le unità Pirata in campo ottengono oro quando muoiono o uccidono un nemico.|Eingesetzte Piraten-Einheiten erhalten Gold, wenn sie sterben oder einen Gegner töten.|Las unidades Pirata en el campo obtienen oro al morir o al matar a un enemigo.|Unidades Pirata em campo ganham ouro ao morrer ou abater um inimigo.|Выставленные юниты фракции Пираты получают золото, когда погибают или убивают врага.|出場中の海賊ユニットが死亡するか敵を倒すとゴールドを獲得。
+非召唤的亡灵单位阵亡时，召唤骷髅兵（最高 5 星）。|When a Spooky unit that was not summoned dies, skeletons rise (up to 5 stars).|Quand une unité Effrayant non invoquée meurt, des squelettes se relèvent (jusqu'à 5 étoiles).|Quando muore un'unità Spettrale non evocata, sorgono scheletri (fino a 5 stelle).|Stirbt eine nicht beschworene Gruselig-Einheit, erheben sich Skelette (bis zu 5 Sterne).|Cuando muere una unidad Espeluznante no invocada, se alzan esqueletos (hasta 5 estrellas).|Quando uma unidade Assustador não invocada morre, surgem esqueletos (até 5 estrelas).|Когда погибает не призванный юнит фракции Жуть, поднимаются скелеты (до 5 звёзд).|召喚されていないホラーユニットが死亡すると、スケルトンが出現する（最大5つ星）。
+每名上场西部单位阵亡时，其余西部单位获得生命、伤害和攻速加成；每次阵亡的加成累加。|Each time a fielded Wild West unit dies, the other Wild West units gain health, damage and attack speed; the bonus stacks per death.|Chaque fois qu'une unité Far West sur le terrain meurt, les autres unités Far West gagnent des PV, des dégâts et de la vitesse d'attaque ; le bonus se cumule à chaque mort.|Ogni volta che muore un'unità Selvaggio West in campo, le altre unità Selvaggio West ottengono salute, danni e velocità d'attacco; il bonus si accumula a ogni morte.|Jedes Mal, wenn eine eingesetzte Wilder Westen-Einheit stirbt, erhalten die übrigen Wilder Westen-Einheiten Leben, Schaden und Angriffstempo; der Bonus stapelt sich pro Tod.|Cada vez que muere una unidad Salvaje Oeste en el campo, las demás unidades Salvaje Oeste obtienen vida, daño y velocidad de ataque; la bonificación se acumula con cada muerte.|Cada vez que uma unidade Velho Oeste em campo morre, as demais unidades Velho Oeste ganham vida, dano e velocidade de ataque; o bônus acumula a cada morte.|Каждый раз, когда погибает выставленный юнит фракции Дикий Запад, остальные юниты фракции Дикий Запад получают здоровье, урон и скорость атаки; бонус суммируется за каждую гибель.|出場中の西部ユニットが死亡するたび、他の西部ユニットの体力、ダメージ、攻撃速度が上昇する。ボーナスは死亡ごとに累積する。
+善阵营单位的生命、伤害、攻速、移速获得加成。|Good units gain health, damage, attack speed and move speed.|Les unités Bien gagnent des PV, des dégâts, de la vitesse d'attaque et de la vitesse de déplacement.|Le unità Bene ottengono salute, danni, velocità d'attacco e velocità di movimento.|Gut-Einheiten erhalten Leben, Schaden, Angriffs- und Lauftempo.|Las unidades Bien obtienen vida, daño, velocidad de ataque y velocidad de movimiento.|Unidades Bem ganham vida, dano, velocidade de ataque e velocidade de movimento.|Юниты фракции Добро получают здоровье, урон, скорость атаки и скорость передвижения.|善ユニットの体力、ダメージ、攻撃速度、移動速度が上昇する。
+所有友军获得攻速，恶阵营单位获得双倍加成。|All allies gain attack speed; Evil units gain double.|Tous les alliés gagnent de la vitesse d'attaque ; les unités Mal gagnent le double.|Tutti gli alleati ottengono velocità d'attacco; le unità Male il doppio.|Alle Verbündeten erhalten Angriffstempo; Böse-Einheiten erhalten das Doppelte.|Todos los aliados obtienen velocidad de ataque; las unidades Mal obtienen el doble.|Todos os aliados ganham velocidade de ataque; unidades Mal ganham o dobro.|Все союзники получают скорость атаки; юниты фракции Зло — вдвое больше.|味方全員の攻撃速度が上昇し、悪ユニットは二倍。
+按上场的文艺复兴兵种独立触发，无需凑齐人数；同种不叠加。所有友军受益，文艺复兴单位效果翻倍。|Each fielded Renaissance unit kind triggers on its own, with no count to reach; the same kind does not stack. All allies benefit and Renaissance units get double.|Chaque type d'unité Renaissance sur le terrain se déclenche séparément, sans nombre à atteindre ; un même type ne se cumule pas. Tous les alliés en profitent et les unités Renaissance reçoivent le double.|Ogni tipo di unità Rinascimento in campo si attiva da solo, senza numero da raggiungere; lo stesso tipo non si cumula. Tutti gli alleati ne beneficiano e le unità Rinascimento ricevono il doppio.|Jede eingesetzte Renaissance-Einheitenart wirkt für sich, ohne Mindestanzahl; dieselbe Art stapelt nicht. Alle Verbündeten profitieren, Renaissance-Einheiten doppelt.|Cada tipo de unidad Renacimiento en el campo se activa por sí solo, sin cantidad mínima; el mismo tipo no se acumula. Todos los aliados se benefician y las unidades Renacimiento reciben el doble.|Cada tipo de unidade Renascimento em campo ativa por conta própria, sem quantidade mínima; o mesmo tipo não acumula. Todos os aliados se beneficiam e unidades Renascimento recebem o dobro.|Каждый вид юнитов фракции Ренессанс на поле срабатывает отдельно, набирать количество не нужно; одинаковые виды не суммируются. Бонус получают все союзники, юниты фракции Ренессанс — вдвойне.|出場中のルネサンスの兵種ごとに個別に発動し、人数をそろえる必要はない。同じ兵種は重複しない。味方全員が恩恵を受け、ルネサンスユニットは効果が二倍。
+以下为兵种效果对照，仅已上场种类生效：|Effects by unit kind; only fielded kinds apply:|Effets par type d'unité ; seuls les types sur le terrain s'appliquent :|Effetti per tipo di unità; valgono solo i tipi in campo:|Effekte nach Einheitenart; nur eingesetzte Arten wirken:|Efectos por tipo de unidad; solo se aplican los tipos en el campo:|Efeitos por tipo de unidade; só valem os tipos em campo:|Эффекты по видам юнитов; действуют только виды на поле:|兵種ごとの効果（出場中の兵種のみ有効）：
+不同兵种各触发一次；所有友军受益，文艺复兴单位效果翻倍。|Each unit kind triggers once; all allies benefit and Renaissance units get double.|Chaque type d'unité se déclenche une fois ; tous les alliés en profitent et les unités Renaissance reçoivent le double.|Ogni tipo di unità si attiva una volta; tutti gli alleati ne beneficiano e le unità Rinascimento ricevono il doppio.|Jede Einheitenart wirkt einmal; alle Verbündeten profitieren, Renaissance-Einheiten doppelt.|Cada tipo de unidad se activa una vez; todos los aliados se benefician y las unidades Renacimiento reciben el doble.|Cada tipo de unidade ativa uma vez; todos os aliados se beneficiam e unidades Renascimento recebem o dobro.|Каждый вид юнитов срабатывает один раз; бонус получают все союзники, юниты фракции Ренессанс — вдвойне.|兵種ごとに一度発動。味方全員が恩恵を受け、ルネサンスユニットは効果が二倍。
+画家：|Painter: |Peintre : |Pittore: |Maler: |Pintor: |Pintor: |Художник: |画家: 
+气球人：|Balloon: |Homme-ballon : |Mongolfiera: |Ballon: |Globo: |Balonista: |Воздухоплаватель: |バルーン: 
+偷猎者：|Poacher: |Braconnier : |Bracconiere: |Wilderer: |Cazador furtivo: |Caçador ilegal: |Браконьер: |密猟者: 
+击剑手：|Fencer: |Escrimeur : |Schermidore: |Fechter: |Esgrimista: |Esgrimista: |Фехтовальщик: |フェンサー: 
+热气球弓箭手：|Balloon Archer: |Archer en montgolfière : |Arciere in mongolfiera: |Ballon-Bogenschütze: |Arquero en globo: |Arqueiro de balão: |Лучник на воздушном шаре: |バルーンアーチャー: 
+教师：|Teacher: |Professeur : |Insegnante: |Lehrer: |Profesor: |Professor: |Учитель: |教師: 
+火枪手：|Musketeer: |Mousquetaire : |Moschettiere: |Musketier: |Mosquetero: |Mosqueteiro: |Мушкетёр: |マスケット銃兵: 
+长矛兵：|Spearman: |Lancier : |Lanciere: |Speerträger: |Lancero: |Lanceiro: |Копейщик: |槍兵: 
+长戟兵：|Halberd: |Hallebardier : |Alabardiere: |Hellebardier: |Alabardero: |Alabardeiro: |Алебардщик: |ハルバード兵: 
+马上长矛骑士：|Jouster: |Jouteur : |Giostratore: |Lanzenreiter: |Justador: |Cavaleiro de justa: |Турнирный рыцарь: |ジョスト騎士: 
+达芬奇坦克：|Da Vinci Tank: |Char de Vinci : |Carro armato di Da Vinci: |Da-Vinci-Panzer: |Tanque de Da Vinci: |Tanque de Da Vinci: |Танк да Винчи: |ダ・ヴィンチ戦車: 
+仅在传奇数量恰好为 1 或 16 时生效，只强化传奇单位。|Active only with exactly 1 or 16 Legacy units; it strengthens Legacy units only.|Actif seulement avec exactement 1 ou 16 unités Héritage ; renforce uniquement les unités Héritage.|Attivo solo con esattamente 1 o 16 unità Eredità; potenzia solo le unità Eredità.|Nur aktiv bei genau 1 oder 16 Vermächtnis-Einheiten; verstärkt nur Vermächtnis-Einheiten.|Solo activo con exactamente 1 o 16 unidades Legado; solo refuerza a las unidades Legado.|Ativo só com exatamente 1 ou 16 unidades Legado; fortalece apenas unidades Legado.|Действует только при ровно 1 или 16 юнитах фракции Наследие; усиливает только юнитов фракции Наследие.|レガシーがちょうど1体または16体のときのみ有効で、レガシーユニットのみを強化する。
+ 费及以下传奇单位的百分比加成翻倍；其他数量无加成。|-cost and cheaper Legacy units get double percentage bonuses; other counts give nothing.|-coût ou moins : les unités Héritage ont des bonus en pourcentage doublés ; les autres nombres ne donnent aucun bonus.|-costo o meno: le unità Eredità ottengono bonus percentuali doppi; con altri numeri nessun bonus.|-Kosten- und billigere Vermächtnis-Einheiten erhalten doppelte Prozentboni; andere Anzahlen geben nichts.|-coste o menos: las unidades Legado obtienen el doble de bonificaciones porcentuales; otras cantidades no dan nada.|-custo ou menos: unidades Legado recebem bônus percentuais dobrados; outras quantidades não dão nada.|-стоимостные и более дешёвые юниты фракции Наследие получают двойные процентные бонусы; при другом количестве бонусов нет.|コスト以下のレガシーユニットは割合ボーナスが二倍。その他の数では効果なし。
+暂无羁绊效果说明。|No description for this trait yet.|Aucune description pour ce trait pour l'instant.|Nessuna descrizione per questo tratto.|Noch keine Beschreibung für diese Synergie.|Aún no hay descripción para este rasgo.|Ainda sem descrição para esta sinergia.|Описания этой черты пока нет.|この特性の効果説明はまだありません。
+已达到的档位效果累积生效。|Every level reached adds its effect.|Chaque palier atteint ajoute son effet.|Ogni livello raggiunto aggiunge il suo effetto.|Jede erreichte Stufe fügt ihren Effekt hinzu.|Cada nivel alcanzado suma su efecto.|Cada patamar alcançado soma seu efeito.|Эффекты всех достигнутых уровней суммируются.|到達した段階の効果はすべて累積する。
+神秘单位移速 +20%；敌军移速 -20%|Secret units move speed +20%; enemies move speed -20%|Unités Secret : vitesse de déplacement +20% ; ennemis : vitesse de déplacement -20%|Unità Segreto: velocità di movimento +20%; nemici: velocità di movimento -20%|Geheim-Einheiten Lauftempo +20%; Gegner Lauftempo -20%|Velocidad de movimiento de unidades Secreto +20%; velocidad de movimiento enemiga -20%|Unidades Secreto: velocidade de movimento +20%; inimigos: velocidade de movimento -20%|Скорость передвижения юнитов фракции Секрет +20%; врагов -20%|シークレットユニットの移動速度 +20%、敵の移動速度 -20%
+人口上限 +|Population limit +|Limite de population +|Limite popolazione +|Bevölkerungslimit +|Límite de población +|Limite de população +|Лимит отряда +|最大人口 +
+所有 |All |Tous les alliés |Tutti gli alleati da |Alle |Todos los aliados de |Todos |Все |すべての 
+ 费及以下友军：|-cost and cheaper allies: |-coût ou moins : |-costo o meno: |-Kosten- und billigeren Verbündeten: |-coste o menos: |-custo ou menos entre os aliados: |-стоимостные и более дешёвые союзники: |コスト以下の味方: 
+胜利推进后，获得 2 次免费刷新|After a won round, 2 free refreshes|Après une manche gagnée, 2 actualisations gratuites|Dopo un turno vinto, 2 aggiornamenti gratis|Nach gewonnener Runde 2 Gratis-Aktualisierungen|Tras una ronda ganada, 2 actualizaciones gratis|Após vencer uma rodada, 2 atualizações grátis|После победного раунда: 2 бесплатных обновления|勝利して進むと、無料更新を2回獲得
+敌军伤害 -20%|Enemy damage -20%|Dégâts ennemis -20%|Danni nemici -20%|Gegnerschaden -20%|Daño enemigo -20%|Dano inimigo -20%|Урон врагов -20%|敵のダメージ -20%
+神秘单位近战伤害 +25%|Secret units melee damage +25%|Unités Secret : dégâts de mêlée +25%|Unità Segreto: danni in mischia +25%|Geheim-Einheiten Nahkampfschaden +25%|Daño cuerpo a cuerpo de unidades Secreto +25%|Unidades Secreto: dano corpo a corpo +25%|Урон в ближнем бою юнитов фракции Секрет +25%|シークレットユニットの近接ダメージ +25%
+神秘单位生命 +100、攻速 +20%|Secret units health +100, attack speed +20%|Unités Secret : PV +100, vitesse d'attaque +20%|Unità Segreto: salute +100, velocità d'attacco +20%|Geheim-Einheiten Leben +100, Angriffstempo +20%|Unidades Secreto: vida +100, velocidad de ataque +20%|Unidades Secreto: vida +100, velocidade de ataque +20%|Здоровье юнитов фракции Секрет +100, скорость атаки +20%|シークレットユニットの体力 +100、攻撃速度 +20%
+胜利推进后，额外获得 20 经验|After a won round, 20 extra XP|Après une manche gagnée, 20 XP en plus|Dopo un turno vinto, 20 EXP extra|Nach gewonnener Runde 20 zusätzliche EP|Tras una ronda ganada, 20 EXP extra|Após vencer uma rodada, 20 XP extra|После победного раунда: ещё 20 опыта|勝利して進むと、追加で経験値20を獲得
+人口上限再 +|Population limit another +|Limite de population encore +|Limite popolazione ancora +|Bevölkerungslimit weitere +|Límite de población adicional +|Limite de população mais +|Лимит отряда ещё +|最大人口をさらに +
+（合计 +| (total +| (total +| (totale +| (gesamt +| (total +| (total +| (всего +| (合計 +
+神秘单位伤害 +25%|Secret units damage +25%|Unités Secret : dégâts +25%|Unità Segreto: danni +25%|Geheim-Einheiten Schaden +25%|Daño de unidades Secreto +25%|Unidades Secreto: dano +25%|Урон юнитов фракции Секрет +25%|シークレットユニットのダメージ +25%
+胜利推进后，额外获得 15 金币|After a won round, 15 extra gold|Après une manche gagnée, 15 or en plus|Dopo un turno vinto, 15 oro extra|Nach gewonnener Runde 15 zusätzliches Gold|Tras una ronda ganada, 15 oro extra|Após vencer uma rodada, 15 ouro extra|После победного раунда: ещё 15 зол.|勝利して進むと、追加で15ゴールドを獲得
+神秘单位攻速 +200%，移速倍率额外 +1|Secret units attack speed +200%, move speed multiplier +1 more|Unités Secret : vitesse d'attaque +200%, multiplicateur de vitesse de déplacement +1 supplémentaire|Unità Segreto: velocità d'attacco +200%, moltiplicatore di velocità di movimento ulteriore +1|Geheim-Einheiten Angriffstempo +200%, Lauftempo-Multiplikator zusätzlich +1|Unidades Secreto: velocidad de ataque +200%, multiplicador de velocidad de movimiento +1 adicional|Unidades Secreto: velocidade de ataque +200%, multiplicador de velocidade de movimento +1 adicional|Скорость атаки юнитов фракции Секрет +200%, множитель скорости передвижения ещё +1|シークレットユニットの攻撃速度 +200%、移動速度倍率がさらに +1
+神秘单位生命、伤害、攻速、移速倍率 ×41|Secret units health, damage, attack speed and move speed multipliers ×41|Unités Secret : multiplicateurs de PV, dégâts, vitesse d'attaque et vitesse de déplacement ×41|Unità Segreto: moltiplicatori di salute, danni, velocità d'attacco e di movimento ×41|Geheim-Einheiten Leben-, Schaden-, Angriffstempo- und Lauftempo-Multiplikatoren ×41|Unidades Secreto: multiplicadores de vida, daño, velocidad de ataque y velocidad de movimiento ×41|Unidades Secreto: multiplicadores de vida, dano, velocidade de ataque e velocidade de movimento ×41|Множители здоровья, урона, скорости атаки и скорости передвижения юнитов фракции Секрет ×41|シークレットユニットの体力、ダメージ、攻撃速度、移動速度の倍率 ×41
+战斗开始时，刺客跃至离自己最远的敌军身后，并获得伤害加成。|At the start of battle, Assassins leap behind the farthest enemy and gain damage.|Au début du combat, les Assassins bondissent derrière l'ennemi le plus éloigné et gagnent des dégâts.|All'inizio della battaglia, gli Assassini balzano alle spalle del nemico più lontano e ottengono danni.|Zu Kampfbeginn springen Assassinen hinter den entferntesten Gegner und erhalten Bonusschaden.|Al inicio del combate, los Asesinos saltan detrás del enemigo más lejano y obtienen daño.|No início da batalha, Assassinos saltam para trás do inimigo mais distante e ganham dano.|В начале боя Убийцы прыгают за спину самого дальнего врага и получают бонус к урону.|戦闘開始時、アサシンは最も遠い敵の背後に跳躍し、ダメージボーナスを得る。
+战斗中速射单位每秒获得一层攻速，最多 |In battle, Rapidfire units gain a stack of attack speed each second, up to |En combat, les unités Tir rapide gagnent un cumul de vitesse d'attaque par seconde, jusqu'à |In battaglia, le unità Fuoco rapido ottengono una carica di velocità d'attacco al secondo, fino a |Im Kampf erhalten Schnellfeuer-Einheiten jede Sekunde einen Stapel Angriffstempo, bis zu |En combate, las unidades Tiro rápido obtienen una acumulación de velocidad de ataque cada segundo, hasta |Em batalha, unidades Tiro Rápido ganham um acúmulo de velocidade de ataque por segundo, até |В бою Скорострелы каждую секунду получают заряд скорости атаки, до |戦闘中、ラピッドファイアユニットは毎秒攻撃速度のスタックを一つ得る。最大 
+ 层。| stacks.| cumuls.| cariche.| Stapel.| acumulaciones.| acúmulos.| зарядов.| スタック。
+斗士获得生命加成。|Brawlers gain health.|Les Bagarreurs gagnent des PV.|I Lottatori ottengono salute.|Schläger erhalten Bonusleben.|Los Luchadores obtienen vida.|Brigões ganham vida.|Драчуны получают бонус к здоровью.|ブローラーは体力ボーナスを得る。
+每 |Every |Toutes les |Ogni |Alle |Cada |A cada |Каждые |毎 
+ 秒，每名秘术师对最近的敌军造成其最大生命一定比例的伤害。| seconds, each Arcanist deals damage to the nearest enemy equal to a share of that enemy's max health.| secondes, chaque Arcaniste inflige à l'ennemi le plus proche des dégâts égaux à une part des PV max de cet ennemi.| secondi, ogni Arcanista infligge al nemico più vicino danni pari a una parte della sua salute massima.| Sekunden fügt jeder Arkanist dem nächsten Gegner Schaden in Höhe eines Anteils von dessen max. Leben zu.| segundos, cada Arcanista inflige al enemigo más cercano un daño igual a una parte de la vida máxima de ese enemigo.| segundos, cada Arcanista causa ao inimigo mais próximo dano igual a uma parte da vida máxima desse inimigo.| сек. каждый Чародей наносит ближайшему врагу урон, равный доле его макс. здоровья.| 秒、各アルカニストが最も近い敵に、その敵の最大体力の一定割合のダメージを与える。
+所有友军获得生命加成，守护者获得双倍加成。|All allies gain health; Guardians gain double.|Tous les alliés gagnent des PV ; les Gardiens gagnent le double.|Tutti gli alleati ottengono salute; i Guardiani il doppio.|Alle Verbündeten erhalten Bonusleben; Wächter erhalten das Doppelte.|Todos los aliados obtienen vida; los Guardianes obtienen el doble.|Todos os aliados ganham vida; Guardiões ganham o dobro.|Все союзники получают бонус к здоровью, Стражи — вдвое больше.|味方全員が体力ボーナスを得て、ガーディアンは二倍。
+枪手获得伤害加成。|Gunners gain damage.|Les Flingueurs gagnent des dégâts.|I Pistoleri ottengono danni.|Schützen erhalten Bonusschaden.|Los Artilleros obtienen daño.|Atiradores ganham dano.|Стрелки получают бонус к урону.|ガンナーはダメージボーナスを得る。
+先锋获得额外生命，并在战斗中每秒恢复最大生命。|Vanguards gain extra health and heal part of their max health each second in battle.|Les Avant-gardes gagnent des PV supplémentaires et récupèrent une partie de leurs PV max chaque seconde en combat.|Le Avanguardie ottengono salute extra e in battaglia recuperano ogni secondo parte della salute massima.|Vorhut-Einheiten erhalten Bonusleben und heilen im Kampf jede Sekunde einen Teil ihres max. Lebens.|Las Vanguardias obtienen vida extra y curan parte de su vida máxima cada segundo en combate.|Vanguardas ganham vida extra e curam parte da vida máxima a cada segundo em batalha.|Авангард получает дополнительное здоровье и в бою каждую секунду восстанавливает часть макс. здоровья.|ヴァンガードは追加の体力を得て、戦闘中は毎秒最大体力の一部を回復する。
+骑兵获得移速和伤害加成。|Cavaliers gain move speed and damage.|Les Cavaliers gagnent de la vitesse de déplacement et des dégâts.|I Cavalieri ottengono velocità di movimento e danni.|Kavaliere erhalten Lauftempo und Bonusschaden.|Los Caballeros obtienen velocidad de movimiento y daño.|Cavaleiros ganham velocidade de movimento e dano.|Кавалеристы получают бонус к скорости передвижения и урону.|キャバリアーは移動速度とダメージのボーナスを得る。
+巨像体型庞大，未激活时每名占用 2 个人口。|Colossi are huge: while the trait is inactive each takes 2 population slots.|Les Colosses sont énormes : tant que le trait est inactif, chacun occupe 2 places de population.|I Colossi sono enormi: finché il tratto è inattivo, ognuno occupa 2 posti popolazione.|Kolosse sind riesig: Solange die Synergie inaktiv ist, belegt jeder 2 Bevölkerungsplätze.|Los Colosos son enormes: mientras el rasgo está inactivo, cada uno ocupa 2 espacios de población.|Colossos são enormes: com a sinergia inativa, cada um ocupa 2 vagas de população.|Колоссы огромны: пока черта не активна, каждый занимает 2 места в отряде.|コロッサスは巨体のため、特性が未発動の間はそれぞれ人口を2枠使う。
+变形者（非召唤）生命首次低于 |The first time a Shapeshifter (not summoned) drops below |La première fois qu'un Métamorphe (non invoqué) passe sous |La prima volta che un Mutaforma (non evocato) scende sotto |Fällt ein Gestaltwandler (nicht beschworen) erstmals unter |La primera vez que un Cambiaformas (no invocado) baja de |Na primeira vez que um Metamorfo (não invocado) fica abaixo de |Когда Оборотень (не призванный) впервые опускается ниже |シェイプシフター（召喚以外）の体力が初めて 
+ 时变身：最大生命与伤害提高，并恢复生命。| health, it transforms: max health and damage rise and it heals.| PV, il se transforme : ses PV max et ses dégâts augmentent et il se soigne.| di salute, si trasforma: salute massima e danni aumentano e si cura.| Leben, verwandelt er sich: max. Leben und Schaden steigen, und er heilt sich.| de vida, se transforma: su vida máxima y su daño aumentan y se cura.| de vida, ele se transforma: vida máxima e dano aumentam e ele se cura.| здоровья, он превращается: его макс. здоровье и урон растут, и он восстанавливает здоровье.| を下回ると変身する：最大体力とダメージが上昇し、体力を回復する。
+每层攻速 +|Attack speed per stack +|Vitesse d'attaque par cumul +|Velocità d'attacco per carica +|Angriffstempo pro Stapel +|Velocidad de ataque por acumulación +|Velocidade de ataque por acúmulo +|Скорость атаки за заряд +|スタックごとの攻撃速度 +
+造成目标最大生命 |Deals |Inflige |Infligge danni pari al |Verursacht |Inflige |Causa |Наносит урон в размере |対象の最大体力の 
+ 的伤害| of the target's max health as damage| des PV max de la cible en dégâts| della salute massima del bersaglio| des max. Lebens des Ziels als Schaden| de la vida máxima del objetivo como daño| da vida máxima do alvo como dano| макс. здоровья цели| のダメージを与える
+友军生命 +|Allies' health +|PV des alliés +|Salute alleati +|Leben der Verbündeten +|Vida de los aliados +|Vida dos aliados +|Здоровье союзников +|味方の体力 +
+，守护者 +|, Guardians +|, Gardiens +|, Guardiani +|, Wächter +|, Guardianes +|, Guardiões +|, Стражи +|、ガーディアン +
+，每秒恢复 |, heals each second |, soigne chaque seconde |, cura ogni secondo |, heilt pro Sekunde |, cura por segundo |, cura a cada segundo |, каждую секунду восстанавливает |、毎秒回復 
+巨像只占用 1 个人口|Colossi take 1 population slot|Les Colosses occupent 1 seule place de population|I Colossi occupano 1 posto popolazione|Kolosse belegen 1 Bevölkerungsplatz|Los Colosos ocupan 1 espacio de población|Colossos ocupam 1 vaga de população|Колоссы занимают 1 место в отряде|コロッサスは人口1枠のみ使用
+，巨像生命 +|, Colossus health +|, PV des Colosses +|, salute Colossi +|, Leben der Kolosse +|, vida de los Colosos +|, vida do Colosso +|, здоровье Колоссов +|、コロッサスの体力 +
+最大生命、伤害各 +|Max health and damage each +|PV max et dégâts, chacun +|Salute massima e danni, ciascuno +|Max. Leben und Schaden je +|Vida máxima y daño, cada uno +|Vida máxima e dano, cada +|Макс. здоровье и урон по +|最大体力、ダメージそれぞれ +
+十字弩|Crossbow|Arbalète|Balestra|Armbrust|Ballesta|Besta|Арбалет|クロスボウ
+镰刀|Scythe|Faux|Falce|Sense|Guadaña|Foice|Коса|大鎌
+冲锋旗|Charge Flag|Drapeau de charge|Bandiera della carica|Sturmbanner|Bandera de carga|Estandarte de Investida|Флаг натиска|突撃の旗
+超级拳套|Super Boxing Glove|Super gant de boxe|Super guantone da boxe|Super-Boxhandschuh|Superguante de boxeo|Super Luva de Boxe|Супербоксёрская перчатка|スーパーボクシンググローブ
+暴风大剑|B.F. Sword|Épée B.F.|Spada B.F.|B.F.-Schwert|Espada B.F.|Espada Grande|Меч Б. Ф.|B.F.ソード
+反曲之弓|Recurve Bow|Arc recourbé|Arco ricurvo|Reflexbogen|Arco recurvo|Arco Recurvo|Изогнутый лук|リカーブボウ
+巨人腰带|Giant's Belt|Ceinture de géant|Cintura del gigante|Riesengürtel|Cinturón de gigante|Cinto do Gigante|Пояс великана|ジャイアントベルト
+拳套|Sparring Gloves|Gants d'entraînement|Guanti da allenamento|Trainingshandschuhe|Guantes de entrenamiento|Luvas de Luta|Спарринг-перчатки|スパーリンググローブ
+死亡之刃|Deathblade|Lame de la mort|Lama mortale|Todesklinge|Hoja mortal|Lâmina da Morte|Клинок смерти|デスブレード
+巨人杀手|Giant Slayer|Tueur de géants|Ammazzagiganti|Riesentöter|Matagigantes|Matador de Gigantes|Истребитель великанов|ジャイアントスレイヤー
+基克的先驱|Zeke's Herald|Héraut de Zeke|Araldo di Zeke|Zekes Herold|Heraldo de Zeke|Arauto de Zeke|Вестник Зика|ジーク・ヘラルド
+饮血剑|Bloodthirster|Soif-de-sang|Assetato di sangue|Blutdürster|Sanguinaria|Sedenta por Sangue|Кровопийца|ブラッドサースター
+疾射火炮|Rapid Firecannon|Canon à tir rapide|Cannone a fuoco rapido|Schnellfeuerkanone|Cañón de fuego rápido|Canhão de Fogo Rápido|Скорострельная пушка|ラピッドファイアキャノン
+救赎|Redemption|Rédemption|Redenzione|Erlösung|Redención|Redenção|Искупление|リデンプション
+收割之镰|Reaper's Scythe|Faux de la Faucheuse|Falce del mietitore|Sense des Schnitters|Guadaña del segador|Foice do Ceifador|Коса жнеца|死神の大鎌
+狂徒铠甲|Warmog's Armor|Armure de Warmog|Armatura di Warmog|Warmogs Rüstung|Armadura de Warmog|Armadura de Warmog|Доспех Вармога|ワーモグアーマー
+石像鬼石板甲|Gargoyle Stoneplate|Cuirasse de gargouille|Piastra di pietra del gargoyle|Gargoylen-Steinplatte|Placa pétrea de gárgola|Placa de Pedra da Gárgula|Каменная броня гаргульи|ガーゴイルストーンプレート
+龙拳|Dragon Fist|Poing du dragon|Pugno del drago|Drachenfaust|Puño de dragón|Punho de Dragão|Кулак дракона|ドラゴンフィスト
+光辉·|Radiant |Radieux · |Radiante |Strahlend: |Radiante |Radiante |Сияющ. |ラディアント 
+每|Every |Toutes les |Ogni |Alle |Cada |A cada |Каждые |毎 
+秒回复|s: heal |s : rend |s: cura |s: heilt |s: cura |s: cura |с: лечит |秒: 回復 
+秒为全体友军回复|s: heal all allies |s : rend à tous les alliés |s: cura tutti gli alleati |s: heilt alle Verbündeten um |s: cura a todos los aliados |s: cura todos os aliados em |с: лечит всех союзников |秒: 味方全員を回復 
+造成伤害的|Heals other allies for |Soigne les autres alliés de |Cura gli altri alleati del |Heilt andere Verbündete um |Cura a otros aliados |Cura outros aliados em |Лечит других союзников на |与えたダメージの 
+治疗其他友军| of damage dealt| des dégâts infligés| dei danni inflitti| des verursachten Schadens| del daño infligido| do dano causado| от нанесённого урона| で他の味方を回復
+每次命中攻速 +|Each hit: attack speed +|À chaque attaque réussie : vitesse d'attaque +|A ogni colpo: velocità d'attacco +|Pro Treffer: Angriffstempo +|Cada golpe: velocidad de ataque +|Cada acerto: velocidade de ataque +|За каждое попадание скорость атаки +|命中ごとに攻撃速度 +
+（最多| (up to | (jusqu'à | (fino a | (bis zu | (hasta | (até | (до | (最大 
+层）| stacks)| cumuls)| cariche)| Stapel)| acumulaciones)| acúmulos)| зарядов)| スタック)
+次命中对最近的敌人追加一次同等伤害| hits: strike the nearest enemy again for the same damage| attaques réussies : frappe de nouveau l'ennemi le plus proche pour les mêmes dégâts| colpi: colpisce di nuovo il nemico più vicino con gli stessi danni| Treffer: trifft den nächsten Gegner erneut mit gleichem Schaden| golpes: golpea de nuevo al enemigo más cercano con el mismo daño| acertos: atinge o inimigo mais próximo de novo com o mesmo dano| попадания: повторный удар по ближайшему врагу с тем же уроном| 回命中で、最も近い敵に同じダメージを追加で与える
+携带|Carries |Porte |Porta |Trägt |Lleva |Leva |Несёт |参戦時に 
+参战| into battle| au combat| in battaglia| in den Kampf| al combate| para a batalha| в бой| を携帯
+之心| Heart| (cœur)| Cuore| Herz| de corazón| de Coração| (сердце)| ハート
+「|“|“|“|“|“|“|“|“
+」羁绊计数永久 +1。|” trait count +1 for good.|” : compteur de trait +1 définitivement.|” conteggio tratto +1 permanente.|” Synergiezähler dauerhaft +1.|” suma +1 permanente al recuento del rasgo.|” contagem de sinergia +1 permanente.|”: счётчик черты навсегда +1.|”の特性カウントが永久に +1。
+」职业计数永久 +1。|” class count +1 for good.|” : compteur de classe +1 définitivement.|” conteggio classe +1 permanente.|” Klassenzähler dauerhaft +1.|” suma +1 permanente al recuento de la clase.|” contagem de classe +1 permanente.|”: счётчик класса навсегда +1.|”のクラスカウントが永久に +1。
+小小巨人|Tiny Titans|Petits titans|Piccoli titani|Kleine Titanen|Pequeños titanes|Pequenos Titãs|Крошечные титаны|タイニータイタン
+立即获得 20 点生命和 20 点生命上限。|Gain 20 health and 20 max health now.|Gagnez tout de suite 20 PV et 20 PV max.|Ottieni subito 20 salute e 20 salute massima.|Erhalte sofort 20 Leben und 20 max. Leben.|Obtén ahora 20 de vida y 20 de vida máxima.|Ganhe 20 de vida e 20 de vida máxima agora.|Сразу получите 20 здоровья и 20 макс. здоровья.|即座に体力20と最大体力20を獲得。
+金铲铲|Golden Spatula|Spatule dorée|Spatola d'oro|Goldener Pfannenwender|Espátula dorada|Espátula Dourada|Золотая лопатка|金のヘラ
+立即获得 10 点经验。|Gain 10 XP now.|Gagnez tout de suite 10 XP.|Ottieni subito 10 EXP.|Erhalte sofort 10 EP.|Obtén ahora 10 EXP.|Ganhe 10 XP agora.|Сразу получите 10 опыта.|即座に経験値10を獲得。
+小有横财|Windfall|Aubaine|Colpo di fortuna|Geldsegen|Golpe de suerte|Bolada|Куш|臨時収入
+立即获得 20 金币。|Gain 20 gold now.|Gagnez tout de suite 20 or.|Ottieni subito 20 oro.|Erhalte sofort 20 Gold.|Obtén ahora 20 oro.|Ganhe 20 ouro agora.|Сразу получите 20 зол.|即座に20ゴールドを獲得。
+百宝袋|Grab Bag|Sac à malice|Sacco a sorpresa|Wundertüte|Bolsa sorpresa|Saco de Surpresas|Мешок сюрпризов|福袋
+立即获得 2 件随机基础散件。|Gain 2 random components now.|Gagnez tout de suite 2 composants aléatoires.|Ottieni subito 2 componenti casuali.|Erhalte sofort 2 zufällige Komponenten.|Obtén ahora 2 componentes aleatorios.|Ganhe 2 componentes aleatórios agora.|Сразу получите 2 случайных компонента.|即座にランダムな基本素材を2つ獲得。
+二十一点|Twenty-One|Vingt-et-un|Ventuno|Einundzwanzig|Veintiuno|Vinte e Um|Двадцать одно|トゥエンティワン
+立即获得 21 金币。|Gain 21 gold now.|Gagnez tout de suite 21 or.|Ottieni subito 21 oro.|Erhalte sofort 21 Gold.|Obtén ahora 21 oro.|Ganhe 21 ouro agora.|Сразу получите 21 зол.|即座に21ゴールドを獲得。
+一个不落|Don't Miss|Au complet|Nessuno escluso|Keiner fehlt|Ni uno menos|Nenhum de Fora|Никого не упустить|取りこぼしなし
+立即获得每种 1 费单位各 1 张 1 星卡牌。|Gain one 1-star card of every 1-cost unit now.|Gagnez tout de suite une carte 1 étoile de chaque unité de coût 1.|Ottieni subito una carta a 1 stella di ogni unità da 1-costo.|Erhalte sofort je eine 1-Stern-Karte jeder 1-Kosten-Einheit.|Obtén ahora una carta de 1 estrella de cada unidad de coste 1.|Ganhe agora uma carta de 1 estrela de cada unidade de custo 1.|Сразу получите по одной карте с 1 звездой каждого юнита стоимостью 1.|即座に各1コストユニットの1つ星カードを一枚ずつ獲得。
+贸易区|Trade Sector|Secteur commercial|Settore commerciale|Handelssektor|Sector comercial|Setor Comercial|Торговый квартал|交易区
+立即获得 1 次免费刷新；此后每赢下一回合再得 1 次。|Gain 1 free refresh now, and 1 more for every round won.|Gagnez tout de suite 1 actualisation gratuite, puis 1 de plus par manche gagnée.|Ottieni subito 1 aggiornamento gratis, più 1 per ogni turno vinto.|Erhalte sofort 1 Gratis-Aktualisierung und 1 weitere für jede gewonnene Runde.|Obtén ahora 1 actualización gratis y 1 más por cada ronda ganada.|Ganhe 1 atualização grátis agora e mais 1 a cada rodada vencida.|Сразу получите 1 бесплатное обновление, а затем ещё 1 за каждый выигранный раунд.|即座に無料更新を1回獲得。以降、ラウンドに勝利するたびにさらに1回獲得。
+四费援军|Four-Cost Reinforcements|Renforts de coût quatre|Rinforzi di costo quattro|Vierkosten-Nachschub|Refuerzos de coste cuatro|Reforços de Custo Quatro|Подкрепление за четыре|四コストの援軍
+立即获得 1 张随机 4 费 2 星卡牌。|Gain a random 4-cost 2-star card now.|Gagnez tout de suite une carte aléatoire de coût 4 à 2 étoiles.|Ottieni subito una carta casuale da 4-costo a 2 stelle.|Erhalte sofort eine zufällige 4-Kosten-2-Stern-Karte.|Obtén ahora una carta aleatoria de coste 4 y 2 estrellas.|Ganhe agora uma carta aleatória de custo 4 e 2 estrelas.|Сразу получите случайную карту стоимостью 4 с 2 звёздами.|即座にランダムな4コストの2つ星カードを獲得。
+刷新街区|Refresh Block|Bloc d'actualisation|Quartiere del rinnovo|Aktualisierungsblock|Bloque de actualización|Quarteirão da Atualização|Квартал обновлений|更新街区
+立即获得 4 金币；此后每个新回合获得 1 次免费刷新。|Gain 4 gold now, and 1 free refresh every new round.|Gagnez tout de suite 4 or, puis 1 actualisation gratuite à chaque nouvelle manche.|Ottieni subito 4 oro e 1 aggiornamento gratis a ogni nuovo turno.|Erhalte sofort 4 Gold und 1 Gratis-Aktualisierung in jeder neuen Runde.|Obtén ahora 4 oro y 1 actualización gratis en cada ronda nueva.|Ganhe 4 ouro agora e 1 atualização grátis a cada nova rodada.|Сразу получите 4 зол., а затем 1 бесплатное обновление каждый новый раунд.|即座に4ゴールドを獲得。以降、新しいラウンドごとに無料更新を1回獲得。
+一二二三|One, Two, Two, Three|Un, deux, deux, trois|Uno, due, due, tre|Eins, zwei, zwei, drei|Uno, dos, dos, tres|Um, Dois, Dois, Três|Раз, два, два, три|ワン・ツー・ツー・スリー
+立即获得 1 费、2 费、2 费、3 费的随机 1 星卡牌各 1 张。|Gain random 1-star cards now: one 1-cost, two 2-cost and one 3-cost.|Gagnez tout de suite des cartes 1 étoile aléatoires : une de coût 1, deux de coût 2 et une de coût 3.|Ottieni subito carte casuali a 1 stella: una da 1-costo, due da 2-costo e una da 3-costo.|Erhalte sofort zufällige 1-Stern-Karten: eine 1-Kosten, zwei 2-Kosten und eine 3-Kosten.|Obtén ahora cartas aleatorias de 1 estrella: una de coste 1, dos de coste 2 y una de coste 3.|Ganhe agora cartas aleatórias de 1 estrela: uma de custo 1, duas de custo 2 e uma de custo 3.|Сразу получите случайные карты с 1 звездой: одну стоимостью 1, две стоимостью 2 и одну стоимостью 3.|即座にランダムな1つ星カードを獲得：1コストを一枚、2コストを二枚、3コストを一枚。
+故意输掉|Intentional Loss|Défaite volontaire|Sconfitta intenzionale|Absichtliche Niederlage|Derrota intencionada|Derrota Proposital|Поддавки|わざと負ける
+战败后若仍存活，获得 5 金币和 1 次免费刷新。|After a lost battle you survive, gain 5 gold and 1 free refresh.|Après une défaite à laquelle vous survivez, gagnez 5 or et 1 actualisation gratuite.|Dopo una battaglia persa a cui sopravvivi, ottieni 5 oro e 1 aggiornamento gratis.|Überlebst du einen verlorenen Kampf, erhalte 5 Gold und 1 Gratis-Aktualisierung.|Tras un combate perdido en el que sobrevives, obtén 5 oro y 1 actualización gratis.|Após perder uma batalha e sobreviver, ganhe 5 ouro e 1 atualização grátis.|Если вы пережили проигранный бой, получите 5 зол. и 1 бесплатное обновление.|敗北しても生き残った場合、5ゴールドと無料更新1回を獲得。
+残酷契约|Cruel Pact|Pacte cruel|Patto crudele|Grausamer Pakt|Pacto cruel|Pacto Cruel|Жестокий договор|残酷な契約
+购买经验改为消耗 6 点生命（生命须高于 6）而非 4 金币；每次结算后若仍存活，回复 6 点生命（不超过上限）。|Buying XP costs 6 health (health must be above 6) instead of 4 gold; after every settlement you survive, heal 6 health (up to the maximum).|Acheter de l'XP coûte 6 PV (il faut plus de 6 PV) au lieu de 4 or ; après chaque résolution à laquelle vous survivez, récupérez 6 PV (jusqu'au maximum).|Comprare EXP costa 6 salute (la salute deve essere sopra 6) invece di 4 oro; dopo ogni fine turno a cui sopravvivi, recuperi 6 salute (fino al massimo).|EP kaufen kostet 6 Leben (Leben muss über 6 liegen) statt 4 Gold; nach jeder überlebten Abrechnung heilst du 6 Leben (bis zum Maximum).|Comprar EXP cuesta 6 de vida (la vida debe ser superior a 6) en lugar de 4 oro; tras cada liquidación en la que sobrevives, recuperas 6 de vida (hasta el máximo).|Comprar XP custa 6 de vida (a vida deve ser maior que 6) em vez de 4 ouro; após cada resolução em que sobreviver, cure 6 de vida (até o máximo).|Покупка опыта стоит 6 здоровья (здоровья должно быть больше 6) вместо 4 зол.; после каждого подсчёта итогов, если вы выжили, восстанавливается 6 здоровья (не выше максимума).|経験値の購入コストが体力6（体力が6を超えている必要あり）になり、4ゴールドは不要になる。精算後に生き残るたびに体力6を回復（上限まで）。
+明智消费|Wise Spending|Dépenses avisées|Spesa oculata|Kluges Ausgeben|Gasto sensato|Gasto Inteligente|Разумные траты|賢い出費
+每次刷新商店（含免费刷新）获得 1 点经验。|Gain 1 XP each time you refresh the shop (free refreshes too).|Gagnez 1 XP à chaque actualisation de la boutique (gratuites comprises).|Ottieni 1 EXP ogni volta che aggiorni il negozio (anche con aggiornamenti gratis).|Erhalte 1 EP, wann immer du den Laden aktualisierst (auch gratis).|Obtén 1 EXP cada vez que actualices la tienda (también con actualizaciones gratis).|Ganhe 1 XP sempre que atualizar a loja (atualizações grátis inclusas).|Получайте 1 опыт за каждое обновление магазина (включая бесплатные).|ショップを更新するたびに（無料更新も含む）経験値1を獲得。
+升星好运|Star-Up Luck|Chance étoilée|Fortuna stellare|Sternaufstiegsglück|Suerte al subir de estrella|Sorte Estelar|Звёздная удача|星上げの幸運
+每次三张卡牌合成升星时获得 1 次免费刷新。|Gain 1 free refresh whenever three cards merge into a star-up.|Gagnez 1 actualisation gratuite chaque fois que trois cartes fusionnent pour une montée en étoile.|Ottieni 1 aggiornamento gratis ogni volta che tre carte si fondono per salire di stella.|Erhalte 1 Gratis-Aktualisierung, wann immer drei Karten zu einem Sternaufstieg verschmelzen.|Obtén 1 actualización gratis cada vez que tres cartas se combinen en una subida de estrella.|Ganhe 1 atualização grátis sempre que três cartas se combinarem para subir de estrela.|Получайте 1 бесплатное обновление каждый раз, когда три карты объединяются для повышения звёзд.|カード三枚が合成されて星上げするたびに、無料更新を1回獲得。
+回收站|Salvage Bin|Bac de recyclage|Cestino di recupero|Recyclingtonne|Contenedor de reciclaje|Caixa de Sucata|Утилизатор|回収ボックス
+每场战斗结束后，己方单位身上的成装（含光辉装备）拆回为散件。|After every battle, completed items on your units (radiant ones too) break back into components.|Après chaque combat, les objets complets de vos unités (radieux compris) se redécomposent en composants.|Dopo ogni battaglia, gli oggetti completi sulle tue unità (anche quelli radianti) tornano componenti.|Nach jedem Kampf zerfallen fertige Gegenstände deiner Einheiten (auch strahlende) wieder in Komponenten.|Tras cada combate, los objetos completos de tus unidades (también los radiantes) se descomponen en componentes.|Após cada batalha, itens completos em suas unidades (inclusive radiantes) se desfazem em componentes.|После каждого боя готовые предметы на ваших юнитах (включая сияющие) разбираются обратно на компоненты.|戦闘終了ごとに、自軍ユニットの完成アイテム（ラディアント含む）が素材に分解される。
+吸血习性|Vampiric Habits|Habitudes vampiriques|Abitudini vampiriche|Vampirische Gewohnheiten|Hábitos vampíricos|Hábitos Vampíricos|Вампирские привычки|吸血の習性
+战斗中己方上场单位（召唤物除外）获得 20% 吸血。|In battle your fielded units (not summons) gain 20% lifesteal.|En combat, vos unités sur le terrain (hors invocations) gagnent 20% de vol de vie.|In battaglia le tue unità in campo (evocazioni escluse) ottengono il 20% di rubavita.|Im Kampf erhalten deine eingesetzten Einheiten (keine Beschwörungen) 20% Lebensraub.|En combate, tus unidades en el campo (salvo invocaciones) obtienen un 20% de robo de vida.|Em batalha, suas unidades em campo (exceto invocações) ganham 20% de roubo de vida.|В бою ваши выставленные юниты (кроме призванных) получают 20% вампиризма.|戦闘中、出場中の自軍ユニット（召喚物を除く）がライフスティール20%を得る。
+复苏之风|Second Wind|Second souffle|Secondo fiato|Zweiter Atem|Segundo aliento|Segundo Fôlego|Второе дыхание|セカンドウィンド
+战斗满 10 秒时，每个己方单位回复已损失生命的 50%（每场一次）。|After 10 seconds of battle, each of your units heals 50% of its missing health (once per battle).|Après 10 secondes de combat, chacune de vos unités récupère 50% de ses PV manquants (une fois par combat).|Dopo 10 secondi di battaglia, ogni tua unità recupera il 50% della salute persa (una volta per battaglia).|Nach 10 Sekunden Kampf heilt jede deiner Einheiten 50% ihres fehlenden Lebens (einmal pro Kampf).|Tras 10 segundos de combate, cada una de tus unidades recupera el 50% de su vida perdida (una vez por combate).|Aos 10 segundos de batalha, cada unidade sua cura 50% da vida perdida (uma vez por batalha).|Через 10 секунд боя каждый ваш юнит восстанавливает 50% потерянного здоровья (раз за бой).|戦闘開始から10秒経過時、自軍ユニットそれぞれが失った体力の50%を回復する（戦闘ごとに一度）。
+富者愈富|Rich Get Richer|Les riches s'enrichissent|I ricchi si arricchiscono|Die Reichen werden reicher|Los ricos se hacen más ricos|Rico Fica Mais Rico|Богатые богатеют|富める者はさらに富む
+立即获得 10 金币；胜利利息上限由 5 提高到 7。|Gain 10 gold now; the interest cap after a win rises from 5 to 7.|Gagnez tout de suite 10 or ; le plafond d'intérêts après une victoire passe de 5 à 7.|Ottieni subito 10 oro; il limite degli interessi dopo una vittoria sale da 5 a 7.|Erhalte sofort 10 Gold; die Zinsobergrenze nach einem Sieg steigt von 5 auf 7.|Obtén ahora 10 oro; el límite de interés tras una victoria sube de 5 a 7.|Ganhe 10 ouro agora; o limite de juros após vitória sobe de 5 para 7.|Сразу получите 10 зол.; лимит процентов после победы растёт с 5 до 7.|即座に10ゴールドを獲得。勝利時の利子上限が5から7に上昇。
+大发横财|Big Windfall|Grosse aubaine|Grande colpo di fortuna|Großer Geldsegen|Gran golpe de suerte|Grande Bolada|Большой куш|特大臨時収入
+立即获得 30 金币。|Gain 30 gold now.|Gagnez tout de suite 30 or.|Ottieni subito 30 oro.|Erhalte sofort 30 Gold.|Obtén ahora 30 oro.|Ganhe 30 ouro agora.|Сразу получите 30 зол.|即座に30ゴールドを獲得。
+三人成众|Three's Company|Jamais deux sans trois|Tre fanno folla|Dreierbande|Tres son multitud|Três é Demais|Третий не лишний|三人寄れば
+立即获得 3 张随机 3 费 2 星卡牌。|Gain 3 random 3-cost 2-star cards now.|Gagnez tout de suite 3 cartes aléatoires de coût 3 à 2 étoiles.|Ottieni subito 3 carte casuali da 3-costo a 2 stelle.|Erhalte sofort 3 zufällige 3-Kosten-2-Stern-Karten.|Obtén ahora 3 cartas aleatorias de coste 3 y 2 estrellas.|Ganhe 3 cartas aleatórias de custo 3 e 2 estrelas agora.|Сразу получите 3 случайные карты стоимостью 3 с 2 звёздами.|即座にランダムなカードを3枚獲得（3コスト・2つ星）。
+五费二星|Five-Cost Two-Star|Coût cinq, deux étoiles|Costo cinque, due stelle|Fünfkosten-Zweistern|Coste cinco, dos estrellas|Custo Cinco, Duas Estrelas|Пятёрка с двумя звёздами|五コスト二つ星
+立即获得 1 张随机 5 费 2 星卡牌。|Gain a random 5-cost 2-star card now.|Gagnez tout de suite une carte aléatoire de coût 5 à 2 étoiles.|Ottieni subito una carta casuale da 5-costo a 2 stelle.|Erhalte sofort eine zufällige 5-Kosten-2-Stern-Karte.|Obtén ahora una carta aleatoria de coste 5 y 2 estrellas.|Ganhe agora uma carta aleatória de custo 5 e 2 estrelas.|Сразу получите случайную карту стоимостью 5 с 2 звёздами.|即座にランダムな5コストの2つ星カードを獲得。
+双心|Two Hearts|Deux cœurs|Due cuori|Zwei Herzen|Dos corazones|Dois Corações|Два сердца|二つのハート
+随机为游戏中已有的 2 个不同阵营各加 1 颗心（羁绊计数 +1）。|Give a heart (trait count +1) to 2 different random factions in the game.|Donne un cœur (compteur de trait +1) à 2 factions différentes aléatoires présentes dans la partie.|Dai un cuore (conteggio tratto +1) a 2 fazioni casuali diverse presenti nel gioco.|Gib ein Herz (Synergiezähler +1) an 2 verschiedene zufällige Fraktionen im Spiel.|Da un corazón (recuento de rasgo +1) a 2 facciones aleatorias distintas presentes en la partida.|Dá um coração (contagem de sinergia +1) a 2 facções aleatórias diferentes do jogo.|Даёт сердце (счётчик черты +1) 2 разным случайным фракциям, присутствующим в игре.|ハート（特性カウント +1）を、ゲーム内のランダムな異なる2つの陣営にそれぞれ付与。
+大剑泛滥|Sword Overflow|Déluge d'épées|Pioggia di spade|Schwertschwemme|Avalancha de espadas|Enxurrada de Espadas|Избыток мечей|ソード大放出
+立即获得 4 件暴风大剑（散件）。|Gain 4 B.F. Swords (components) now.|Gagnez tout de suite 4 Épées B.F. (composants).|Ottieni subito 4 Spade B.F. (componenti).|Erhalte sofort 4 B.F.-Schwerter (Komponenten).|Obtén ahora 4 Espadas B.F. (componentes).|Ganhe 4 Espadas Grandes (componentes) agora.|Сразу получите 4 компонента «Меч Б. Ф.».|即座にB.F.ソード（素材）を4つ獲得。
+腰带泛滥|Belt Overflow|Déluge de ceintures|Pioggia di cinture|Gürtelschwemme|Avalancha de cinturones|Enxurrada de Cintos|Избыток поясов|ベルト大放出
+立即获得 4 件巨人腰带（散件）。|Gain 4 Giant's Belts (components) now.|Gagnez tout de suite 4 Ceintures de géant (composants).|Ottieni subito 4 Cinture del gigante (componenti).|Erhalte sofort 4 Riesengürtel (Komponenten).|Obtén ahora 4 Cinturones de gigante (componentes).|Ganhe 4 Cintos do Gigante (componentes) agora.|Сразу получите 4 компонента «Пояс великана».|即座にジャイアントベルト（素材）を4つ獲得。
+拳套泛滥|Glove Overflow|Déluge de gants|Pioggia di guanti|Handschuhschwemme|Avalancha de guantes|Enxurrada de Luvas|Избыток перчаток|グローブ大放出
+立即获得 4 件拳套（散件）。|Gain 4 Sparring Gloves (components) now.|Gagnez tout de suite 4 Gants d'entraînement (composants).|Ottieni subito 4 Guanti da allenamento (componenti).|Erhalte sofort 4 Trainingshandschuhe (Komponenten).|Obtén ahora 4 Guantes de entrenamiento (componentes).|Ganhe 4 Luvas de Luta (componentes) agora.|Сразу получите 4 компонента «Спарринг-перчатки».|即座にスパーリンググローブ（素材）を4つ獲得。
+爆发成长|Explosive Growth|Croissance explosive|Crescita esplosiva|Explosives Wachstum|Crecimiento explosivo|Crescimento Explosivo|Взрывной рост|爆発的成長
+接下来 6 个新回合，每回合获得 4 点经验。|Gain 4 XP in each of the next 6 new rounds.|Gagnez 4 XP à chacune des 6 prochaines nouvelles manches.|Ottieni 4 EXP in ciascuno dei prossimi 6 nuovi turni.|Erhalte 4 EP in jeder der nächsten 6 neuen Runden.|Obtén 4 EXP en cada una de las próximas 6 rondas nuevas.|Ganhe 4 XP em cada uma das próximas 6 novas rodadas.|Получайте 4 опыта в каждом из следующих 6 новых раундов.|毎ラウンド経験値4を獲得（次の新ラウンド6回）。
+刷个痛快|Roll for Days|Actualisations à volonté|Aggiornamenti a volontà|Aktualisieren ohne Ende|Actualizar sin parar|Atualize à Vontade|Крути без конца|更新し放題
+立即获得 15 次免费刷新。|Gain 15 free refreshes now.|Gagnez tout de suite 15 actualisations gratuites.|Ottieni subito 15 aggiornamenti gratis.|Erhalte sofort 15 Gratis-Aktualisierungen.|Obtén ahora 15 actualizaciones gratis.|Ganhe 15 atualizações grátis agora.|Сразу получите 15 бесплатных обновлений.|即座に無料更新を15回獲得。
+重组器|Recombobulator|Recombobulateur|Ricombobulatore|Rekombobulator|Recombobulador|Recombobulador|Перекомбобулятор|再構築装置
+所有卡牌先从场上收回，每张变为费用 +1 的随机单位，星级不变；没有该费用单位的卡牌保持原样。|All cards leave the field, then each becomes a random unit costing 1 more with the same stars; cards with no unit at that cost stay as they are.|Toutes les cartes quittent le terrain, puis chacune devient une unité aléatoire coûtant 1 de plus avec le même nombre d'étoiles ; les cartes sans unité à ce coût restent inchangées.|Tutte le carte lasciano il campo, poi ognuna diventa un'unità casuale di costo superiore di 1 con le stesse stelle; le carte senza unità di quel costo restano invariate.|Alle Karten verlassen das Feld, dann wird jede zu einer zufälligen Einheit mit 1 höheren Kosten und gleichen Sternen; Karten ohne Einheit dieser Kosten bleiben unverändert.|Todas las cartas salen del campo y cada una se convierte en una unidad aleatoria que cuesta 1 más, con las mismas estrellas; las cartas sin unidades de ese coste se quedan como están.|Todas as cartas saem do campo e cada uma vira uma unidade aleatória que custa 1 a mais, com as mesmas estrelas; cartas sem unidade nesse custo ficam como estão.|Все карты убираются с поля, затем каждая превращается в случайного юнита на 1 дороже с тем же числом звёзд; карты, для которых нет юнита такой стоимости, остаются прежними.|すべてのカードをフィールドから回収し、それぞれ星の数はそのままでコストが+1のランダムなユニットに変わる。そのコストのユニットがないカードはそのまま。
+高端购物|High-End Shopping|Shopping haut de gamme|Shopping di lusso|Luxus-Shopping|Compras de lujo|Compras de Luxo|Элитный шопинг|高級ショッピング
+商店按比当前等级高 1 级的概率出卡。|The shop deals cards at the odds of one level higher.|La boutique tire les cartes avec les probabilités d'un niveau au-dessus.|Il negozio offre carte con le probabilità di un livello superiore.|Der Laden verteilt Karten mit den Chancen einer Stufe höher.|La tienda reparte cartas con las probabilidades de un nivel superior.|A loja oferece cartas com as chances de um nível acima.|Магазин выдаёт карты с шансами на уровень выше.|ショップのカード排出率が一つ上のレベルのものになる。
+升级啦|Level Up!|Niveau supérieur !|Sali di livello!|Stufenaufstieg!|¡Subida de nivel!|Subiu de Nível!|Новый уровень!|レベルアップ!
+每次购买经验获得 6 点而非 4 点经验。|Buying XP gives 6 XP instead of 4.|Acheter de l'XP donne 6 XP au lieu de 4.|Comprare EXP dà 6 EXP invece di 4.|EP kaufen gibt 6 EP statt 4.|Comprar EXP da 6 EXP en lugar de 4.|Comprar XP dá 6 XP em vez de 4.|Покупка опыта даёт 6 опыта вместо 4.|経験値購入で経験値6を獲得（通常は4）。
+赛博强化|Cybernetic Implants|Implants cybernétiques|Impianti cibernetici|Kybernetische Implantate|Implantes cibernéticos|Implantes Cibernéticos|Кибернетические импланты|サイバネティック・インプラント
+装备至少 1 件装备的己方单位获得 300 生命和 20% 伤害。|Your units holding at least 1 item gain 300 health and 20% damage.|Vos unités portant au moins 1 objet gagnent 300 PV et 20% de dégâts.|Le tue unità con almeno 1 oggetto ottengono 300 salute e il 20% di danni.|Deine Einheiten mit mindestens 1 Gegenstand erhalten 300 Leben und 20% Schaden.|Tus unidades con al menos 1 objeto obtienen 300 de vida y un 20% de daño.|Suas unidades com pelo menos 1 item ganham 300 de vida e 20% de dano.|Ваши юниты хотя бы с 1 предметом получают 300 здоровья и 20% урона.|アイテムを1つ以上装備した自軍ユニットは体力300とダメージ20%を得る。
+成双成对|Double Trouble|Double dose|Doppio guaio|Doppelter Ärger|Doble problema|Problema em Dobro|Двойные неприятности|二人一組
+同一单位恰好上场 2 个时，它们获得 20% 伤害和 20% 生命。|When exactly 2 copies of a unit are fielded, they gain 20% damage and 20% health.|Quand exactement 2 exemplaires d'une unité sont sur le terrain, ils gagnent 20% de dégâts et 20% de PV.|Quando in campo ci sono esattamente 2 copie di un'unità, ottengono il 20% di danni e il 20% di salute.|Sind genau 2 Exemplare einer Einheit eingesetzt, erhalten sie 20% Schaden und 20% Leben.|Cuando hay exactamente 2 copias de una unidad en el campo, obtienen un 20% de daño y un 20% de vida.|Quando exatamente 2 cópias de uma unidade estão em campo, elas ganham 20% de dano e 20% de vida.|Когда на поле ровно 2 копии юнита, они получают 20% урона и 20% здоровья.|同じユニットがちょうど2体出場しているとき、それらはダメージ20%と体力20%を得る。
+横财无边|Endless Windfall|Aubaine sans fin|Fortuna infinita|Endloser Geldsegen|Golpe de suerte infinito|Bolada Sem Fim|Бесконечный куш|無限の臨時収入
+立即获得 40 金币。|Gain 40 gold now.|Gagnez tout de suite 40 or.|Ottieni subito 40 oro.|Erhalte sofort 40 Gold.|Obtén ahora 40 oro.|Ganhe 40 ouro agora.|Сразу получите 40 зол.|即座に40ゴールドを獲得。
+心之棱镜|Prismatic Heart|Cœur prismatique|Cuore prismatico|Prismatisches Herz|Corazón prismático|Coração Prismático|Призматическое сердце|プリズムハート
+随机为 3 个不同的阵营或职业各加 1 颗心（羁绊计数 +1）。|Give a heart (trait count +1) to 3 different random factions or classes.|Donne un cœur (compteur de trait +1) à 3 factions ou classes différentes aléatoires.|Dai un cuore (conteggio tratto +1) a 3 fazioni o classi casuali diverse.|Gib ein Herz (Synergiezähler +1) an 3 verschiedene zufällige Fraktionen oder Klassen.|Da un corazón (recuento de rasgo +1) a 3 facciones o clases aleatorias distintas.|Dá um coração (contagem de sinergia +1) a 3 facções ou classes aleatórias diferentes.|Даёт сердце (счётчик черты +1) 3 разным случайным фракциям или классам.|ハート（特性カウント +1）を、ランダムな異なる3つの陣営またはクラスにそれぞれ付与。
+宁缺毋滥|Quality Over Quantity|La qualité avant la quantité|Qualità prima della quantità|Klasse statt Masse|Calidad antes que cantidad|Qualidade Acima de Quantidade|Качество важнее количества|量より質
+持有的每件有光辉版本的成装都升级为光辉版本；若一件也没有，改为获得 1 件随机光辉装备。|Every completed item you hold that has a radiant version becomes radiant; if you hold none, gain 1 random radiant item instead.|Chaque objet complet que vous possédez et qui a une version radieuse devient radieux ; si vous n'en avez aucun, gagnez 1 objet radieux aléatoire à la place.|Ogni oggetto completo che possiedi con una versione radiante diventa radiante; se non ne hai, ottieni invece 1 oggetto radiante casuale.|Jeder fertige Gegenstand in deinem Besitz mit strahlender Version wird strahlend; hast du keinen, erhalte stattdessen 1 zufälligen strahlenden Gegenstand.|Cada objeto completo que tengas con versión radiante se vuelve radiante; si no tienes ninguno, obtén 1 objeto radiante aleatorio en su lugar.|Todo item completo que você tem e que possui versão radiante vira radiante; se não tiver nenhum, ganhe 1 item radiante aleatório.|Каждый ваш готовый предмет, у которого есть сияющая версия, становится сияющим; если таких нет, вы получаете 1 случайный сияющий предмет.|所持している完成アイテムのうちラディアント版があるものは、すべてラディアントになる。一つもない場合、代わりにランダムなラディアントアイテムを1つ獲得。
+不惜代价|At What Cost|À quel prix|A qualunque costo|Koste es, was es wolle|A qué precio|A Que Custo|Любой ценой|代償を問わず
+等级低于 6 时立即升到 6 级并清空经验，再获得 4 点经验；此后每次海克斯选择都会随机自动选取一项。|Below level 6, jump to level 6 with XP cleared, then gain 4 XP; from now on every augment choice is picked at random.|Sous le niveau 6, passez au niveau 6 avec l'XP remise à zéro, puis gagnez 4 XP ; désormais, chaque choix d'augment est fait au hasard.|Sotto il livello 6, sali al livello 6 con EXP azzerata, poi ottieni 4 EXP; d'ora in poi ogni scelta di potenziamento è casuale.|Unter Stufe 6 springst du auf Stufe 6, EP werden geleert, dann erhältst du 4 EP; ab jetzt wird jede Verstärkungswahl zufällig getroffen.|Por debajo del nivel 6, sube al nivel 6 con la EXP a cero y luego obtén 4 EXP; a partir de ahora, cada elección de aumento se hace al azar.|Abaixo do nível 6, suba para o nível 6 com XP zerado e ganhe 4 XP; daqui em diante, toda escolha de aumento é feita aleatoriamente.|Ниже 6-го уровня: сразу поднимитесь до 6-го уровня с обнулением опыта, затем получите 4 опыта; отныне каждый выбор аугмента делается случайно.|レベル6未満なら即座にレベル6になり経験値がリセットされ、さらに経験値4を獲得。以降、オーグメントの選択はすべてランダムに自動で決まる。
+光辉遗物|Radiant Relics|Reliques radieuses|Reliquie radianti|Strahlende Relikte|Reliquias radiantes|Relíquias Radiantes|Сияющие реликвии|ラディアントの遺物
+立即获得 2 件随机光辉装备。|Gain 2 random radiant items now.|Gagnez tout de suite 2 objets radieux aléatoires.|Ottieni subito 2 oggetti radianti casuali.|Erhalte sofort 2 zufällige strahlende Gegenstände.|Obtén ahora 2 objetos radiantes aleatorios.|Ganhe 2 itens radiantes aleatórios agora.|Сразу получите 2 случайных сияющих предмета.|即座にランダムなラディアントアイテムを2つ獲得。
+诅咒王冠|Cursed Crown|Couronne maudite|Corona maledetta|Verfluchte Krone|Corona maldita|Coroa Amaldiçoada|Проклятая корона|呪われた王冠
+人口上限 +4；但战败时损失的生命翻倍。|Population limit +4, but lost battles cost double health.|Limite de population +4, mais les combats perdus coûtent le double de PV.|Limite popolazione +4, ma le battaglie perse costano il doppio della salute.|Bevölkerungslimit +4, aber verlorene Kämpfe kosten doppelt Leben.|Límite de población +4, pero las derrotas cuestan el doble de vida.|Limite de população +4, mas derrotas custam o dobro de vida.|Лимит отряда +4, но проигранные бои отнимают вдвое больше здоровья.|最大人口 +4。ただし敗北時に失う体力が二倍。
+棱彩门票|Prismatic Ticket|Ticket prismatique|Biglietto prismatico|Prismatisches Ticket|Entrada prismática|Ingresso Prismático|Призматический билет|プリズムチケット
+每次商店刷新时有 40% 几率获得 1 次免费刷新。|Each shop refresh has a 40% chance to give 1 free refresh.|Chaque actualisation de la boutique a 40% de chances de donner 1 actualisation gratuite.|Ogni aggiornamento del negozio ha il 40% di probabilità di dare 1 aggiornamento gratis.|Jede Ladenaktualisierung hat 40% Chance auf 1 Gratis-Aktualisierung.|Cada actualización de la tienda tiene un 40% de probabilidad de dar 1 actualización gratis.|Cada atualização da loja tem 40% de chance de dar 1 atualização grátis.|Каждое обновление магазина с шансом 40% даёт 1 бесплатное обновление.|ショップ更新のたびに40%の確率で無料更新を1回獲得。
 ");
 
         private static Dictionary<string, string[]> Parse(string rows)

@@ -29,7 +29,7 @@ namespace Landfall.TABS
             "FANTASYEVIL|恶|DARK_PEASANT,100,m,黑暗农民|DARK_KNIGHT,600,m,黑暗骑士|VOID_MONARCH,4000,r,虚空君主",
             "SECRET|神秘|CHICKEN,50,m,小鸡|MUMMY,220,m,木乃伊|TREE_GIANT,5000,m,树巨人|SUPER_PEASANT,7000,m,超级农民",
         };
-        // Other languages carry faction names only (same order as Rows).
+        // Other languages carry faction names only (same order as Rows); their other phrases fall back to English.
         static readonly Dictionary<Localizer.Language, string> FactionNames = new() {
             [Localizer.Language.LANG_FR] = "Tribal|Fermier|Médiéval|Antique|Viking|Dynastie|Renaissance|Pirate|Effrayant|Far West|Héritage|Bien|Mal|Secret",
             [Localizer.Language.LANG_IT] = "Tribale|Contadino|Medievale|Antico|Vichingo|Dinastia|Rinascimento|Pirata|Spettrale|Selvaggio West|Eredità|Bene|Male|Segreto",
@@ -182,6 +182,6 @@ public static class Localizer
     static readonly Dictionary<Language, Dictionary<string, string>> tables = new();
     public static Dictionary<string, string> GetLanguage(Language language)
     { if (!tables.TryGetValue(language, out var t)) tables[language] = t = TabsContent.Table(language); return t; }
-    // A phrase missing from the current language falls back to its key.
-    public static string GetSinglePhrase(string key) => key != null && GetLanguage(m_locale).TryGetValue(key, out var s) ? s : key;
+    // A phrase missing from the current language falls back to the English one, then to its key.
+    public static string GetSinglePhrase(string key) => key != null && (GetLanguage(m_locale).TryGetValue(key, out var s) || GetLanguage(Language.LANG_EN_US).TryGetValue(key, out s)) ? s : key;
 }

@@ -13,10 +13,13 @@ public class TextTests : System.IDisposable
     // CJK punctuation, ideographs and full-width forms: what a missing row leaves behind.
     static readonly Regex Chinese = new Regex(@"[\u3000-\u303F\u3400-\u9FFF\uFF00-\uFFEF]");
 
-    [Fact]
-    public void EnglishEncounterShowsNoChinese()
+    [Theory]
+    // The column is the language's cell in each catalogue row, in UiText's order.
+    [InlineData(Localizer.Language.LANG_EN_US, 0)]
+    [InlineData(Localizer.Language.LANG_FR, 1)]
+    public void EncounterShowsNoChinese(Localizer.Language language, int column)
     {
-        TestHost.Start(Localizer.Language.LANG_EN_US);
+        TestHost.Start(language);
         TestHost.NewRun();
         var game = TestHost.Game; var run = TestHost.Run;
         TestHost.Place(run.Roster[0]);
@@ -24,7 +27,7 @@ public class TextTests : System.IDisposable
         run.Augments.Add("cruel_pact"); run.Augments.Add("heart_assassin");
         game.OpenSales();
         var shown = TestHost.Texts();
-        Assert.Contains(shown, t => t.StartsWith("Sells for "));
+        Assert.Contains(shown, t => t.StartsWith(LocalizedTextCatalog.Entries["售价 "][column]));
         // An augment round offers its choice through placement; starting now is refused with a notice.
         TestHost.AugmentRound();
         Assert.False(game.CanStart());
@@ -58,13 +61,11 @@ public class TextTests : System.IDisposable
         Assert.Contains("New game", TestHost.Texts());
         string englishName = GameDatabase.Units[0].Name;
         int revision = UiText.Revision;
-        // Japanese has no catalogue column: the plug-in's text stays, the game's own faction name is borrowed.
-        Localizer.m_locale = Localizer.Language.LANG_JA;
+        // French reads its own column of the catalogue.
+        Localizer.m_locale = Localizer.Language.LANG_FR;
         TestHost.Game.UpdateHud();
         Assert.True(UiText.Revision > revision);
-        Assert.Contains("新游戏", TestHost.Texts());
-        Assert.Equal("生命 +20%", UiText.Text("生命 +20%"));
-        Assert.Equal("部族", GameDatabase.FactionName("tribal"));
+        Assert.Contains(LocalizedTextCatalog.Entries["新游戏"][1], TestHost.Texts());
         // Chinese is not in UiText's list at all: everything passes through, and unit names follow the game.
         Localizer.m_locale = Localizer.Language.LANG_ZH_CN;
         Assert.Equal("部落", GameDatabase.FactionName("tribal"));
