@@ -387,7 +387,7 @@ namespace TabsTeamfightTactics.Next
             clone.Traits = new Dictionary<string, int>(original.Traits);
             if (!clone.Captured) Capture(clone);
             // Every per-unit record keyed by Unit moves to the replacement so the new body keeps
-            // its deployment, crown and tracking.
+            // its deployment, crown, second wind and tracking.
             Tracked.Remove(original.Unit);
             Tracked[replacement] = clone;
             DeployedUnits.Remove(original.Unit);
@@ -396,6 +396,7 @@ namespace TabsTeamfightTactics.Next
             if (index >= 0) Deployed[index] = clone;
             CrownBonus crown;
             if (Crowns.TryGetValue(original.Unit, out crown)) { Crowns.Remove(original.Unit); Crowns[replacement] = crown; }
+            if (SecondWind.Remove(original.Unit)) SecondWind.Add(replacement);
             ClearIcons(original);
             StarOutline.Clear(original.Unit);
             ClassEffects.Transform(original, clone);

@@ -722,9 +722,9 @@ namespace TabsTeamfightTactics.Next
                 }
                 else
                 {
-                    // Reserve distinct uncommitted card instances in birth order.
+                    // Reserve uncommitted card instances in birth order; a stack serves as many bodies as its Count.
                     state.InstanceKey = c.Run.Roster.FirstOrDefault(x => x.UnitId == def.Id && x.Stars == state.Stars &&
-                        !states.Any(s => s != null && s.Unit != null && s.InstanceKey == x.Token))?.Token;
+                        states.Count(s => s != null && s.Unit != null && s.InstanceKey == x.Token) < x.Count)?.Token;
                 }
             }
             if (unit.data != null)

@@ -152,17 +152,19 @@ public class StartTests
     {
         TestHost.NewRun();
         var knight = TestHost.Kind("MEDIEVAL_KNIGHT");
-        Cards(new CardStack { UnitId = knight.Id, Stars = 2 }, new CardStack { UnitId = knight.Id });
+        Cards(new CardStack { UnitId = knight.Id, Stars = 2, Count = 2 }, new CardStack { UnitId = knight.Id });
+        // Both bodies of the two-card stack hold its card, so the second one's gear comes back too.
+        TestHost.Place(Run.Roster[0], -10, 6);
         PlaceGeared();
         TestHost.State.EnterBattleState();
-        TestHost.Seconds(1.5f);
+        TestHost.Seconds(0.5f);
         Assert.True(TestHost.Game.InBattle);
         TestHost.State.EnterPlacementState();
         TestHost.Frames(2);
-        var back = Assert.Single(TestHost.Units(true));
-        Assert.Equal(2, back.Stars);
-        Assert.Equal(Run.Roster[0].Token, back.InstanceKey);
-        Assert.Equal(Run.Gear[0].Token, Assert.Single(back.Equipped).Token);
+        var back = TestHost.Units(true);
+        Assert.Equal(2, back.Length);
+        Assert.All(back, s => { Assert.Equal(2, s.Stars); Assert.Equal(Run.Roster[0].Token, s.InstanceKey); });
+        Assert.Equal(Run.Gear[0].Token, Assert.Single(back.SelectMany(s => s.Equipped)).Token);
         Assert.False(TestHost.Game.InBattle);
         Assert.True(TestHost.Game.Bridge.Ready);
         // The 1-star card stays free to place.
