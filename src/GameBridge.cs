@@ -265,7 +265,7 @@ namespace TabsTeamfightTactics.Next
 
             float topY = float.NegativeInfinity;
             float unitTopY = float.NegativeInfinity;
-            var localCorners = new Vector3[4];
+            var worldCorners = new Vector3[4];
             foreach (var selector in root.GetComponentsInChildren<SimpleButton>(false))
             {
                 if (!(selector is FactionButton) && !(selector is UnitButton)) continue;
@@ -280,13 +280,13 @@ namespace TabsTeamfightTactics.Next
                 var camera = canvas != null && canvas.renderMode != RenderMode.ScreenSpaceOverlay
                     ? canvas.worldCamera ?? Camera.main
                     : null;
-                rect.GetWorldCorners(localCorners);
+                rect.GetWorldCorners(worldCorners);
                 float minX = float.PositiveInfinity, maxX = float.NegativeInfinity;
                 float minY = float.PositiveInfinity, maxY = float.NegativeInfinity;
-                for (int i = 0; i < localCorners.Length; i++)
+                for (int i = 0; i < worldCorners.Length; i++)
                 {
                     Vector2 p = RectTransformUtility.WorldToScreenPoint(
-                        camera, localCorners[i]);
+                        camera, worldCorners[i]);
                     minX = Mathf.Min(minX, p.x); maxX = Mathf.Max(maxX, p.x);
                     minY = Mathf.Min(minY, p.y); maxY = Mathf.Max(maxY, p.y);
                 }
@@ -325,9 +325,9 @@ namespace TabsTeamfightTactics.Next
             rect.GetWorldCorners(corners);
             // GetWorldCorners returns bottom-left, top-left, top-right, bottom-right. Averaging
             // indices 3 and 2 gives the midpoint of the right edge.
-            var upperRight = RectTransformUtility.WorldToScreenPoint(camera, corners[3]);
-            var lowerRight = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
-            return (upperRight + lowerRight) * 0.5f;
+            var bottomRight = RectTransformUtility.WorldToScreenPoint(camera, corners[3]);
+            var topRight = RectTransformUtility.WorldToScreenPoint(camera, corners[2]);
+            return (bottomRight + topRight) * 0.5f;
         }
 
         // Native objective/narrative text lies below the familiar top-right
@@ -444,9 +444,9 @@ namespace TabsTeamfightTactics.Next
             if (run.UsedEncounterIds == null) run.UsedEncounterIds = new List<string>();
             // An encounter id already stored on the run is reused, so a reload returns to the same
             // level.
-            var base0 = !string.IsNullOrEmpty(run.EncounterId)
+            var nativeLevel = !string.IsNullOrEmpty(run.EncounterId)
                 ? GameDatabase.Levels.FirstOrDefault(l => GameDatabase.Id(l.Entity.GUID) == run.EncounterId) : null;
-            if (base0 == null)
+            if (nativeLevel == null)
             {
                 int budget = Rules.CampaignBudgetTarget(run.Stage, run.Round);
                 int chosen = Rules.CampaignEncounterIndex(GameDatabase.Levels.Select(l => GameDatabase.Id(l.Entity.GUID)).ToArray(),
@@ -456,12 +456,12 @@ namespace TabsTeamfightTactics.Next
                 if (chosen < 0)
                     throw new InvalidOperationException("所有可用的原版战役关卡均已挑战，本局不会重复关卡。添加新的原版关卡后可继续。");
                 if (GameDatabase.Levels.Count == 0) throw new InvalidOperationException("没有可用的原版战役关卡。");
-                base0 = GameDatabase.Levels[chosen];
-                run.EncounterId = GameDatabase.Id(base0.Entity.GUID);
+                nativeLevel = GameDatabase.Levels[chosen];
+                run.EncounterId = GameDatabase.Id(nativeLevel.Entity.GUID);
             }
             // Works on a copy so the shared level asset is never modified. The red side is
             // emptied, and the huge budget keeps the native budget from limiting placement.
-            level = UnityEngine.Object.Instantiate(base0);
+            level = UnityEngine.Object.Instantiate(nativeLevel);
             level.RedUnits = new TABSCampaignLevelAsset.TABSLayoutUnit[0];
             level.m_budget = 10000000;
             if (neutral)
@@ -472,7 +472,7 @@ namespace TabsTeamfightTactics.Next
                 // The custom map id is reset to its default so that the map asset set on this line
                 // is used.
                 level.MapAsset = battlefield; level.CustomMap = default(DatabaseID);
-                level.BlueUnits = NeutralArmy(base0);
+                level.BlueUnits = NeutralArmy(nativeLevel);
             }
             // Native levels often contain bosses, summons or free multi-unit
             // armies. Campaign mode retains that authored world, but every
@@ -492,8 +492,8 @@ namespace TabsTeamfightTactics.Next
             var state = ServiceLocator.GetService<GameStateManager>();
             // The state manager is set to its none state before the campaign scene loads.
             if (state != null) state.EnterNoneState();
-            MainPlugin.Log.LogInfo("Load " + run.Stage + '-' + run.Round + " native=" + base0.Entity.Name
-                + " originalBudget=" + GameDatabase.Budget(base0) + " targetBudget=" + Rules.CampaignBudgetTarget(run.Stage, run.Round)
+            MainPlugin.Log.LogInfo("Load " + run.Stage + '-' + run.Round + " native=" + nativeLevel.Entity.Name
+                + " originalBudget=" + GameDatabase.Budget(nativeLevel) + " targetBudget=" + Rules.CampaignBudgetTarget(run.Stage, run.Round)
                 + " neutral=" + neutral + " enemies=" + level.BlueUnits.Length);
             TABSSceneManager.LoadCampaign();
         }
@@ -588,7 +588,7 @@ namespace TabsTeamfightTactics.Next
                 LiftRoster(); RefreshRoster(); RefreshGold(); c.PlacementReady(); yield break;
             }
             loading = false; waitingGeneration = -1;
-            MainPlugin.Log.LogError("Placement UI was not ready after12seconds.");
+            MainPlugin.Log.LogError("Placement UI was not ready after 12 seconds.");
             c.Notice("关卡准备超时，请返回主菜单后继续。");
         }
 
@@ -1175,7 +1175,7 @@ namespace TabsTeamfightTactics.Next
                 if (rosterAnimation != null) { animStart = rosterAnimation.m_State01LocalPosistion; animEnd = rosterAnimation.m_State02LocalPosistion; } }
             float scale = c.Hud != null ? c.Hud.ReferenceScale : 1f;
             float parentY = Mathf.Max(.01f, rect.parent.lossyScale.y);
-            float pixels = c.Run.PendingVault ? 310f : 270f;
+            float pixels = c.Run.PendingVault ? UiPalette.VaultShopHeight : UiPalette.NormalShopHeight;
             // Converted into parent-local units. With 270 px, scale 1 and parent scale 0.5, the
             // offset is 540.
             var offset = Vector3.up * (pixels * scale / parentY);
