@@ -58,8 +58,7 @@ namespace TabsTeamfightTactics.Next
 
         private static int Count(Dictionary<string, int> traits, string key)
         {
-            int value;
-            return traits != null && traits.TryGetValue(key, out value) ? value : 0;
+            return traits != null && traits.TryGetValue(key, out int value) ? value : 0;
         }
 
         private static bool Has(RunData run, string id)
@@ -80,9 +79,8 @@ namespace TabsTeamfightTactics.Next
 
         private static int BattleTraitCount(UnitState state, string faction)
         {
-            Dictionary<string, int> traits;
             // Prefers the battle-start team snapshot over the unit's own copy.
-            return Count(TeamTraits.TryGetValue(state.Player, out traits) ? traits : state.Traits, faction);
+            return Count(TeamTraits.TryGetValue(state.Player, out Dictionary<string, int> traits) ? traits : state.Traits, faction);
         }
 
         public static void Apply(UnitState state, RunData run,
@@ -160,12 +158,10 @@ namespace TabsTeamfightTactics.Next
             Unit unit = state.Unit;
             DataHandler data = unit.data;
             Dictionary<string, int> traits = state.Traits;
-            Dictionary<string, int> enemies;
-            TeamTraits.TryGetValue(!state.Player, out enemies);
-            // Despite its name, this holds absolute health from here on, not a factor. With base
-            // 200: 2 stars gives 300, 3 stars 700, 4 stars (200+100)*7 = 2100, 5 stars
-            // (200+300)*10 = 5000.
-            float healthMultiplier = state.Stars >= 5 ? (state.BaseHealth + 300f) * 10f
+            TeamTraits.TryGetValue(!state.Player, out Dictionary<string, int> enemies);
+            // Health in absolute terms, which the factors below multiply. With base 200: 2 stars
+            // gives 300, 3 stars 700, 4 stars (200+100)*7 = 2100, 5 stars (200+300)*10 = 5000.
+            float maxHealth = state.Stars >= 5 ? (state.BaseHealth + 300f) * 10f
                 : state.Stars >= 4 ? (state.BaseHealth + 100f) * 7f
                 : state.BaseHealth * (state.Stars == 3 ? 3.5f : state.Stars == 2 ? 1.5f : 1f);
             float damageMultiplier = state.Stars >= 5 ? 10f : state.Stars >= 4 ? 8f : state.Stars == 3 ? 3.5f : state.Stars == 2 ? 1.5f : 1f;
@@ -182,7 +178,7 @@ namespace TabsTeamfightTactics.Next
                 {
                     // Health bonuses compound across traits. Two traits with one bonus each give
                     // 1.1 * 1.1 = 1.21.
-                    healthMultiplier *= 1f + .1f * Count(run.Bonuses, trait + ":health");
+                    maxHealth *= 1f + .1f * Count(run.Bonuses, trait + ":health");
                     damagePercent += .1f * Count(run.Bonuses, trait + ":damage");
                     haste += .1f * Count(run.Bonuses, trait + ":haste");
                 }
@@ -215,10 +211,8 @@ namespace TabsTeamfightTactics.Next
                 if (state.Player && !state.Summoned && DeployedUnits.Contains(unit))
                 {
                     if (Has(run, "vampiric_habits")) state.Lifesteal += .2f;
-                    Dictionary<string, int> copies;
-                    int copyCount;
-                    if (state.Definition != null && DeployedCopies.TryGetValue(state.Player, out copies) &&
-                        copies.TryGetValue(state.Definition.Id, out copyCount))
+                    if (state.Definition != null && DeployedCopies.TryGetValue(state.Player, out Dictionary<string, int> copies) &&
+                        copies.TryGetValue(state.Definition.Id, out int copyCount))
                         doubleTrouble = AugmentCombatRules.DoubleTrouble(
                             run == null ? null : run.Augments, copyCount);
                     // The same value also multiplies final health below.
@@ -227,7 +221,7 @@ namespace TabsTeamfightTactics.Next
                 if (HasFaction(state, "tribal"))
                 {
                     int tribal = Count(traits, "tribal");
-                    healthMultiplier *= 1f + TraitRules.TribalHealth(tribal);
+                    maxHealth *= 1f + TraitRules.TribalHealth(tribal);
                     speedMultiplier *= 1f + TraitRules.TribalSpeed(tribal);
                     damageMultiplier *= 1f + TraitRules.TribalDamage(tribal);
                 }
@@ -236,7 +230,7 @@ namespace TabsTeamfightTactics.Next
                     int ancient = Count(traits, "ancient");
                     damagePercent += TraitRules.AncientDamage(ancient);
                     haste += TraitRules.AncientHaste(ancient);
-                    healthMultiplier *= 1f + TraitRules.AncientHealth(ancient);
+                    maxHealth *= 1f + TraitRules.AncientHealth(ancient);
                 }
                 if (HasFaction(state, "dynasty"))
                     state.Lifesteal += TraitRules.DynastyLifesteal(Count(traits, "dynasty"));
@@ -247,7 +241,7 @@ namespace TabsTeamfightTactics.Next
                 if (HasFaction(state, "good"))
                 {
                     float bonus = 1 + TraitRules.GoodBonus(Count(traits, "good"));
-                    healthMultiplier *= bonus; damageMultiplier *= bonus; starHaste *= bonus; speedMultiplier *= bonus;
+                    maxHealth *= bonus; damageMultiplier *= bonus; starHaste *= bonus; speedMultiplier *= bonus;
                 }
                 if (HasFaction(state, "legacy"))
                 {
@@ -259,27 +253,27 @@ namespace TabsTeamfightTactics.Next
                     // 16 the factor is 33, or 17 for costlier units.
                     if (legacy == 1)
                     {
-                        healthMultiplier *= 1 + 2f * activations; damageMultiplier *= 1 + .5f * activations;
+                        maxHealth *= 1 + 2f * activations; damageMultiplier *= 1 + .5f * activations;
                         starHaste *= 1 + activations; speedMultiplier *= 1 + .5f * activations;
                     }
                     if (legacy == 16)
                     {
                         float total = 1 + 16f * activations;
-                        healthMultiplier *= total; damageMultiplier *= total; starHaste *= total; speedMultiplier *= total;
+                        maxHealth *= total; damageMultiplier *= total; starHaste *= total; speedMultiplier *= total;
                     }
                 }
 
                 // Arts is a per-team bitmask built from deployed renaissance units. Renaissance
                 // units get double each effect.
-                int art, artScale = HasFaction(state, "renaissance") ? 2 : 1;
-                Arts.TryGetValue(state.Player, out art);
+                int artScale = HasFaction(state, "renaissance") ? 2 : 1;
+                Arts.TryGetValue(state.Player, out int art);
                 if ((art & 1) != 0) damagePercent += .05f * artScale;
                 if ((art & 2) != 0) meleeDamage += .07f * artScale;
                 if ((art & 4) != 0) haste += .3f * artScale;
                 if ((art & 8) != 0) rangePercent += .1f * artScale;
                 if ((art & 16) != 0) damagePercent += .06f * artScale;
                 if ((art & 32) != 0) speedMultiplier *= 1 + .3f * artScale;
-                if ((art & 64) != 0) healthMultiplier *= 1 + .08f * artScale;
+                if ((art & 64) != 0) maxHealth *= 1 + .08f * artScale;
                 if ((art & 128) != 0) healthFlat += 50 * artScale;
                 if ((art & 256) != 0) rangedDamage += .05f * artScale;
                 if ((art & 512) != 0) state.Lifesteal += .02f * artScale;
@@ -288,7 +282,7 @@ namespace TabsTeamfightTactics.Next
                 int secret = Count(traits, "secret");
 
                 if (secret >= 7 && state.Definition != null && state.Definition.Cost <= 3)
-                { healthMultiplier *= 1.08f; damageMultiplier *= 1.08f; starHaste *= 1.08f; speedMultiplier *= 1.08f; }
+                { maxHealth *= 1.08f; damageMultiplier *= 1.08f; starHaste *= 1.08f; speedMultiplier *= 1.08f; }
                 if (HasFaction(state, "secret"))
                 {
                     if (secret >= 3) speedMultiplier *= 1.2f;
@@ -296,7 +290,7 @@ namespace TabsTeamfightTactics.Next
                     if (secret >= 18) { healthFlat += 100f; haste += .2f; }
                     if (secret >= 27) damagePercent += .25f;
                     if (secret >= 36) { haste += 2f; speedMultiplier += 1f; }
-                    if (secret >= 40) { healthMultiplier *= 41f; damageMultiplier *= 41f; starHaste *= 41f; speedMultiplier *= 41f; }
+                    if (secret >= 40) { maxHealth *= 41f; damageMultiplier *= 41f; starHaste *= 41f; speedMultiplier *= 41f; }
                 }
                 // Penalties come from the opposing team's secret count, whatever this unit's
                 // factions are.
@@ -306,39 +300,39 @@ namespace TabsTeamfightTactics.Next
                 // Crown and western bonuses only go to the units placed at battle start.
                 if (!state.Summoned && DeployedUnits.Contains(unit))
                 {
-                    CrownBonus crown; if (Crowns.TryGetValue(unit, out crown))
+                    if (Crowns.TryGetValue(unit, out CrownBonus crown))
                     { healthFlat += crown.Health; damagePercent += crown.Damage; crownHealthPercent = crown.HealthPercent; }
                     if (HasFaction(state, "wildwest"))
                     {
-                        int deaths; WesternDeaths.TryGetValue(state.Player, out deaths);
+                        WesternDeaths.TryGetValue(state.Player, out int deaths);
                         western = TraitRules.WesternBonus(BattleTraitCount(state, "wildwest"), deaths);
                         damagePercent += western;
                         haste += western;
                     }
                 }
 
-                ClassEffects.ApplyStats(state, traits, ref healthMultiplier, ref healthFlat,
+                ClassEffects.ApplyStats(state, traits, ref maxHealth, ref healthFlat,
                     ref damagePercent, ref haste, ref speedMultiplier);
             }
 
-            bool already = combat && Crowns.ContainsKey(unit);
-            if (already != state.CrownScaled)
+            bool crowned = combat && Crowns.ContainsKey(unit);
+            if (crowned != state.CrownScaled)
             {
                 // Scale is only changed when crown status flips, 1.1 up or 1/1.1 back, so repeated
                 // calls never compound the size.
-                unit.transform.localScale *= already ? 1.1f : 1f / 1.1f;
-                state.CrownScaled = already;
+                unit.transform.localScale *= crowned ? 1.1f : 1f / 1.1f;
+                state.CrownScaled = crowned;
             }
             // Flat health is added before the percentage factors. For example, 2100 + 300 flat
             // with a western bonus of .2 gives 2880. The result is never below 1.
-            healthMultiplier = Mathf.Max(1f, (healthMultiplier + healthFlat) *
+            maxHealth = Mathf.Max(1f, (maxHealth + healthFlat) *
                 (1f + western) * (1f + doubleTrouble) * (1f + healthPercent) * (1f + crownHealthPercent));
             // Keeps the same fraction of health when the maximum changes: 50/100 becomes 150/300.
             // A dead unit stays at 0 so it is not revived.
             float healthRatio = data.maxHealth > 0f ? Mathf.Clamp01(data.health / data.maxHealth) : 1f;
             bool dead = data.Dead || data.health <= 0f;
-            data.maxHealth = healthMultiplier;
-            data.health = dead ? 0f : healthMultiplier * healthRatio;
+            data.maxHealth = maxHealth;
+            data.health = dead ? 0f : maxHealth * healthRatio;
             // In combat ClassEffects may replace the haste bonus, given the star-scaled base.
             if (combat) haste = ClassEffects.CaptureHaste(state, state.BaseHaste * starHaste, haste);
             damageMultiplier *= 1f + damagePercent;
@@ -394,8 +388,7 @@ namespace TabsTeamfightTactics.Next
             DeployedUnits.Add(replacement);
             int index = Deployed.IndexOf(original);
             if (index >= 0) Deployed[index] = clone;
-            CrownBonus crown;
-            if (Crowns.TryGetValue(original.Unit, out crown)) { Crowns.Remove(original.Unit); Crowns[replacement] = crown; }
+            if (Crowns.TryGetValue(original.Unit, out CrownBonus crown)) { Crowns.Remove(original.Unit); Crowns[replacement] = crown; }
             if (SecondWind.Remove(original.Unit)) SecondWind.Add(replacement);
             ClearIcons(original);
             StarOutline.Clear(original.Unit);
@@ -421,16 +414,13 @@ namespace TabsTeamfightTactics.Next
                     !DeployedUnits.Add(state.Unit)) continue;
                 Deployed.Add(state);
                 state.DeathTriggered = false;
-                Dictionary<string, int> copies;
-                if (!DeployedCopies.TryGetValue(state.Player, out copies))
+                if (!DeployedCopies.TryGetValue(state.Player, out Dictionary<string, int> copies))
                     DeployedCopies[state.Player] = copies = new Dictionary<string, int>();
-                int copyCount;
-                copies.TryGetValue(state.Definition.Id, out copyCount);
+                copies.TryGetValue(state.Definition.Id, out int copyCount);
                 copies[state.Definition.Id] = copyCount + 1;
                 if (HasFaction(state, "renaissance"))
                 {
-                    int mask;
-                    Arts.TryGetValue(state.Player, out mask);
+                    Arts.TryGetValue(state.Player, out int mask);
                     Arts[state.Player] = mask | ArtBit(state.Definition);
                 }
             }
@@ -443,7 +433,7 @@ namespace TabsTeamfightTactics.Next
             // the highest max health after the pass above, and the first one wins ties.
             for (int team = 0; team < 2; team++)
             {
-                Dictionary<string, int> traits; if (!TeamTraits.TryGetValue(team == 1, out traits)) continue;
+                if (!TeamTraits.TryGetValue(team == 1, out Dictionary<string, int> traits)) continue;
                 int medieval = Count(traits, "medieval"); if (TraitRules.MedievalTier(medieval) == 0) continue;
                 // Starts at negative infinity so any living captured unit can win.
                 UnitState king = null; float best = float.NegativeInfinity;
@@ -488,8 +478,7 @@ namespace TabsTeamfightTactics.Next
                 if (!Alive(state)) { OnDeath(state, elapsed); continue; }
                 DataHandler data = state.Unit.data;
                 float heal = data.maxHealth * state.Regeneration * time;
-                Dictionary<string, int> traits;
-                if (TeamTraits.TryGetValue(state.Player, out traits))
+                if (TeamTraits.TryGetValue(state.Player, out Dictionary<string, int> traits))
                     heal += data.maxHealth * TraitRules.FarmerHeal(Count(traits, "farmer")) * pulses;
                 // Second wind triggers once per unit per battle, from 10 seconds on, and heals
                 // half of missing health.
@@ -503,25 +492,22 @@ namespace TabsTeamfightTactics.Next
         {
             if (source == null || float.IsNaN(actualDamage) || float.IsInfinity(actualDamage) ||
                 actualDamage <= 0f) return;
-            UnitState state;
             // Lifesteal heals by its fraction of damage dealt, capped at max health. Dead or
             // untracked attackers get nothing.
-            if (!Tracked.TryGetValue(source, out state) || !Alive(state) || state.Lifesteal <= 0f) return;
+            if (!Tracked.TryGetValue(source, out UnitState state) || !Alive(state) || state.Lifesteal <= 0f) return;
             source.data.health = Mathf.Min(source.data.maxHealth, source.data.health + actualDamage * state.Lifesteal);
         }
 
         public static void DamageDealt(Unit source, Unit victim, float actualDamage, RunData run)
         {
             DamageDealt(source, actualDamage, run);
-            UnitState attacker;
-            if (source != null && victim != null && source.Team != victim.Team && Tracked.TryGetValue(source, out attacker))
+            if (source != null && victim != null && source.Team != victim.Team && Tracked.TryGetValue(source, out UnitState attacker))
                 GearEffects.Damage(attacker, actualDamage, Tracked.Values);
-            UnitState state;
             // Pays only when this hit leaves an enemy dead and the attacker is a deployed,
             // non-summoned player pirate.
             if (source == null || victim == null || victim.data == null || source.Team == victim.Team ||
                 actualDamage <= 0f || float.IsNaN(actualDamage) || float.IsInfinity(actualDamage) ||
-                (victim.data.health > 0f && !victim.data.Dead) || !Tracked.TryGetValue(source, out state) ||
+                (victim.data.health > 0f && !victim.data.Dead) || !Tracked.TryGetValue(source, out UnitState state) ||
                 state == null || state.Summoned || !DeployedUnits.Contains(source) ||
                 !state.Player || !HasFaction(state, "pirate")) return;
             // PirateKills makes sure each victim pays out at most once per battle.
@@ -589,8 +575,7 @@ namespace TabsTeamfightTactics.Next
             state.DeathTriggered = true;
             if (HasFaction(state, "wildwest"))
             {
-                int deaths;
-                WesternDeaths.TryGetValue(state.Player, out deaths);
+                WesternDeaths.TryGetValue(state.Player, out int deaths);
                 WesternDeaths[state.Player] = deaths + 1;
                 RunData run = GameController.Current == null ? null : GameController.Current.Run;
                 // Living wildwest allies are recomputed so the new death count applies right away.
@@ -615,8 +600,7 @@ namespace TabsTeamfightTactics.Next
 
         public static void ObserveDeath(Unit unit)
         {
-            UnitState state;
-            if (unit == null || unit.data == null || !unit.data.Dead || !Tracked.TryGetValue(unit, out state)) return;
+            if (unit == null || unit.data == null || !unit.data.Dead || !Tracked.TryGetValue(unit, out UnitState state)) return;
             OnDeath(state, GameController.Current == null ? 0f : GameController.Current.Bridge.BattleTime);
         }
 
@@ -638,8 +622,7 @@ namespace TabsTeamfightTactics.Next
                 }
             for (int team = 0; team < 2; team++)
             {
-                Dictionary<string, int> traits;
-                if (!TeamTraits.TryGetValue(team == 1, out traits)) continue;
+                if (!TeamTraits.TryGetValue(team == 1, out Dictionary<string, int> traits)) continue;
                 int stacks = TraitRules.VikingStacks(Count(traits, "viking"));
                 if (stacks == 0) continue;
                 if (Ice == null)
@@ -714,11 +697,10 @@ namespace TabsTeamfightTactics.Next
         internal static void UpdateCrown(UnitState state)
         {
             if (state == null) return;
-            CrownBonus crown;
             // The crown is removed whenever the unit is not a live, active, deployed crown holder.
             if (!Prepared || !state.isActiveAndEnabled || state.Summoned || state.Unit == null ||
                 !state.Unit.gameObject.activeInHierarchy || !DeployedUnits.Contains(state.Unit) ||
-                !Crowns.TryGetValue(state.Unit, out crown) || !Alive(state)) { ClearCrown(state); return; }
+                !Crowns.TryGetValue(state.Unit, out CrownBonus crown) || !Alive(state)) { ClearCrown(state); return; }
             if (state.CrownLabels == null)
             {
                 GameObject root = new GameObject("Tactics medieval crown", typeof(RectTransform), typeof(Canvas));

@@ -52,18 +52,18 @@ namespace TabsTeamfightTactics.Next
             foreach (UnitState state in deployed) if (state != null) Fighting.Add(state);
         }
 
-        public static void ApplyStats(UnitState state, Dictionary<string, int> traits, ref float healthMultiplier,
+        public static void ApplyStats(UnitState state, Dictionary<string, int> traits, ref float maxHealth,
             ref float healthFlat, ref float damagePercent, ref float haste, ref float speedMultiplier)
         {
             Fighting.Add(state);
             int tier;
             if ((tier = Tier(state, traits, "assassin")) > 0) damagePercent += AssassinDamage[tier - 1];
-            if ((tier = Tier(state, traits, "brawler")) > 0) healthMultiplier *= 1f + BrawlerHealth[tier - 1];
+            if ((tier = Tier(state, traits, "brawler")) > 0) maxHealth *= 1f + BrawlerHealth[tier - 1];
             if ((tier = Tier(state, traits, "gunner")) > 0) damagePercent += GunnerDamage[tier - 1];
             // Guardians shield the whole team, not only themselves.
             int guardians = 0; if (traits != null) traits.TryGetValue("guardian", out guardians);
             if ((tier = ClassRules.Tier("guardian", guardians)) > 0)
-                healthMultiplier *= 1f + GuardianHealth[tier - 1] * (state.Definition != null && state.Definition.HasFaction("guardian") ? 2 : 1);
+                maxHealth *= 1f + GuardianHealth[tier - 1] * (state.Definition != null && state.Definition.HasFaction("guardian") ? 2 : 1);
             if ((tier = Tier(state, traits, "vanguard")) > 0)
             {
                 // BattleEffects.Tick heals Regeneration x max health per second.
@@ -77,13 +77,13 @@ namespace TabsTeamfightTactics.Next
             }
             if ((tier = Tier(state, traits, "colossus")) > 0)
             {
-                healthMultiplier *= 1f + ColossusHealth[tier - 1];
+                maxHealth *= 1f + ColossusHealth[tier - 1];
                 damagePercent += ColossusDamage[tier - 1];
             }
             // A shifted body keeps its larger form whenever its stats are applied again.
             if (Shifted.Contains(state) && (tier = Tier(state, traits, "shapeshifter")) > 0)
             {
-                healthMultiplier *= 1f + ShiftBonus[tier - 1];
+                maxHealth *= 1f + ShiftBonus[tier - 1];
                 damagePercent += ShiftBonus[tier - 1];
             }
         }
