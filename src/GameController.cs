@@ -16,7 +16,7 @@ namespace TabsTeamfightTactics.Next
         public bool Has(string id) { return Run != null && Run.Augments.Contains(id); }
         private bool selling;
         private bool freeSetup;
-        private float refreshNative;
+        private float nextRosterRefresh;
         public readonly MainPlugin Plugin;
         public readonly GameBridge Bridge;
         private readonly System.Random random = new System.Random();
@@ -255,7 +255,7 @@ namespace TabsTeamfightTactics.Next
                 ClaimVault();
             // The roster refresh is throttled to once every 0.6 s of unscaled time, so it keeps
             // running when Time.timeScale is zero.
-            if (Time.unscaledTime > refreshNative) { refreshNative = Time.unscaledTime + 0.6f; Bridge.RefreshRoster(); }
+            if (Time.unscaledTime > nextRosterRefresh) { nextRosterRefresh = Time.unscaledTime + 0.6f; Bridge.RefreshRoster(); }
         }
 
         public bool CanStart()
@@ -349,14 +349,13 @@ namespace TabsTeamfightTactics.Next
                 else for (int i = 0; i < 3; i++) GrantRandomCard(Run.Stage, 1);
             }
             Run.Wins++;
-            int pirates;
             // Income is figured from the gold held before this payout: 5 base, plus a tenth of
             // current gold capped at 5 (7 with rich_get_richer), plus pirate interest. With 47
             // gold that is 5 + 4 = 9; with 120 gold it is 5 + 5 = 10, or 12 with rich_get_richer.
             // Win-streak gold from BattleEnded and neutral-round fallback gold are already added,
             // so they count toward interest.
             Run.Gold += 5 + System.Math.Min(Has("rich_get_richer") ? 7 : 5, Run.Gold / 10)
-                + TraitRules.PirateInterest(Run.LastTraits.TryGetValue("pirate", out pirates) ? pirates : 0);
+                + TraitRules.PirateInterest(Run.LastTraits.TryGetValue("pirate", out int pirates) ? pirates : 0);
             // Every bonus key ending in ":payday" adds its stored value once per win.
             foreach (var bonus in Run.Bonuses.Where(x => x.Key.EndsWith(":payday"))) Run.Gold += bonus.Value;
             GrantExperience(2);
@@ -913,7 +912,7 @@ namespace TabsTeamfightTactics.Next
                         NativeUnit vaultUnit = reward.Kind == "card" ? GameDatabase.Find(reward.Id) : null;
                         GearDef vaultGear = reward.Kind == "gear" ? GearCatalog.Find(reward.Id) : null;
                         string bonusFaction = reward.Kind == "bonus" && reward.Id != null ? reward.Id.Split(new[] { ':' })[0] : null;
-                        var icon = bonusFaction == null ? null : (Sprite)GameDatabase.TraitIcon(bonusFaction);
+                        var icon = bonusFaction == null ? null : GameDatabase.TraitIcon(bonusFaction);
                         if (vaultUnit != null) GameDatabase.FactionIcons.TryGetValue(vaultUnit.Faction, out icon);
                         model.Offers.Add(new SlotView { Id = reward.Id, Name = vaultGear?.Name ?? reward.Label,
                             Subtitle = vaultGear != null ? GearAttributes(vaultGear) : reward.Kind == "gold" ? reward.Amount + "金币" : "免费领取",
