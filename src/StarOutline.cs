@@ -149,23 +149,23 @@ public sealed class StarOutline : MonoBehaviour
         }
         else
         {
-            var uniqueVertices = mesh.vertices;
-            var uniqueNormals = mesh.normals;
-            if (uniqueVertices.Length == uniqueNormals.Length)
+            var vertices = mesh.vertices;
+            var normals = mesh.normals;
+            if (vertices.Length == normals.Length)
             {
                 // Average the normal of every welded authored vertex.
                 var sums = new Dictionary<Vector3, Vector3>();
-                for (var i = 0; i < uniqueVertices.Length; i++)
+                for (var i = 0; i < vertices.Length; i++)
                 {
                     // Unseen positions start from a zero sum. Vector3.Equals is exact, so only
                     // bit-identical positions merge: normals (1,0,0) and (0,1,0) at one point both
                     // become about (0.71,0.71,0).
-                    sums.TryGetValue(uniqueVertices[i], out var sum);
-                    sums[uniqueVertices[i]] = sum + uniqueNormals[i];
+                    sums.TryGetValue(vertices[i], out var sum);
+                    sums[vertices[i]] = sum + normals[i];
                 }
-                for (var i = 0; i < uniqueVertices.Length; i++) uniqueNormals[i] = sums[uniqueVertices[i]].normalized;
+                for (var i = 0; i < vertices.Length; i++) normals[i] = sums[vertices[i]].normalized;
                 // Smoothed normals go to UV channel 3, leaving the real normals for lighting.
-                mesh.SetUVs(3, new List<Vector3>(uniqueNormals));
+                mesh.SetUVs(3, new List<Vector3>(normals));
             }
         }
         // An extra submesh holding every triangle lets the appended mask and fill cover the whole

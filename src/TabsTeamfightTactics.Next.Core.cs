@@ -186,10 +186,10 @@ namespace TabsTeamfightTactics.Next
         {
             // tierRoll is expected in [0,1). Below .80 yields 1..29, below .95 yields 30..49,
             // otherwise 50..99.
-            var high = tierRoll < .80 ? 1 : tierRoll < .95 ? 30 : 50;
+            var low = tierRoll < .80 ? 1 : tierRoll < .95 ? 30 : 50;
             var range = tierRoll < .80 ? 29 : tierRoll < .95 ? 20 : 50;
             // Clamping to 0 stops a negative bucketRoll from producing a negative remainder.
-            return high + Math.Max(0, bucketRoll) % range;
+            return low + Math.Max(0, bucketRoll) % range;
         }
         public static bool TraitActive(string key, int count)
         {
